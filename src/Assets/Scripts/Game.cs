@@ -1,0 +1,461 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace DragonWars
+{
+    /// <summary>
+    /// The running game: first-person movement through the dungeon, combat, the opening.
+    /// </summary>
+    public partial class Game : MonoBehaviour
+    {
+        void RebuildDungeon()
+        {
+            if (dungeon != null) Destroy(dungeon);
+            bool indoor = DungeonBuilder.Indoor(map.id);
+            dungeon = DungeonBuilder.Build(map, indoor);
+            if (map.id != 70 && !indoor) AddSplashWater();
+            PruneSpentPlaces();
+            BuildMarkers();
+            ShowTrapMarks();
+            RebuildMinimap();
+        }
+
+        // The ORIGINAL DRAGON.EXE keeps the map grids in ITS memory, so changes the original
+        // spells/doors make to walls (Frost's frozen cliffs, blasted rock, an opened door) are in
+        // the VM's bank and must come from there, not from the .MAZ on disk.
+        void SyncMapsFromVm()
+        {
+            if (vm == null) return;
+            for (int i = 0; i < 40; i++)
+            {
+                var info = vm.Data.GetMap(i);
+                var m = System.Array.Find(file.maps, mm => mm.id == 70 + i);
+                if (info == null || m == null) continue; // the towns aren't in the table: those are ours
+                byte[] b = vm.Mem(info.Resource);
+                if (b == null) continue;
+                for (int k = 0; k < m.width * m.height * 3 && info.GridOffset + k < b.Length; k++)
+                    m.cells[k] = b[info.GridOffset + k];
+            }
+        }
+
+        static bool FieldCastable(SpellDef sp)
+        {
+            return  sp.kind == SpellKind.HealOne || sp.kind == SpellKind.HealAll
+                 || sp.kind == SpellKind.Field;
+        }
+
+        static string SchoolName(Skill s)
+        {
+            switch (s)
+            {
+                case Skill.LowMagic: return "Low Magic";
+                case Skill.SunMagic: return "Sun Magic";
+                case Skill.HighMagic: return "High Magic";
+                default: return "Druid Magic";
+            }
+        }
+
+        // What a spell is, what it does, what it costs, and whether this character can cast it.
+        string DescribeSpell(Hero h, SpellDef sp)
+        {
+            var s = new System.Text.StringBuilder();
+            s.Append(SchoolName(sp.school) + ". Costs "
+                + (sp.variable ? "1 or more Power (more power, more effect, up to twice "
+                    + h.name + "'s skill: " + h.MaxInvest(sp) + " now)"
+                    : sp.power + " Power") + ".\n");
+            s.Append(char.ToUpperInvariant(sp.note[0]) + sp.note.Substring(1) + ".\n");
+            if (sp.kind == SpellKind.Summon)
+                s.Append("Cast it in a fight: the summoned ally strikes a foe each round for 4 rounds "
+                    + "(stronger with more skill).");
+            else if (FieldCastable(sp)) s.Append("Use the Cast button here; healing spells go to whoever is most hurt.");
+            else s.Append("Cast it in a fight with the Spell button.");
+            if (!h.KnowsMagic || h.SkillLv(sp.school) == 0)
+                s.Append("\n" + h.name + " lacks the skill to cast it.");
+            return s.ToString();
+        }
+
+        /// <summary>Tears out the part of line d of (x, y) that the cell's own walls block
+        /// (the single cell walls only, in this version).</summary>
+        void OpenEdge(int x, int y, int d)
+        {
+            int cx = x, cy = y;
+            bool hor = (d == 0 || d == 2);
+            if (d == 2) cy++; else if (d == 1) cx++;
+            int i = (cy * map.width + cx) * 3;
+            map.cells[i] = hor ? map.cells[i] & ~0x30 : map.cells[i] & ~0x03;
+        }
+
+        /// <summary>The original game's field spells: light, soft stone, and the like.</summary>
+        void CastField(Hero h, SpellDef sp)
+        {
+            int pw = sp.variable ? 1 : sp.power;
+            if (!h.Conscious) { SheetSay(h.name + " is in no state to cast."); return; }
+            if (!h.KnowsMagic || h.SkillLv(sp.school) == 0) { SheetSay(h.name + " lacks the skill for " + sp.name + "."); return; }
+            if (h.power < pw) { SheetSay(h.name + " has too little Power for " + sp.name + " (" + pw + " needed, " + h.power + " left)."); return; }
+            // Healing spells go to whoever needs them most.
+            Hero hurt = null;
+            foreach (var m in party)
+                if (m.Alive && m.health < m.maxHealth && (hurt == null || m.health * 100 / m.maxHealth < hurt.health * 100 / hurt.maxHealth)) hurt = m;
+            switch (sp.kind)
+            {
+                case SpellKind.HealOne:
+                    if (hurt == null) { SheetSay("No one is hurt."); return; }
+                    int r1 = RollSpell(sp, pw); hurt.Heal(r1); h.power -= pw;
+                    SheetSay(h.name + " casts " + sp.name + " on " + hurt.name + ": +" + r1 + " health.");
+                    Sfx.Play("heal", 0.8f, 1f); break;
+                case SpellKind.HealAll:
+                    if (hurt == null) { SheetSay("No one is hurt."); return; }
+                    foreach (var m in party) if (m.Alive) m.Heal(RollSpell(sp, pw));
+                    h.power -= pw; SheetSay(h.name + " casts " + sp.name + ": the party is mended.");
+                    Sfx.Play("heal", 0.8f, 1f); break;
+                default:
+                    switch (sp.special)
+                    {
+                        case "light":
+                            lightBonus = 5f; lightSteps = 400; h.power -= pw;
+                            SheetSay("A soft light follows the party for a while.");
+                            Sfx.Play("buff", 0.7f, 1f); break;
+                        case "light2":
+                            lightBonus = 9f; lightSteps = 800; h.power -= pw;
+                            SheetSay("A brilliant light surrounds the party and lasts a long while.");
+                            Sfx.Play("buff", 0.7f, 1f); break;
+                        case "cloak":
+                            cloakSteps = 400; h.power -= pw;
+                            SheetSay("The party's outlines blur: +2 AC in the fights ahead, for a while.");
+                            Sfx.Play("buff", 0.7f, 1f); break;
+                        case "compass":
+                            h.power -= pw;
+                            SheetSay("You face " + (new[] { "north", "east", "south", "west" })[dir]
+                                + ", at column " + gx + ", row " + gy + " of this land.");
+                            Sfx.Play("buff", 0.5f, 1f); break;
+                        case "stone":
+                        {
+                            // Soft Stone: the wall just ahead is torn out.
+                            if (map == null || Edge(gx, gy, dir) != 3)
+                            { SheetSay("There is no soft stone ahead to remove, so no Power was spent."); return; }
+                            OpenEdge(gx, gy, dir);
+                            h.power -= pw; SheetSay("The stone ahead crumbles away.");
+                            Sfx.Play("buff", 0.7f, 1f); sheetOpen = false;
+                            int keep = dir;
+                            LoadMap(mapIndex, gx, gy); dir = keep;
+                            targetYaw = yaw = dir * 90f;
+                            break;
+                        }
+                        case "traps":
+                        {
+                            if (map == null) break;
+                            if (sp.name == "Disarm Trap")
+                            {
+                                if (!DisarmTrapHere())
+                                { SheetSay("There is no trap underfoot or just ahead, so no Power was spent."); return; }
+                                h.power -= pw; Sfx.Play("buff", 0.7f, 1f);
+                                SheetSay(h.name + " springs the trap safely: it will never harm the party.");
+                            }
+                            else
+                            {
+                                if (trapCells.Count == 0)
+                                { SheetSay("You sense no traps on this map, so no Power was spent."); return; }
+                                h.power -= pw; Sfx.Play("buff", 0.7f, 1f);
+                                int n = SenseTraps(6);
+                                SheetSay(n > 0 ? "You sense " + n + " trap" + (n > 1 ? "s" : "")
+                                    + " nearby: they are ringed in red." : "No new traps within reach.");
+                            }
+                            break;
+                        }
+                        case "glamour":
+                        {
+                            int n = RevealSecrets(4);
+                            if (!secretDoors || n < 0) { SheetSay("There are no illusions to dispel here, so no Power was spent."); return; }
+                            h.power -= pw; Sfx.Play("buff", 0.7f, 1f);
+                            SheetSay(n > 0 ? "The glamour lifts: " + n + " hidden door"
+                                + (n > 1 ? "s" : "") + " now show on your map."
+                                : "The glamour lifts, and there is nothing hidden near.");
+                            RebuildMinimap();
+                            break;
+                        }
+                        case "charge":
+                            SheetSay("None of your items hold a charge that could be refilled, so no Power was spent.");
+                            break;
+                        default:
+                            SheetSay(sp.name + " has nothing to act on in this version, so no Power was spent.");
+                            break;
+                    }
+                    break;
+            }
+        }
+
+        bool beatOpen { get { return beatOpenFlag; } }
+        void BeatsGuard()
+        {
+            if (!beatOpenFlag || state == State.Explore) return;
+            // Another modal window won the screen: yield, and the beat comes back later (a beat
+            // counts as seen only once the player has read it).
+            beatOpenFlag = false;
+            if (!beatReplay && beat != null) beatsSeen.Remove(beat.id);
+        }
+
+        void BeatsTick()
+        {
+            if (beatOpenFlag || state != State.Explore || map == null || tourHideHud || Moving()) return;
+            foreach (var b in Beats)
+            {
+                if (beatsSeen.Contains(b.id) || !b.when(this)) continue;
+                beatsSeen.Add(b.id);
+                beat = b; beatStart = Time.unscaledTime; beatOpenFlag = true; beatReplay = false;
+                Say(b.title + ".");
+                Debug.Log("[Story] beat " + b.id + " opened");
+                return;
+            }
+        }
+
+        void BeatInput()
+        {
+            // Ignore the keys held down while walking into the place.
+            if (Time.unscaledTime - beatStart < 1.5f) return;
+            if (!Input.anyKeyDown && !Input.GetMouseButtonDown(0)) return;
+            if (BeatShown() < beat.text.Length) { beatStart = Time.unscaledTime - 1000f; return; } // first press finishes the print-out
+            beatOpenFlag = false;
+        }
+
+        int BeatShown()
+        {
+            return beat != null ? Mathf.Min(beat.text.Length, (int)(((Time.unscaledTime - beatStart) - 0.8f) * 55f)) : 0;
+        }
+
+        void DrawBeat()
+        {
+            if (!beatOpenFlag || beat == null || state != State.Explore) return;
+            if (beatTitle == null)
+            {
+                beatTitle = new GUIStyle(title) { fontSize = 34 };
+                beatText = new GUIStyle(body) { fontSize = 19, wordWrap = true, alignment = TextAnchor.UpperCenter };
+                beatText.normal.textColor = new Color(0.93f, 0.9f, 0.82f);
+            }
+            float t = Mathf.Clamp01((Time.unscaledTime - beatStart) / 0.7f);
+            GUI.color = new Color(0, 0, 0, 0.72f * t); GUI.DrawTexture(new Rect(0, 0, 1280, 720), white);
+            GUI.color = new Color(0.07f, 0.05f, 0.04f, 0.9f * t); GUI.DrawTexture(new Rect(0, 190, 1280, 330), white);
+            GUI.color = new Color(0.85f, 0.65f, 0.3f, t);
+            GUI.DrawTexture(new Rect(0, 190, 1280, 2), white); GUI.DrawTexture(new Rect(0, 518, 1280, 2), white);
+            GUI.color = new Color(1, 1, 1, t);
+            GUI.Label(new Rect(140, 205, 1000, 56), beat.title, beatTitle);
+            GUI.color = new Color(0.85f, 0.65f, 0.3f, t); GUI.DrawTexture(new Rect(540, 268, 200, 2), white);
+            GUI.color = new Color(1, 1, 1, t);
+            GUI.Label(new Rect(210, 284, 860, 200), beat.text.Substring(0, BeatShown() < 0 ? 0 : BeatShown()), beatText);
+            if (BeatShown() >= beat.text.Length && Mathf.Repeat(Time.unscaledTime, 1.4f) < 0.9f)
+            {
+                GUI.color = new Color(0.7f, 0.7f, 0.72f, t);
+                GUI.Label(new Rect(140, 482, 1000, 28), "press any key", new GUIStyle(small) { alignment = TextAnchor.MiddleCenter });
+            }
+            GUI.color = Color.white;
+        }
+
+        // Saves from before the beats existed: a place already seen is a beat already told.
+        void MigrateBeats()
+        {
+            foreach (var b in Beats)
+                if (b.map != 0 ? exploredByMap.ContainsKey(b.map) : (b.id == "shadow" ? exploredByMap.Count >= 6
+                    : b.id == "ban" && TownVisited()))
+                    beatsSeen.Add(b.id);
+        }
+
+        bool TownVisited()
+        {
+            foreach (int id in exploredByMap.Keys)
+                if (id != 70 && id != 71 && DungeonBuilder.LookFor(id) == DungeonBuilder.Look.Town) return true;
+            return false;
+        }
+
+        List<Beat> BeatsLearned()
+        {
+            var l = new List<Beat>();
+            foreach (var b in Beats) if (beatsSeen.Contains(b.id)) l.Add(b);
+            return l;
+        }
+
+        void ReplayBeat(Beat b) { beat = b; beatStart = Time.unscaledTime; beatOpenFlag = true; beatReplay = true; journalOpen = false; }
+
+        /// <summary>A PNG of the screen as it is now, for the story tour to catch.</summary>
+        System.Collections.IEnumerator ShotTo(string path)
+        {
+            yield return new WaitForEndOfFrame();
+            var tex = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
+            tex.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0);
+            tex.Apply();
+            System.IO.File.WriteAllBytes(path, tex.EncodeToPNG());
+            Destroy(tex);
+        }
+
+        void Pose(int x, int y, int d)
+        {
+            gx = x; gy = y; dir = d;
+            targetPos = EyePos(x, y);
+            targetYaw = yaw = d * 90f;
+            cam.transform.position = targetPos;
+            cam.transform.rotation = Quaternion.Euler(0, yaw, 0);
+            Reveal();
+        }
+
+
+        /// <summary>The parts of the game that carry over from wherever you were when you saved,
+        /// so a load can be checked for them coming back.</summary>
+        string Snapshot()
+        {
+            var s = new System.Text.StringBuilder();
+            s.Append("map" + map.id + "@" + gx + "," + gy + "/" + dir + " gold" + gold + " steps" + steps);
+            foreach (var h in party)
+            {
+                s.Append("\n  " + h.name + " L" + h.level + " xp" + h.xp + " pts" + h.charPoints + " S" + h.str
+                    + " D" + h.dex + " I" + h.intel + " P" + h.spr + " HB" + h.healthBonus + " mh" + h.maxHealth
+                    + " hp" + h.health + " stun" + h.stun + " items" + h.items.Count + " w:" + (h.weapon != null ? h.weapon.name : "-")
+                    + " a:" + (h.armor != null ? h.armor.name : "-") + " spells" + h.spells.Count + " skills:");
+                var ks = new List<int>();
+                foreach (var kv in h.skills) ks.Add((int)kv.Key * 100 + kv.Value);
+                ks.Sort();
+                s.Append(string.Join(",", ks));
+            }
+            return s.ToString();
+        }
+        System.Collections.IEnumerator ProgressTest(string logPath)
+        {
+            System.Action<string> L = r => System.IO.File.AppendAllText(logPath, "progress: " + r + "\n");
+            yield return new WaitForSecondsRealtime(0.5f);
+            state = State.Explore; SetPaused(false); sheetOpen = false;
+            // A fight needs a map to fight on: the first base.
+            LoadMap(System.Array.FindIndex(file.maps, m => m.id == 71), -1, -1);
+            yield return new WaitForSecondsRealtime(0.6f);
+            Hero hero = party[0];
+            foreach (var h in party) { h.health = h.maxHealth; h.stun = h.maxStun; h.power = h.maxPower; }
+
+            // === 1. A fight, and what comes of it.
+            int lvBefore = hero.level, ptsBefore = hero.charPoints, logBefore = log.Count;
+            hero.xp = Mathf.Max(0, hero.XpToNext - 3);
+            L("level " + hero.level + ", xp " + hero.xp + "/" + hero.XpToNext + ", points " + hero.charPoints + " - starting a fight");
+            StartCombat();
+            autoFight = true;
+            float t = 0;
+            while (state == State.Combat && t < 150f) { t += Time.unscaledDeltaTime; autoFight = true; yield return null; }
+            yield return new WaitForSecondsRealtime(0.8f);
+            bool defeat = state == State.Defeat;
+            string msgs = "";
+            for (int i = logBefore; i < log.Count; i++) if (log[i].Contains("reaches level") || log[i].StartsWith("Victory")) msgs += " [" + log[i] + "]";
+            L("fight over after " + t.ToString("0") + "s, state " + state + (defeat ? " (DEFEAT)" : "") + "; level " + lvBefore + " -> " + hero.level
+              + ", points " + ptsBefore + " -> " + hero.charPoints + ", xp " + hero.xp + "/" + hero.XpToNext + "; messages:" + msgs);
+            L(hero.level > lvBefore && hero.charPoints == ptsBefore + 2 * (hero.level - lvBefore)
+                ? "PASS level up awards +2 points per level" : "FAIL level up");
+            L(System.IO.File.Exists(SavePath(0)) ? "PASS autosave written after the fight" : "FAIL no autosave after the fight");
+            if (defeat) { Respawn(); state = State.Explore; }
+            state = State.Explore;
+            SetPaused(false);
+
+            // === 2. Buying attributes and skills, and points never going negative.
+            hero.charPoints += 8;
+            int s0 = hero.str, p0 = hero.charPoints, sw0 = hero.SkillLv(Skill.Swords),
+                hb0 = hero.healthBonus, mh0 = hero.maxHealth;
+            bool a1 = BuyAttribute(hero, 0), a2 = BuyAttribute(hero, 4), a3 = BuySkill(hero, Skill.Swords);
+            L((a1 && hero.str == s0 + 1 ? "PASS" : "FAIL") + " +Strength (" + s0 + " -> " + hero.str + ")");
+            L((a2 && hero.healthBonus == hb0 + 1 && hero.maxHealth > mh0 ? "PASS" : "FAIL")
+                + " +Health (max " + mh0 + " -> " + hero.maxHealth + ")");
+            L((a3 && hero.SkillLv(Skill.Swords) == sw0 + 1 ? "PASS" : "FAIL") + " +Swords skill ("
+                + sw0 + " -> " + hero.SkillLv(Skill.Swords) + "), points " + p0 + " -> " + hero.charPoints);
+            BuyAttribute(hero, 1); BuyAttribute(hero, 1); BuyAttribute(hero, 1);
+            BuyAttribute(hero, 1); BuyAttribute(hero, 1); BuyAttribute(hero, 1);
+            // More raises than the points left can pay for.
+            L((hero.charPoints >= 0 ? "PASS" : "FAIL") + " points never go negative (" + hero.charPoints + " left)");
+
+            // === 3. The character sheet, and the save/load round trip.
+            sheetOpen = true; sheetHero = 0; yield return new WaitForSecondsRealtime(0.4f);
+            yield return ShotTo("E:/Unity/DragonWars/Tour/progress_sheet.png");
+            sheetOpen = false;
+            party[1].items.Add(Items.Dragonstone()); gold = 321; party[2].xp = 17;
+            string before = Snapshot();
+            string vmBefore = vm != null ? System.Convert.ToBase64String(vm.SaveState()) : "";
+            bool saved = WriteSave(2);
+            foreach (var h in party) { h.level = 1; h.xp = 0; h.charPoints = 0; h.str = 3; h.skills.Clear(); h.items.Clear();
+                h.weapon = h.armor = null; h.spells.Clear(); h.healthBonus = 0; h.name = "X"; }
+            gold = 0;
+            LoadMap(System.Array.FindIndex(file.maps, m => m.id == 90), -1, -1); steps = 999;
+            if (vm != null) { vm.R[2] = 99; vm.R[31] = 1; }   // scramble the original scripts' state too
+            yield return new WaitForSecondsRealtime(0.3f);
+            bool loaded = LoadSlot(2);
+            yield return new WaitForSecondsRealtime(0.3f);
+            string after = Snapshot();
+            L("save " + saved + ", load " + loaded);
+            if (vm != null)
+                L((System.Convert.ToBase64String(vm.SaveState()) == vmBefore
+                    ? "PASS" : "FAIL") + " the original scripts' state (quest flags, registers) came back too");
+            if (before == after) L("PASS everything came back exactly: " + before.Replace("\n", " ||"));
+            else { L("FAIL the loaded game differs"); L("before: " + before.Replace("\n", " ||")); L("after:  " + after.Replace("\n", " ||")); }
+            bool la = LoadSlot(0);
+            yield return new WaitForSecondsRealtime(0.3f);
+            L((la && party[0].level >= lvBefore ? "PASS" : "FAIL") + " autosave loads (level " + party[0].level + ")");
+            OpenSlots(false); yield return new WaitForSecondsRealtime(0.4f);
+            yield return ShotTo("E:/Unity/DragonWars/Tour/progress_load.png");
+            slotsOpen = false;
+            L("done");
+        }
+
+        /// <summary>Wait for a running script, fight or window to be dismissed the way a player
+        /// would, ending it after maxSeconds.</summary>
+        System.Collections.IEnumerator DismissScript(float maxSeconds)
+        {
+            float t = 0;
+            while ((ScriptRunning || state == State.Script || scriptFinishing || state == State.Combat) && t < maxSeconds)
+            {
+                t += Time.unscaledDeltaTime;
+                if (state == State.Combat) { foes.Clear(); ClearActors();
+                    if (ScriptRunning) ScriptFightOver(true); else state = State.Explore; }
+                else if (scriptFinishing) FinishScript();
+                else if (sh.Pending == 2) { sh.YesAnswer = false; sh.Release(); }
+                else if (sh.Pending == 3) { sh.KeyAnswer = 155; sh.Release(); }
+                else if (sh.Pending == 1) { sh.KeyAnswer = 141; sh.Release(); }
+                else if (sh.Pending == 4) { sh.LineAnswer = ""; sh.Release(); }
+                yield return null;
+            }
+            if (ScriptRunning) AbortScript();
+            if (state != State.Explore) state = State.Explore;
+            yield return new WaitForSecondsRealtime(0.1f);
+        }
+
+        /// <summary>Stand by a place, talk to it (a walk so Transfers fire their onarrival too),
+        /// and report what came of it.</summary>
+        System.Collections.IEnumerator VisitPlace(Place p, int id, int ax, int ay, int ad)
+        {
+            Pose(ax, ay, ad);
+            yield return new WaitForSecondsRealtime(0.15f);
+            int logBefore = log.Count, flashBefore = flashCount;
+            hotDirty = true;
+            InteractTick();
+            WalkTo(p, false);
+            float t = 0;
+            bool arrived = false;
+            while (t < 8f)
+            {
+                t += Time.unscaledDeltaTime; yield return null;
+                // Arrived once the party stands on the place.
+                if (gx == p.x && gy == p.y) { arrived = true; break; }
+                if (state != State.Explore) break;
+            }
+            float t2 = 0;
+            while (t2 < 1.4f && state != State.Script && !scriptFinishing && state != State.Combat
+                && map.id == id && flashCount <= flashBefore) { t2 += Time.unscaledDeltaTime; yield return null; }
+            yield return new WaitForSecondsRealtime(0.1f);
+            // Snapshot before dismissing.
+            string search = sh.Snapshot().Replace("\n", " | ").Trim();
+            var newLog = new System.Text.StringBuilder();
+            for (int i = logBefore; i < log.Count; i++)
+                if (!log[i].StartsWith("You head for") && !log[i].StartsWith("You go to speak")) newLog.Append(log[i] + " / ");
+            if (map.id != id) talkOutcome = "MOVED to map " + map.id;
+            else if (state == State.Combat) talkOutcome = "FIGHT";
+            else if (state == State.Script || scriptFinishing)
+                talkOutcome = "WINDOW [" + (search.Length > 60 ? search.Substring(0, 60) + "..." : search) + "]";
+            else if (flashCount > flashBefore) talkOutcome = "FLASH [" + (log.Count > logBefore ? log[log.Count - 1] : "?") + "]";
+            else if (newLog.Length > 0) talkOutcome = "LOG [" + newLog + "]";   // Appended lines the talk produced, if any.
+            else talkOutcome = "SILENT";
+            if (!arrived) talkOutcome += " (never arrived) {state " + state + ", walk steps left " + walkDirs.Count
+                + ", script running " + ScriptRunning + ", finishing " + scriptFinishing + ", encounter pending " + encounterPending
+                + ", transfer " + (pendingTransfer != null) + ", at " + gx + "," + gy + " wanted " + p.x + "," + p.y
+                + ", moving " + Moving() + ", paused " + paused + ", resume " + (resumeTarget != null) + "}";
+            yield return DismissScript(6f);
+        }
+    }
+}

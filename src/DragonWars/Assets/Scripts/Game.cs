@@ -1,0 +1,286 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Text.RegularExpressions;
+using DragonWars.Vm;
+using UnityEngine;
+
+namespace DragonWars {
+    public partial class Game : MonoBehaviour {
+        const string Intro = "Dragon Wars\n\n" +
+            "Oceana is a drowning world of ten thousand islands, and the most fabled of them is " +
+            "Dilmun, the land where the sun sets. Your pilgrim barge glides into its ancient " +
+            "harbor with hopes running high - and the harbor officials arrest everyone aboard. One " +
+            "pilgrim in ten is taken to feed the dragons. The rest, your party among them, are " +
+            "stripped of everything and turned loose in the slums of Purgatory.\n\n" +
+            "Namtar, the Beast from the Pit, rules Dilmun and means to rule all Oceana. No one " +
+            "escapes Purgatory alive. Survive the slums, find the way out, and bring Namtar down.";
+
+        // Facing d: 0 north, 1 east, 2 south, 3 west (clockwise in screen terms).
+        static readonly int[] Dx = { 0, 1, 0, -1 };
+        static readonly int[] Dy = { -1, 0, 1, 0 };
+
+        public static Game Current;
+
+        MapFile file;
+        MapData map;
+        GameObject dungeon;
+        Camera cam;
+        Light torch;
+
+        State state = State.DungeonWalk;
+        int gx, gy, dir;
+        int steps, stepsSinceFight;
+
+        Vector3 targetPos;
+        float targetYaw, yaw;
+        bool[,] explored;
+        Texture2D miniTex;
+
+        GUIStyle title, body, small, bold, button, bar;
+        Texture2D shadeTex, redTex, white, panel, hpFill, mpFill, hpBack;
+        Vector2 logScroll;
+
+        // ------------------------------------------------------- automatic play ----
+        const string AutoFlag = "E:/Unity/DragonWars/autoplay.flag";
+        const string AutoDir = "E:/Unity/DragonWars/AutoPlay/";
+        bool secretDoors;
+        const int MiniScale = 9, MiniPad = 9, MiniWall = 2;
+        Game.State lastFolkState;
+        float fade;
+        int lastStepDir;
+
+        // ------------------------------------------------------- stone arranging ----
+        List<ArrangeSnapshot> arrangeUndo;
+
+        string sheetNote; float sheetNoteAt;
+        const int PackSize = 12;
+
+        // ------------------------------------------------------------------ chart ---
+        bool chartOpen;
+        Texture2D chartTex;
+        int[] chartDist;
+        Vector2Int chartFrom;
+        static GUIStyle inkStyle;
+        static readonly Color ChartInk = new Color(0.93f, 0.88f, 0.78f);
+        float chartNoteUntil;
+
+        // --------------------------------------------------------------- chests -----
+        const char ChestEsc = (char)27;
+        volatile bool chestToStore;
+        Pending pending;
+
+        // --------------------------------------------------------------- magic -----
+        SpellDef spell;
+        int spellPower;
+        bool spellMenu;
+        bool sheetOpen;
+        int sheetHero, gold;
+        Texture2D stunFill;
+        GUIStyle tiny, floatStyle;
+        bool busy;
+        float shakeT;
+        const float FoeDepth = 2.9f;
+        float combatPitch;
+        bool stageLeft, stageRight;
+        static readonly Vector3 CrouchOffset = new Vector3(0f, -0.16f, 0.25f);
+        const float BaseFov = 72f;
+        float combatBack;
+        bool autoFight, encounterPending;
+        int allyTurns, allyMax, spellPage;
+        Item giveItem;
+        Item detailItem;
+        bool helpOpen;
+        static readonly string[][] HelpKeys = {
+            new[] { "W / A / S / D", "walk - strafe while stopped" },
+            new[] { "R", "rest, if the rule allows" },
+            new[] { "Enter", "talk to whoever you face" },
+            new[] { "M / I / O", "journal / order / params" },
+            new[] { "Esc", "leave a screen, or the game" },
+            new[] { "+  -", "all screens  /  the dungeon view" },
+            new[] { "Wild map", "arrows or drag to pan - + / - zoom" },
+            new[] { "Combat", "1 fight  2 cast  3 flee  4 automatic" }
+        };
+        Place walkTarget;
+
+        Place hot;
+        int hotDist;
+        HashSet<int> splashEvents;
+        Place resumeTarget; int resumeTries;
+        float pruneTimer;
+        bool journalOpen;
+        static readonly Dictionary<int, string> LandNames = new Dictionary<int, string> {
+            { 2, "the crown valley" }, { 3, "the Isles of Clouds (Limbo)" },
+            { 100, "the plain before the redoubt" }, { 101, "the house of Xian-Shu" }, { 102, "the house of Heqt" },
+            { 190, "a forgotten reef" }, { 192, "the old mariner's reef" }
+        };
+        bool paused, optionsOpen, confirmQuit;
+        float manualNoteUntil;
+        string[] defaultNames;
+        GUIStyle togStyle;
+        static readonly string[] OmensRoad = new[] {
+            "the wild map SOUNDS strange - a maze of hills and broken roads, as though",
+            "two walkings make it and the world will not hold still." };
+        static readonly string[] OmensShadow = new[] {
+            "the Shadow SOUNDS strange - as though there were TWO roads to anywhere,",
+            "one you key in and one you FIND, and the two walkings do not agree." };
+
+        DragonWars.Vm.DwVm probeVm;
+        ProbeHost probe;
+        bool placesOpen;
+
+        static readonly string[] PersonWords = { "he ", "she ", "his ", "her ", "him ", "man ", "men ", "woman ", "women ", "children ", "boy ", "girl ", "old man", "old woman", "younger", "wife", "husband", "sons", "daughters", "family", "children", "slave", "his tent", "her tent" };
+        static readonly string[] ObjectWords = { "ewer", "jar", "scarab", "chalice", "incense", "altar", "goat", "bird", "cage", "doves", "blue cloth", " cloth", "rope", "oblation", "sacrifice", "food", "scale", "scales", "stone", "bottle", "curve" };
+        static readonly Regex PersonRx = new Regex(@"\d+:\d+");
+        static readonly Regex ObjectRx = new Regex(@"%\d+" + "~~");
+        static readonly Regex SpeechRx = new Regex("please|sorry|forgive|spare us|don't ");
+        static readonly Regex SignRx = new Regex(@"incense\*\*\*(\d+)");
+        static readonly Regex TrapRx = new Regex(@"\d+:\d+\s+(207:176|47:43|13:84|126:149|125:23|54:18|0:0)\b");
+        Dictionary<int, MapData> pristineMaps;
+        volatile bool townMap;
+
+        static readonly Color[] KindColor = {
+            new Color(32466, 0, 0) / 255f,   // natives - red
+            new Color(12560, 12816, 12560) / 39168f,   // guards - gray
+            new Color(44336, 36400, 11825) / 65535f,   // beasts - gold
+            new Color(15370, 0, 37008) / 65535f,       // people - violet
+            new Color(0, 32560, 4080) / 65535f         // merchants - green
+        };
+        static readonly string[] KindName = { "natives", "guards", "beasts", "people", "merchants" };
+        bool slotsOpen, slotsSave;
+        static string SaveDirOverride;
+        bool? hasSaves;
+        DwData dwData;
+        DwVm vm;
+        ScriptHost sh;
+        Thread scriptThread;
+        bool scriptFinishing;
+        int scriptStepDir;
+        const int MemberSize = 512, GoldOff = 85, ItemOff = 236, ItemSize = 23, ItemSlots = 12, StatusOff = 76;
+        Dictionary<int, string> paragraphs;
+
+        static readonly Color[] CompanionColors = {
+            new Color(0.45f, 0.9f, 0.45f), new Color(0.75f, 0.55f, 0.95f),
+            new Color(0.95f, 0.85f, 0.4f), new Color(0.5f, 0.85f, 0.9f),
+            new Color(0.95f, 0.6f, 0.4f), new Color(0.7f, 0.7f, 0.7f)
+        };
+        const int MaxParty = 7;
+
+        Place scriptPlace;
+        int scriptArmedBefore;
+        int flashCount;
+        int paraOpen;
+        static readonly Regex ParaRef = new Regex("para_(\\d+)", RegexOptions.IgnoreCase);
+
+        float scriptScroll;
+        static readonly Regex ShopLine = new Regex("shop\\s+(.+?)\\s+(\\d+)\\s+(\\d+)\\s+(\\d+)\\s+(\\d+)\\s+(\\d+)", RegexOptions.IgnoreCase);
+        static readonly Regex GoldLine = new Regex(@"\b(\d+)\s*gold", RegexOptions.IgnoreCase);
+        static readonly Regex WhoHas = new Regex("have\\s+(?:the|a)\\s+(\\w+)\\s+(\\w+)|(\\w+)\\s+(the|a)\\s+(\\w+)", RegexOptions.IgnoreCase);
+        SpellDef detailSpell;
+        int sheetSpellPage;
+        int lightSteps, cloakSteps;
+        float lightBonus;
+
+        static readonly Beat[] Beats;
+
+        Beat beat;
+        float beatStart;
+        bool beatOpenFlag;
+        bool beatReplay;
+        GUIStyle beatTitle, beatText;
+        const string TourFlag = "E:/Unity/DragonWars/tour.flag";
+        const string TourDir = "E:/Unity/DragonWars/Tour/";
+        bool tourHideHud;
+        string talkOutcome;
+        TransferFile travel;
+        Transfer pendingTransfer;
+        int pendingFacing;
+
+        // ---------------------------------------------------------------- boot ----
+        [RuntimeInitializeOnLoadMethod]
+        static void Boot() {
+            if (FindObjectOfType<Game>() == null) {
+                new GameObject("Dragon Wars").AddComponent<Game>();
+            }
+        }
+
+        public int TopLevel {
+            get {
+                int top = 0;
+                if (state != default(State) && party != null) {
+                    top = 1;
+                    foreach (Hero h in party) top = Mathf.Max(top, h.level);
+                }
+                return top;
+            }
+        }
+
+        public int MapId {
+            get {
+                if (state == default(State) || map == null) return 0;
+                return map.id;
+            }
+        }
+
+        void Awake() {
+            Current = this;
+            file = MapFile.Load();
+            if (file == null || file.maps == null || file.maps.Length == 0) {
+                Debug.LogError("No maps found. Run Tools/export_dragonwars.py to create " +
+                               "Assets/Resources/DragonWars/maps.json.");
+                enabled = false;
+                return;
+            }
+
+            cam = Camera.main;
+            if (cam == null) { cam = new GameObject("Camera").AddComponent<Camera>(); cam.tag = "MainCamera"; }
+            cam.clearFlags = CameraClearFlags.SolidColor;
+            cam.fieldOfView = BaseFov;
+            cam.nearClipPlane = 0.05f;
+            cam.farClipPlane = 80f;
+
+            var t = new GameObject("Torch");
+            t.transform.SetParent(cam.transform, false);
+            t.transform.localPosition = new Vector3(0f, 0.2f, 0.2f);
+            torch = t.AddComponent<Light>();
+            torch.type = LightType.Point;
+            torch.range = 11f;
+            torch.color = new Color(1f, 0.78f, 0.5f);
+            if (cam.GetComponent<AudioListener>() == null) cam.gameObject.AddComponent<AudioListener>();
+            LoadNames();
+            LoadTravel();
+            InitScripts();
+
+            var view = FindObjectOfType<MapViewer>();
+            if (view != null) view.enabled = false;
+
+            white = ProceduralArt.Solid(Color.white);
+            shadeTex = ProceduralArt.Solid(new Color(0f, 0f, 0f, 0.55f));
+            redTex = ProceduralArt.Solid(new Color(0.15f, 0f, 0f, 0.8f));
+            panel = ProceduralArt.Solid(new Color(0.06f, 0.05f, 0.08f, 0.88f));
+            hpFill = ProceduralArt.Solid(new Color(0.8f, 0.2f, 0.2f));
+            mpFill = ProceduralArt.Solid(new Color(0.3f, 0.45f, 0.95f));
+            hpBack = ProceduralArt.Solid(new Color(0.15f, 0.12f, 0.14f));
+
+            LoadMap(mapIndex, -1, -1);
+
+            cam.transform.position = targetPos;
+            cam.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+
+            bool auto = Array.IndexOf(Environment.GetCommandLineArgs(), "-selftest") >= 0;
+            if (auto && File.Exists(TourFlag)) StartCoroutine(Tour());
+            else if (auto && File.Exists(AutoFlag)) StartCoroutine(AutoPlay());
+        }
+
+        IEnumerator Shot(string name) {
+            yield return new WaitForEndOfFrame();
+            var tex = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
+            tex.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0);
+            tex.Apply();
+            File.WriteAllBytes(AutoDir + name + ".png", tex.EncodeToPNG());
+            Destroy(tex);
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using UnityEngine;
+
+namespace EpicToonFX {
+public class ETFXRotation : MonoBehaviour {
+
+	public enum spaceEnum {
+		Local,
+		World
+	}
+
+	[Header ("Rotate axises by degrees per second")]
+	public Vector3 rotateVector = Vector3.zero;
+
+	public spaceEnum rotateSpace = spaceEnum.Local;
+
+	void Start () {
+
+	}
+
+	void Update () {
+
+		if (rotateSpace == spaceEnum.Local) {
+			transform.Rotate (rotateVector * Time.deltaTime);
+		}
+
+		if (rotateSpace == spaceEnum.World) {
+			transform.Rotate (rotateVector * Time.deltaTime,  Space.World);
+		}
+	}
+}
+
+}
