@@ -22,7 +22,6 @@ namespace DragonWars
         static Material textMat;
         static Font textFont;
         public static bool Grim;
-        public static Vector3? CenterPos;
 
         /// Places up to count townsfolk on open floor cells; each one wanders
         /// from its starting cell and can chat with others.

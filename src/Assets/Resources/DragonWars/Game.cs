@@ -6,7 +6,6 @@ using UnityEngine;
 
 namespace DragonWars {
 public partial class Game : MonoBehaviour {
-    bool placesOpen;
 
     IEnumerator TalkTest(string logPath, List<int> ids) {
         Action<string> L = t => System.IO.File.AppendAllText(logPath, "talk: " + t + "\n");

@@ -18,9 +18,6 @@ namespace DragonWars {
             "Namtar, the Beast from the Pit, rules Dilmun and means to rule all Oceana. No one " +
             "escapes Purgatory alive. Survive the slums, find the way out, and bring Namtar down.";
 
-        // Facing d: 0 north, 1 east, 2 south, 3 west (clockwise in screen terms).
-        static readonly int[] Dx = { 0, 1, 0, -1 };
-        static readonly int[] Dy = { -1, 0, 1, 0 };
 
         public static Game Current;
 
@@ -30,7 +27,7 @@ namespace DragonWars {
         Camera cam;
         Light torch;
 
-        State state = State.DungeonWalk;
+        State state = State.Title;
         int gx, gy, dir;
         int steps, stepsSinceFight;
 
@@ -64,7 +61,6 @@ namespace DragonWars {
         int[] chartDist;
         Vector2Int chartFrom;
         static GUIStyle inkStyle;
-        static readonly Color ChartInk = new Color(0.93f, 0.88f, 0.78f);
         float chartNoteUntil;
 
         // --------------------------------------------------------------- chests -----
@@ -85,7 +81,6 @@ namespace DragonWars {
         const float FoeDepth = 2.9f;
         float combatPitch;
         bool stageLeft, stageRight;
-        static readonly Vector3 CrouchOffset = new Vector3(0f, -0.16f, 0.25f);
         const float BaseFov = 72f;
         float combatBack;
         bool autoFight, encounterPending;
@@ -93,16 +88,6 @@ namespace DragonWars {
         Item giveItem;
         Item detailItem;
         bool helpOpen;
-        static readonly string[][] HelpKeys = {
-            new[] { "W / A / S / D", "walk - strafe while stopped" },
-            new[] { "R", "rest, if the rule allows" },
-            new[] { "Enter", "talk to whoever you face" },
-            new[] { "M / I / O", "journal / order / params" },
-            new[] { "Esc", "leave a screen, or the game" },
-            new[] { "+  -", "all screens  /  the dungeon view" },
-            new[] { "Wild map", "arrows or drag to pan - + / - zoom" },
-            new[] { "Combat", "1 fight  2 cast  3 flee  4 automatic" }
-        };
         Place walkTarget;
 
         Place hot;
@@ -111,44 +96,17 @@ namespace DragonWars {
         Place resumeTarget; int resumeTries;
         float pruneTimer;
         bool journalOpen;
-        static readonly Dictionary<int, string> LandNames = new Dictionary<int, string> {
-            { 2, "the crown valley" }, { 3, "the Isles of Clouds (Limbo)" },
-            { 100, "the plain before the redoubt" }, { 101, "the house of Xian-Shu" }, { 102, "the house of Heqt" },
-            { 190, "a forgotten reef" }, { 192, "the old mariner's reef" }
-        };
         bool paused, optionsOpen, confirmQuit;
         float manualNoteUntil;
         string[] defaultNames;
         GUIStyle togStyle;
-        static readonly string[] OmensRoad = new[] {
-            "the wild map SOUNDS strange - a maze of hills and broken roads, as though",
-            "two walkings make it and the world will not hold still." };
-        static readonly string[] OmensShadow = new[] {
-            "the Shadow SOUNDS strange - as though there were TWO roads to anywhere,",
-            "one you key in and one you FIND, and the two walkings do not agree." };
 
         DragonWars.Vm.DwVm probeVm;
         ProbeHost probe;
-        bool placesOpen;
 
-        static readonly string[] PersonWords = { "he ", "she ", "his ", "her ", "him ", "man ", "men ", "woman ", "women ", "children ", "boy ", "girl ", "old man", "old woman", "younger", "wife", "husband", "sons", "daughters", "family", "children", "slave", "his tent", "her tent" };
-        static readonly string[] ObjectWords = { "ewer", "jar", "scarab", "chalice", "incense", "altar", "goat", "bird", "cage", "doves", "blue cloth", " cloth", "rope", "oblation", "sacrifice", "food", "scale", "scales", "stone", "bottle", "curve" };
-        static readonly Regex PersonRx = new Regex(@"\d+:\d+");
-        static readonly Regex ObjectRx = new Regex(@"%\d+" + "~~");
-        static readonly Regex SpeechRx = new Regex("please|sorry|forgive|spare us|don't ");
-        static readonly Regex SignRx = new Regex(@"incense\*\*\*(\d+)");
-        static readonly Regex TrapRx = new Regex(@"\d+:\d+\s+(207:176|47:43|13:84|126:149|125:23|54:18|0:0)\b");
         Dictionary<int, MapData> pristineMaps;
         volatile bool townMap;
 
-        static readonly Color[] KindColor = {
-            new Color(32466, 0, 0) / 255f,   // natives - red
-            new Color(12560, 12816, 12560) / 39168f,   // guards - gray
-            new Color(44336, 36400, 11825) / 65535f,   // beasts - gold
-            new Color(15370, 0, 37008) / 65535f,       // people - violet
-            new Color(0, 32560, 4080) / 65535f         // merchants - green
-        };
-        static readonly string[] KindName = { "natives", "guards", "beasts", "people", "merchants" };
         bool slotsOpen, slotsSave;
         static string SaveDirOverride;
         bool? hasSaves;
@@ -161,29 +119,19 @@ namespace DragonWars {
         const int MemberSize = 512, GoldOff = 85, ItemOff = 236, ItemSize = 23, ItemSlots = 12, StatusOff = 76;
         Dictionary<int, string> paragraphs;
 
-        static readonly Color[] CompanionColors = {
-            new Color(0.45f, 0.9f, 0.45f), new Color(0.75f, 0.55f, 0.95f),
-            new Color(0.95f, 0.85f, 0.4f), new Color(0.5f, 0.85f, 0.9f),
-            new Color(0.95f, 0.6f, 0.4f), new Color(0.7f, 0.7f, 0.7f)
-        };
         const int MaxParty = 7;
 
         Place scriptPlace;
         int scriptArmedBefore;
         int flashCount;
         int paraOpen;
-        static readonly Regex ParaRef = new Regex("para_(\\d+)", RegexOptions.IgnoreCase);
 
         float scriptScroll;
-        static readonly Regex ShopLine = new Regex("shop\\s+(.+?)\\s+(\\d+)\\s+(\\d+)\\s+(\\d+)\\s+(\\d+)\\s+(\\d+)", RegexOptions.IgnoreCase);
-        static readonly Regex GoldLine = new Regex(@"\b(\d+)\s*gold", RegexOptions.IgnoreCase);
-        static readonly Regex WhoHas = new Regex("have\\s+(?:the|a)\\s+(\\w+)\\s+(\\w+)|(\\w+)\\s+(the|a)\\s+(\\w+)", RegexOptions.IgnoreCase);
         SpellDef detailSpell;
         int sheetSpellPage;
         int lightSteps, cloakSteps;
         float lightBonus;
 
-        static readonly Beat[] Beats;
 
         Beat beat;
         float beatStart;

@@ -6,6 +6,6 @@ namespace DragonWars {
         Bureaucracy, DruidMagic, HighMagic, LowMagic, Merchant, SunMagic,
         Axes, Flails, Maces, Swords, TwoHanders, Bows, Crossbows, Thrown
     }
-    public enum SpellKind { FoeOne = 0, FoeAll, HealOne, HealAll, AvOne, DvOne, AvAll, AcOne,
+    public enum SpellKind { FoeOne = 0, Bolt = FoeOne, FoeAll, HealOne, HealAll, AvOne, DvOne, AvAll, AcOne,
         StatOne, StatAll, StunOne, StunAll, WeakenAll, DisarmOne, Summon, Field }
 }

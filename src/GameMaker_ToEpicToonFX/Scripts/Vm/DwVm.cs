@@ -6,7 +6,7 @@ namespace DragonWars.Vm
     /// <summary>
     /// One input directive inside a &lt;$MENU&gt;…&lt;ENDMENU&gt; block.
     /// </summary>
-    public enum DwMenuKind { Key, Range, Party, Confirm, Default, Reprompt, Skip }
+    public enum DwMenuKind { Key, Range, Party, Confirm, Default, Reprompt, Skip, Item = Key, Action = Key }
 
     public struct DwMenuEntry
     {
