@@ -43,7 +43,7 @@ namespace DragonWars
         /// <summary>
         /// Test run: uses an item on map 73, then walks to the dock on map 80 and picks from the ship menu.
         /// </summary>
-        private IEnumerator TestDockShip(string logPath)
+        private IEnumerator ShipTour(string logPath)
         {
             int start = Array.FindIndex(file.maps, m => m.id == 73);
             state = State.Explore;
@@ -125,7 +125,7 @@ namespace DragonWars
         /// <summary>
         /// Screenshot tour of one map: poses on open street spots on a 5-cell grid, facing the longest clear run, and shoots each.
         /// </summary>
-        private IEnumerator TourStreets(int id, string logPath)
+        private IEnumerator StreetTour(string logPath, int id)
         {
             int idx = Array.FindIndex(file.maps, m => m.id == id);
             if (idx < 0) yield break;

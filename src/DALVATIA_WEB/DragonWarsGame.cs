@@ -86,7 +86,7 @@ namespace DragonWars
             else if (i == 3) h.spr++;
             else h.healthBonus++;
             h.charPoints -= cost[i];
-            h.Recompute();
+            h.Recompute(false);
             return true;
         }
 
@@ -98,7 +98,7 @@ namespace DragonWars
             if (s == Skill.Merchant || h.charPoints < cost || lv >= 20 || (needsLow && h.SkillLv(Skill.LowMagic) <= 0)) return false;
             h.skills[s] = lv + 1;
             h.charPoints -= cost;
-            h.Recompute();
+            h.Recompute(false);
             return true;
         }
 

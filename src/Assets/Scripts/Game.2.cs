@@ -94,7 +94,7 @@ namespace DragonWars
 
         // Tour of the character sheet on Dilmun: an item list, item details,
         // auto-arranging, the spell book, field casts and every combat spell.
-        System.Collections.IEnumerator Dilmun(string logPath)
+        System.Collections.IEnumerator SheetTour(string logPath)
         {
             state = State.Explore; SetPaused(false); placesOpen = false; tourHideHud = false;
             int island = System.Array.FindIndex(file.maps, mp => mp.id == 70);

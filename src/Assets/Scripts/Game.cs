@@ -20,6 +20,212 @@ namespace DragonWars
             RebuildMinimap();
         }
 
+        // Puts the party on map file.maps[index] at (x, y); -1, -1 is the open cell nearest the middle.
+        void LoadMap(int index, int x, int y)
+        {
+            if (map != null) exploredByMap[map.id] = explored;
+            mapIndex = index;
+            map = file.maps[index];
+            if (!exploredByMap.TryGetValue(map.id, out explored)) explored = new bool[map.width, map.height];
+            for (int cy = 0, best = int.MaxValue; x < 0 && cy < map.height; cy++)
+                for (int cx = 0; cx < map.width; cx++)
+                {
+                    int far = Mathf.Abs(cx - map.width / 2) + Mathf.Abs(cy - map.height / 2);
+                    if (far < best && OpenCount(cx, cy) >= 2 && map.Byte2(cx, cy) == 0) { best = far; gx = cx; gy = cy; }
+                }
+            if (x >= 0) { gx = x; gy = y; }
+            secretDoors = false;
+            for (int i = 0; i < map.width * map.height; i++) secretDoors |= Secret(i % map.width, i / map.width, 0) || Secret(i % map.width, i / map.width, 3);
+            if (dungeon != null) { Destroy(dungeon); dungeon = null; }
+            BuildPlaces();
+            RebuildDungeon();
+            DungeonBuilder.Atmosphere(map.id, cam, torch);
+            Ambience.Set(DungeonBuilder.LookFor(map.id), map.id);
+            targetPos = EyePos(gx, gy);
+            cam.transform.position = targetPos;
+            hotDirty = true;
+            Reveal();
+        }
+
+        Vector3 EyePos(int x, int y)
+        {
+            return DungeonBuilder.CellCenter(x, y) + new Vector3(0f, 1.25f, 0f);
+        }
+
+        // The wall type on side d of (x, y): 0 open, 1 wall, 2 door, 3 soft stone.
+        int Edge(int x, int y, int d)
+        {
+            return Scenery.EdgeType(map, x, y, d);
+        }
+
+        // An illusory wall: bit 2 of the side's nibble. It looks and maps as wall until revealed, but lets the party through.
+        bool Secret(int x, int y, int d)
+        {
+            if (d == 2) { y++; d = 0; } else if (d == 1) { x++; d = 3; }
+            if (x < 0 || y < 0 || x >= map.width || y >= map.height) return false;
+            return (map.Byte0(x, y) >> (d == 0 ? 4 : 0) & 4) != 0;
+        }
+
+        int EdgeKey(int x, int y, int d)
+        {
+            return d == 2 ? EdgeKey(x, y + 1, 0) : d == 1 ? EdgeKey(x + 1, y, 3) : (y * map.width + x) * 4 + d;
+        }
+
+        bool Blocked(int x, int y, int d)
+        {
+            int e = Edge(x, y, d);
+            return e != 0 && e != 2 && !Secret(x, y, d);
+        }
+
+        int OpenCount(int x, int y)
+        {
+            int n = 0;
+            for (int d = 0; d < 4; d++) if (!Blocked(x, y, d)) n++;
+            return n;
+        }
+
+        // Marks the illusory walls within radius as seen; -1 when there is no map.
+        int RevealSecrets(int radius)
+        {
+            if (map == null) return -1;
+            if (!shownSecrets.TryGetValue(map.id, out var set)) shownSecrets[map.id] = set = new HashSet<int>();
+            int n = 0;
+            for (int y = Mathf.Max(0, gy - radius); y <= Mathf.Min(map.height - 1, gy + radius); y++)
+                for (int x = Mathf.Max(0, gx - radius); x <= Mathf.Min(map.width - 1, gx + radius); x++)
+                    for (int d = 0; d < 4; d += 3)
+                        if (Secret(x, y, d) && set.Add(EdgeKey(x, y, d))) n++;
+            return n;
+        }
+
+        bool Moving()
+        {
+            return (cam.transform.position - targetPos).sqrMagnitude > 0.0001f || Mathf.Abs(Mathf.DeltaAngle(yaw, targetYaw)) > 0.5f;
+        }
+
+        // The camera eases toward the cell and the facing the party has moved to.
+        void Glide()
+        {
+            cam.transform.position = Vector3.MoveTowards(cam.transform.position, targetPos, 8f * Time.deltaTime);
+            yaw = Mathf.MoveTowardsAngle(yaw, targetYaw, 450f * Time.deltaTime);
+            cam.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+            cam.fieldOfView = BaseFov;
+        }
+
+        // One step toward d; a step off the map's edge asks about the way out, if the map has one.
+        void Step(int d)
+        {
+            int nx = gx + Dx[d], ny = gy + Dy[d];
+            if (nx < 0 || ny < 0 || nx >= map.width || ny >= map.height)
+            {
+                var t = FindEdge(map.id);
+                if (t != null) BeginTransfer(t, d);
+                return;
+            }
+            if (Blocked(gx, gy, d)) return;
+            gx = nx; gy = ny; lastStepDir = d;
+            steps++; stepsSinceFight++;
+            foreach (var h in party) if (h.bandageWait > 0) h.bandageWait--;
+            if (cloakSteps > 0) cloakSteps--;
+            if (lightSteps > 0 && --lightSteps == 0) lightBonus = 0f;
+            torch.range = 11f + lightBonus;
+            targetPos = EyePos(gx, gy);
+            Sfx.Play(stepGroup, 0.5f, 1f);
+            OnArrive();
+        }
+
+        // What the cell the party now stands on sets off: a recorded way to another map, the cell's script,
+        // or now and then a wandering band.
+        void OnArrive()
+        {
+            Reveal();
+            hotDirty = true;
+            var t = FindCell(map.id, map.Byte2(gx, gy));
+            if (t != null) BeginTransfer(t, lastStepDir);
+            else RunStepScript(gx, gy, lastStepDir);
+            if (state == State.Explore && !ScriptRunning && pendingTransfer == null
+                && stepsSinceFight >= 8 && steps % 4 == 0 && UnityEngine.Random.value < 0.3f)
+                QueueCombat(null, null);
+        }
+
+        // Cells in sight along the open sides count as explored.
+        void Reveal()
+        {
+            explored[gx, gy] = true;
+            for (int d = 0; d < 4; d++)
+                for (int k = 0, x = gx, y = gy; k < 2 && !Blocked(x, y, d); k++)
+                {
+                    x += Dx[d]; y += Dy[d];
+                    if (x < 0 || y < 0 || x >= map.width || y >= map.height) break;
+                    explored[x, y] = true;
+                }
+            exploredByMap[map.id] = explored;
+            RebuildMinimap();
+        }
+
+        // The automap: MiniScale pixels a cell, MiniPad cells of border, explored cells with their walls,
+        // the places and sensed traps on them, and the party with its facing.
+        void RebuildMinimap()
+        {
+            if (map == null) return;
+            int w = (map.width + 2 * MiniPad) * MiniScale, h = (map.height + 2 * MiniPad) * MiniScale;
+            if (miniTex == null || miniTex.width != w || miniTex.height != h)
+            {
+                if (miniTex != null) Destroy(miniTex);
+                miniTex = new Texture2D(w, h, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point };
+            }
+            var px = new Color32[w * h];
+            for (int i = 0; i < px.Length; i++) px[i] = new Color32(12, 11, 16, 255);
+            System.Action<int, int, int, int, int, int, Color32> fill = (cx, cy, ox, oy, fw, fh, c) =>
+            {
+                for (int j = 0; j < fh; j++)
+                    for (int i = 0; i < fw; i++)
+                        px[(h - 1 - ((cy + MiniPad) * MiniScale + oy + j)) * w + (cx + MiniPad) * MiniScale + ox + i] = c;
+            };
+            shownSecrets.TryGetValue(map.id, out var shown);
+            sensedTraps.TryGetValue(map.id, out var sensed);
+            var wall = new Color32(220, 214, 200, 255);
+            var door = new Color32(190, 140, 70, 255);
+            for (int y = 0; y < map.height; y++)
+                for (int x = 0; x < map.width; x++)
+                {
+                    if (!explored[x, y]) continue;
+                    fill(x, y, 0, 0, MiniScale, MiniScale, new Color32(70, 66, 60, 255));
+                    for (int d = 0; d < 4; d++)
+                    {
+                        int e = Edge(x, y, d);
+                        if (e == 0) continue;
+                        var c = e == 2 || (Secret(x, y, d) && shown != null && shown.Contains(EdgeKey(x, y, d))) ? door : wall;
+                        fill(x, y, d == 1 ? MiniScale - MiniWall : 0, d == 2 ? MiniScale - MiniWall : 0,
+                            d == 0 || d == 2 ? MiniScale : MiniWall, d == 1 || d == 3 ? MiniScale : MiniWall, c);
+                    }
+                    if (placeAt.TryGetValue(y * map.width + x, out var p)) fill(x, y, 3, 3, 3, 3, KindColor[p.kind]);
+                    if (sensed != null && sensed.Contains(y * map.width + x)) fill(x, y, 3, 3, 3, 3, new Color32(255, 40, 30, 255));
+                }
+            fill(gx, gy, 2, 2, 5, 5, new Color32(255, 230, 90, 255));
+            fill(gx, gy, 4 + Dx[dir] * 3, 4 + Dy[dir] * 3, 1, 1, new Color32(255, 230, 90, 255));
+            miniTex.SetPixels32(px);
+            miniTex.Apply();
+        }
+
+        // Outdoors, the cells under a wetness trigger get a sheet of moving water.
+        void AddSplashWater()
+        {
+            Material mat = null;
+            for (int y = 0; y < map.height; y++)
+                for (int x = 0; x < map.width; x++)
+                {
+                    if (!IsSplash(x, y)) continue;
+                    if (mat == null) mat = new Material(Shader.Find("Standard")) { mainTexture = ProceduralArt.Water(new Color(.05f, .18f, .4f), new Color(.55f, .78f, .95f), 3) };
+                    var pool = GameObject.CreatePrimitive(PrimitiveType.Plane);
+                    Destroy(pool.GetComponent<Collider>()); pool.name = "Splash";
+                    pool.transform.SetParent(dungeon.transform, false);
+                    pool.transform.position = DungeonBuilder.CellCenter(x, y) + new Vector3(0f, 0.02f, 0f);
+                    pool.transform.localScale = new Vector3(DungeonBuilder.Cell / 10f, 1f, DungeonBuilder.Cell / 10f);
+                    pool.GetComponent<MeshRenderer>().sharedMaterial = mat;
+                    pool.AddComponent<DungeonBuilder.WaterScroll>().mat = mat;
+                }
+        }
+
         // The ORIGINAL DRAGON.EXE keeps the map grids in ITS memory, so changes the original
         // spells/doors make to walls (Frost's frozen cliffs, blasted rock, an opened door) are in
         // the VM's bank and must come from there, not from the .MAZ on disk.

@@ -148,6 +148,11 @@ public partial class Game : MonoBehaviour {
         TourQuit();
     }
 
+    // The tour is over: the game ends by itself.
+    void TourQuit() {
+        QuitGame();
+    }
+
     IEnumerator ChartTour(string logPath) {
         int i70 = Array.FindIndex(file.maps, m => m.id == 70);
         if (i70 < 0) yield break;

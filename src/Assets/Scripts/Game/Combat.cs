@@ -367,7 +367,7 @@ namespace DragonWars
         void DrawCombat()
         {
             int foeCount = 0;
-            foreach (Monster x in foes) if (x.Alive) foeCount++;
+            foreach (Monster m in foes) if (m.Alive) foeCount++;
             GUIStyle ctr = new GUIStyle(bold) { alignment = TextAnchor.UpperCenter };
             for (int i = 0; i < foes.Count; i++)
             {

@@ -222,6 +222,99 @@ namespace DragonWars {
             else if (auto && File.Exists(AutoFlag)) StartCoroutine(AutoPlay());
         }
 
+        // --------------------------------------------------------------- frame ----
+        void Update() {
+            bool page = helpOpen || journalOpen || chartOpen || beatOpen;
+            if (!page) HandleEscape();
+            QuickKeys();
+            Music.Tick(state == State.Title ? "title" : state == State.Combat ? "combat" : "game");
+            Ambience.Tick(paused || state == State.Combat ? 0.4f : 1f, state == State.Script ? 0.5f : 1f);
+            if (paused || slotsOpen) return;
+            HelpInput();
+            JournalInput();
+            ChartInput();
+            BeatsGuard();
+            switch (state) {
+                case State.Title:
+                    if (Input.anyKeyDown && !Input.GetKeyDown(KeyCode.Escape)) state = State.Explore;
+                    break;
+                case State.Explore:
+                    ExploreKeys();
+                    InteractTick();
+                    BeatsTick();
+                    OmenTick();
+                    Glide();
+                    break;
+                case State.Script:
+                    ScriptTick();
+                    break;
+                case State.Combat:
+                    CombatTick();
+                    cam.fieldOfView = combatFov;
+                    cam.transform.rotation = Quaternion.Euler(combatPitch, yaw, 0f);
+                    break;
+                case State.Defeat:
+                    if (Input.GetKeyDown(KeyCode.Return)) Respawn();
+                    break;
+            }
+        }
+
+        // Walking, turning and the panels, while no page or question has the keys.
+        void ExploreKeys() {
+            if (beatOpen) { BeatInput(); return; }
+            if (helpOpen || journalOpen || chartOpen) return;
+            if (pendingTransfer != null) {
+                if (Input.GetKeyDown(KeyCode.Return)) AcceptTransfer();
+                return;
+            }
+            if (Input.GetKeyDown(KeyCode.C)) sheetOpen = !sheetOpen;
+            else if (sheetOpen && Input.GetKeyDown(KeyCode.Tab)) sheetOpen = false;
+            if (Input.GetKeyDown(KeyCode.P)) placesOpen = !placesOpen;
+            if (sheetOpen || walkDirs.Count > 0 || Moving()) return;
+            if (Input.GetKey(KeyCode.W) || Input.GetKey(KeyCode.UpArrow)) Step(dir);
+            else if (Input.GetKey(KeyCode.S) || Input.GetKey(KeyCode.DownArrow)) Step((dir + 2) & 3);
+            else if (Input.GetKey(KeyCode.Q)) Step((dir + 3) & 3);
+            else if (Input.GetKey(KeyCode.E)) Step((dir + 1) & 3);
+            else if (Input.GetKey(KeyCode.A) || Input.GetKey(KeyCode.LeftArrow)) Turn((dir + 3) & 3);
+            else if (Input.GetKey(KeyCode.D) || Input.GetKey(KeyCode.RightArrow)) Turn((dir + 1) & 3);
+        }
+
+        // The screens are laid out on a 1280x720 stage, scaled to the window.
+        void OnGUI() {
+            GUI.matrix = Matrix4x4.TRS(new Vector3(GuiOffsetX, 0f, 0f), Quaternion.identity, new Vector3(GuiScale, GuiScale, 1f));
+            if (title == null) {
+                title = new GUIStyle(GUI.skin.label) { fontSize = 30, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
+                title.normal.textColor = new Color(1f, 0.86f, 0.5f);
+                body = new GUIStyle(GUI.skin.label) { fontSize = 17, wordWrap = true };
+                body.normal.textColor = new Color(0.92f, 0.9f, 0.85f);
+                small = new GUIStyle(body) { fontSize = 14, wordWrap = false };
+                bold = new GUIStyle(body) { fontStyle = FontStyle.Bold, wordWrap = false };
+                button = new GUIStyle(GUI.skin.button) { fontSize = 17 };
+            }
+            if (state == State.Title) DrawTitle();
+            else if (!tourHideHud) {
+                DrawHud();
+                if (state == State.Explore) DrawInteractSpots();
+                if (state == State.Script && !ScriptWindowHidden()) DrawScript();
+                else if (state == State.Combat) DrawCombat();
+                else if (state == State.Defeat) DrawDefeat();
+                if (pendingTransfer != null && state == State.Explore) DrawTransferPrompt();
+                if (sheetOpen) DrawSheet();
+                DrawFloaters();
+            }
+            if (slotsOpen) DrawSlots();
+            else if (paused) DrawPause();
+        }
+
+        void DrawTitle() {
+            GUI.DrawTexture(new Rect(-2000, -10, 5300, 740), panel);
+            int cut = Intro.IndexOf('\n');
+            GUI.Label(new Rect(140, 50, 1000, 80), Intro.Substring(0, cut), new GUIStyle(title) { fontSize = 56 });
+            GUI.Label(new Rect(220, 150, 840, 380), Intro.Substring(cut).Trim(), new GUIStyle(body) { fontSize = 20, alignment = TextAnchor.UpperCenter });
+            if (GUI.Button(new Rect(490, 560, 300, 52), "Begin  (any key)", button)) state = State.Explore;
+            if (HasSaves && GUI.Button(new Rect(490, 624, 300, 52), "Load game", button)) OpenSlots(false);
+        }
+
         IEnumerator Shot(string name) {
             yield return new WaitForEndOfFrame();
             var tex = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);

@@ -193,7 +193,7 @@ namespace DragonWars
 
         internal static int eo(Item it) { return it.isWeapon ? 0 : it.isArmor ? 1 : it.IsScroll ? 2 : it.IsDragonstone ? 3 : 4; }
 
-        internal static Item es(string n, bool armor, int ac, bool scroll)
+        internal static Item ItemFile(string n, bool armor, int ac, bool scroll)
         { return new Item { name = n, isArmor = armor, ac = ac, scroll = scroll ? n : "" }; }
 
         int mapIndex = 1;
@@ -386,6 +386,12 @@ namespace DragonWars
                 }
                 return false;
             }
+        }
+
+        // The trial host's mode that takes no option at all.
+        static class Probe
+        {
+            public const int None = 2;
         }
 
         // A host for trial runs: Mode 0 takes the first menu option, 1 the second,

@@ -53,6 +53,20 @@ namespace DragonWars
             GUI.DrawTexture(new Rect(r.x, r.y, r.width * Mathf.Clamp01((float)v / Mathf.Max(1, max)), r.height), fill);
         }
 
+        private void Box(Rect r)
+        {
+            GUI.DrawTexture(r, panel);
+        }
+
+        // A line for the message log; the log panel follows the newest.
+        private void Say(string m)
+        {
+            log.Add(m);
+            if (log.Count > 200)
+                log.RemoveAt(0);
+            logScroll.y = float.MaxValue;
+        }
+
         // ---- arranging gear on the character sheet ----
 
         private void SheetSay(string m)
