@@ -50,9 +50,10 @@ namespace DragonWars
         private MapData Current => file.maps[index];
 
         // Bootstrap: any scene can host the viewer without editing the scene file.
+        [RuntimeInitializeOnLoadMethod]
         private static void Boot()
         {
-            if (FindObjectOfType<MapViewer>() == null)
+            if (FindObjectOfType<MapViewer>() == null && System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-mapviewer") >= 0)
                 new GameObject("Dragon Wars Map Viewer").AddComponent<MapViewer>();
         }
 

@@ -17,8 +17,8 @@ namespace DragonWars
     /// </summary>
     public class UpdateChecker : MonoBehaviour
     {
-        const string BaseUrl = "https://updates.example/dragonwars/";
-        const string ManifestUrl = "https://updates.example/dragonwars/latest.json";
+        static readonly string BaseUrl = Environment.GetEnvironmentVariable("DW_UPDATE_URL") ?? "https://updates.example/dragonwars/";
+        static readonly string ManifestUrl = BaseUrl + "latest.json";
 
         [Serializable] class Manifest { public string version; public string url; public string sha256; public string notes; public long size; }
 

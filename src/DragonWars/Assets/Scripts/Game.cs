@@ -149,7 +149,7 @@ namespace DragonWars {
         // ---------------------------------------------------------------- boot ----
         [RuntimeInitializeOnLoadMethod]
         static void Boot() {
-            if (FindObjectOfType<Game>() == null) {
+            if (FindObjectOfType<Game>() == null && Array.IndexOf(Environment.GetCommandLineArgs(), "-mapviewer") < 0) {
                 new GameObject("Dragon Wars").AddComponent<Game>();
             }
         }
