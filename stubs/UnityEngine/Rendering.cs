@@ -1,0 +1,215 @@
+// Stand-in for Unity's rendering types (Shader, Material, renderers, Light, Camera, RenderSettings, TextMesh, particles): data holders, nothing is drawn.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightShadows { None, Hard, Soft }
+    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
+    public enum TextAlignment { Left, Center, Right }
+
+    public class Shader : Object
+    {
+        // the engine's built-in shaders and the properties the game asks about; the project's own shaders are not present
+        static readonly Dictionary<string, string[]> builtIn = new Dictionary<string, string[]>
+        {
+            ["Standard"] = new[] { "_Color", "_MainTex", "_Glossiness", "_Metallic", "_EmissionColor" },
+            ["Legacy Shaders/Diffuse"] = new[] { "_Color", "_MainTex" },
+            ["Sprites/Default"] = new[] { "_Color", "_MainTex" },
+            ["Unlit/Texture"] = new[] { "_MainTex" },
+            ["Unlit/Color"] = new[] { "_Color" },
+        };
+        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
+        internal string[] properties;
+        public static Shader Find(string name) => builtIn.TryGetValue(name, out var p) ? new Shader { name = name, properties = p } : null;
+        public static int PropertyToID(string name)
+        {
+            lock (ids) { if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1; return id; }
+        }
+    }
+
+    public class Material : Object
+    {
+        readonly Dictionary<int, object> props = new Dictionary<int, object>();
+        readonly HashSet<string> keywords = new HashSet<string>();
+        public Shader shader { get; set; }
+        public Material(Shader shader)
+        {
+            this.shader = shader ?? throw new ArgumentNullException(nameof(shader));
+            name = "";
+        }
+        public Material(Material source)
+        {
+            shader = source.shader; name = source.name;
+            props = new Dictionary<int, object>(source.props); keywords = new HashSet<string>(source.keywords);
+            mainTextureOffset = source.mainTextureOffset; mainTextureScale = source.mainTextureScale;
+        }
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Vector2 mainTextureOffset { get; set; }
+        public Vector2 mainTextureScale { get; set; } = Vector2.one;
+        public int renderQueue { get; set; } = -1;
+
+        public bool HasProperty(string name) => Array.IndexOf(shader.properties, name) >= 0;
+        public void SetFloat(string name, float v) => props[Shader.PropertyToID(name)] = v;
+        public void SetFloat(int id, float v) => props[id] = v;
+        public float GetFloat(string name) => props.TryGetValue(Shader.PropertyToID(name), out var v) && v is float f ? f : 0f;
+        public void SetInt(string name, int v) => SetFloat(name, v);
+        public void SetColor(string name, Color c) => props[Shader.PropertyToID(name)] = c;
+        public void SetColor(int id, Color c) => props[id] = c;
+        public Color GetColor(string name) => props.TryGetValue(Shader.PropertyToID(name), out var v) && v is Color c ? c : Color.white;
+        public void SetTexture(string name, Texture t) => props[Shader.PropertyToID(name)] = t;
+        public void SetTexture(int id, Texture t) => props[id] = t;
+        public Texture GetTexture(string name) => props.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
+        public void EnableKeyword(string k) => keywords.Add(k);
+        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
+    }
+
+    public class Renderer : Component
+    {
+        Material[] mats = new Material[0];
+        bool instanced;
+        public bool enabled { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { mats = new[] { value }; instanced = false; } }
+        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set { mats = (Material[])value.Clone(); instanced = false; } }
+        public Material material
+        {
+            get
+            {
+                if (!instanced && mats.Length > 0 && mats[0] != null) { mats[0] = new Material(mats[0]) { name = mats[0].name + " (Instance)" }; instanced = true; }
+                return sharedMaterial;
+            }
+            set => sharedMaterial = value;
+        }
+        public virtual Bounds bounds
+        {
+            get
+            {
+                var mesh = GetComponent<MeshFilter>()?.sharedMesh;
+                if (mesh == null) return new Bounds(transform.position, Vector3.zero);
+                var m = transform.localToWorldMatrix; var lb = mesh.bounds;
+                var b = new Bounds(m.MultiplyPoint3x4(lb.min), Vector3.zero);
+                for (int i = 1; i < 8; i++)
+                    b.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) != 0 ? lb.max.x : lb.min.x, (i & 2) != 0 ? lb.max.y : lb.min.y, (i & 4) != 0 ? lb.max.z : lb.min.z)));
+                return b;
+            }
+        }
+    }
+
+    public class MeshRenderer : Renderer { }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh ??= new Mesh(); set => sharedMesh = value; }
+    }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        public Transform[] bones { get; set; } = new Transform[0];
+        public void BakeMesh(Mesh target, bool useScale)
+        {
+            target.Clear();
+            if (sharedMesh == null) return;
+            target.vertices = sharedMesh.vertices; target.normals = sharedMesh.normals; target.triangles = sharedMesh.triangles;
+        }
+    }
+
+    public class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public LightShadows shadows { get; set; }
+        public float shadowStrength { get; set; } = 1f;
+    }
+
+    public class Camera : Behaviour
+    {
+        public static Camera main
+        {
+            get
+            {
+                foreach (var c in Object.FindObjectsOfType<Camera>()) if (c.enabled && c.CompareTag("MainCamera")) return c;
+                return null;
+            }
+        }
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
+        public float aspect => Screen.height > 0 ? Screen.width / (float)Screen.height : 1f;
+        public int pixelWidth => Screen.width;
+        public int pixelHeight => Screen.height;
+
+        // perspective projection from fieldOfView (vertical) and the screen's aspect; screen y grows upward, z is depth along forward
+        float Focal => 1f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+        public Vector3 WorldToScreenPoint(Vector3 p)
+        {
+            var v = Quaternion.Inverse(transform.rotation) * (p - transform.position);
+            float f = Focal, z = v.z == 0 ? 1e-6f : v.z;
+            return new Vector3((v.x * f / aspect / z + 1f) * 0.5f * pixelWidth, (v.y * f / z + 1f) * 0.5f * pixelHeight, v.z);
+        }
+        public Vector3 ScreenToWorldPoint(Vector3 s)
+        {
+            float f = Focal, nx = s.x / pixelWidth * 2f - 1f, ny = s.y / pixelHeight * 2f - 1f;
+            return transform.position + transform.rotation * new Vector3(nx * aspect * s.z / f, ny * s.z / f, s.z);
+        }
+    }
+
+    public static class RenderSettings
+    {
+        public static Color ambientLight { get; set; } = new Color(0.212f, 0.227f, 0.259f);
+        public static AmbientMode ambientMode { get; set; }
+        public static bool fog { get; set; }
+        public static Color fogColor { get; set; } = Color.gray;
+        public static float fogDensity { get; set; } = 0.01f;
+        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
+        public static Material skybox { get; set; }
+    }
+
+    [RequireComponent(typeof(MeshRenderer))]
+    public class TextMesh : Component
+    {
+        public string text { get; set; } = "";
+        public TextAnchor anchor { get; set; }
+        public TextAlignment alignment { get; set; }
+        public float characterSize { get; set; } = 1f;
+        public int fontSize { get; set; }
+        public Color color { get; set; } = Color.white;
+        public Font font { get; set; }
+    }
+
+    public static class StaticBatchingUtility
+    {
+        public static void Combine(GameObject root) { }
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point, normal;
+        public float distance;
+    }
+
+    public static class Physics
+    {
+        // no physics world: nothing is ever hit
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance) { hit = default; return false; }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum IndexFormat { UInt16, UInt32 }
+}
