@@ -213,7 +213,7 @@ namespace DragonWars {
             Mesh existing;
             if (plateMeshes.TryGetValue(key, out existing) && existing != null) return existing;
             float r = Mathf.Min(0.17f, Mathf.Min(h*0.5f - 0.002f, w*0.5f - 0.002f));
-            var outer = RoundedRing(w, h, r, 8), inner = RoundedRing(w - 0.06f, h - 0.06f, Mathf.Max(0.01f, r - 0.03f), 8);
+            var outer = RoundedRing(w, h, r, 8); var inner = RoundedRing(w - 0.06f, h - 0.06f, Mathf.Max(0.01f, r - 0.03f), 8);
             Color gold = new Color(0.92f, 0.74f, 0.36f, 1f), black = new Color(0.10f, 0.07f, 0.05f, 0.95f);
             var verts = new List<Vector3>(); var cols = new List<Color>(); var tris = new List<int>();
             int n = outer.Count;

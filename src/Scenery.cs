@@ -55,6 +55,9 @@ namespace DragonWars
             }
         }
 
+        // The edge on side d of cell (x, y), as DungeonBuilder reads it: 0 open (T.Open), 1 wall, 2 door, 3 soft stone.
+        public static int EdgeType(MapData m, int x, int y, int d) => DungeonBuilder.EdgeType(m, x, y, d);
+
         public static void TownSoundscape(Transform parent, MapData m, List<Vector2Int> busy, bool purgatory)
         {
             CenterPos = null;
@@ -353,7 +356,11 @@ namespace DragonWars
             }
         }
 
-        public enum Role { Peasant, Merchant, Guard, Priest, Thief, Spirit }
+        // The crowd's names for the same folk: residents and citizens are the
+        // everywhere folk, shop and inn keepers trade, soldiers guard; nobles are
+        // their own, in the everywhere folk's clothes for now.
+        public enum Role { Peasant, Merchant, Guard, Priest, Thief, Spirit, Noble,
+            Resident = Peasant, Citizen = Peasant, Shopkeeper = Merchant, Innkeeper = Merchant, Soldier = Guard }
 
         public class Flicker : MonoBehaviour
         {
@@ -449,5 +456,11 @@ namespace DragonWars
                 if (t >= dur) { dur = 0f; wait = 0.6f + (float)rng.NextDouble() * 5f; }
             }
         }
+    }
+
+    // Edge types as EdgeType gives them.
+    public static class T
+    {
+        public const int Open = 0;
     }
 }

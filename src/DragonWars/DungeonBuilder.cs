@@ -12,7 +12,7 @@ namespace DragonWars
         static SlumBatches sl;
         static int slW, slH;
 
-        public enum Look { Dungeon, Town, Wilds, Bridge, Ruins }
+        public enum Look { Dungeon, Town, Wilds, Bridge, Ruins, Forest }
         public struct SlumEdgeInfo
         {
             public bool alongX, door; public float a0, a1, fix, height;
@@ -138,7 +138,7 @@ namespace DragonWars
             return new Vector3(cx * Cell, 0f, -cy * Cell);
         }
 
-        static int Hash(int x, int y, int salt)
+        internal static int Hash(int x, int y, int salt)
         {
             int h = x * 73856093 ^ y * 19349663 ^ salt * 83492791;
             int t = (h ^ (h >> 13)) * 1274126177; return (t ^ (t >> 16)) & 0x7fffffff;

@@ -4,6 +4,73 @@ namespace DragonWars
 {
     public static partial class Scenery
     {
+        /// The piece standing for a place of kind 1-6 (door, shop, trouble, someone,
+        /// treasure, sight) on its cell, backed onto a door for a door, else onto a
+        /// wall where the cell has one. Only a labelled piece shows its name; anchor is
+        /// the point over it that its hotspot and marker use.
+        public static GameObject Piece(Transform parent, MapData m, int x, int y, int kind, int sub, string label, string said, int seed, out Vector3 anchor, bool labelled)
+        {
+            Transform f = new GameObject("Piece " + label).transform; f.SetParent(parent, false);
+            int face = -1;
+            for (int pass = kind == 1 ? 0 : 1; pass < 2 && face < 0; pass++)
+                for (int k = 0; k < 4 && face < 0; k++)
+                {
+                    int d = (k + seed) & 3, e = EdgeType(m, x, y, d);
+                    if (pass == 0 ? e == 2 : e == 1 || e == 3) face = d;
+                }
+            bool wall = face >= 0;
+            f.localPosition = DungeonBuilder.CellCenter(x, y);
+            f.localRotation = Quaternion.Euler(0f, (wall ? face : seed & 3) * 90f, 0f);
+            string name = labelled ? label : "";
+            float top = 1.5f;
+            switch (kind)
+            {
+                case 1: DoorSign(f, seed, name, wall); top = 2.3f; break;
+                case 2: Stall(f, seed, sub, name); top = 1.8f; break;
+                case 4:
+                    Person(f, new Vector3(0f, 0f, 0.6f), 180f, seed, RoleFor(label + " " + said));
+                    if (labelled) Label(f, new Vector3(0f, 2.3f, 0.6f), label, new Color(0.95f, 0.95f, 0.85f), 0.9f, 8f, 14, false, true);
+                    top = 1.7f; break;
+                case 5:
+                    Chest(f, seed, sub == 9);
+                    if (labelled) Label(f, new Vector3(0f, 1.2f, 0.6f), label, new Color(1f, 0.85f, 0.4f), 0.8f, 8f, 14, false, true);
+                    top = 0.6f; break;
+                case 6: Sight(f, seed, label, said, labelled, sub == 1); break;
+                default: BonePile(f, new Vector3(0f, 0f, 0.5f), seed); top = 0.4f; break;
+            }
+            anchor = f.TransformPoint(new Vector3(0f, top, 0.5f));
+            return f.gameObject;
+        }
+        // A trader's counter under a striped awning on two posts, the keeper behind
+        // it (a priest keeps a healer's), barrels at an inn, the name over it all.
+        static void Stall(Transform r, int seed, int sub, string name)
+        {
+            Material wood = Lit(new Color(0.42f, 0.28f, 0.16f), 0.1f);
+            Color[] awn = { new Color(0.7f, 0.15f, 0.12f), new Color(0.15f, 0.35f, 0.6f), new Color(0.2f, 0.5f, 0.25f), new Color(0.8f, 0.6f, 0.15f) };
+            Material cloth = new Material(Shader.Find("Standard") ?? Shader.Find("Legacy Shaders/Diffuse")) { mainTexture = StripeTexture(awn[seed % awn.Length]) };
+            Prim(PrimitiveType.Cube, r, new Vector3(0, 0.45f, 0.4f), new Vector3(1.4f, 0.9f, 0.35f), wood, "Counter");
+            for (int s = -1; s <= 1; s += 2)
+                Prim(PrimitiveType.Cylinder, r, new Vector3(0.68f * s, 1.1f, 0.3f), new Vector3(0.07f, 1.1f, 0.07f), wood, "Post");
+            Prim(PrimitiveType.Cube, r, new Vector3(0, 2.2f, 0.55f), new Vector3(1.6f, 0.04f, 0.9f), cloth, "Awning").transform.localRotation = Quaternion.Euler(-12f, 0, 0);
+            Person(r, new Vector3(0, 0, 0.78f), 180f, seed, sub == 1 ? Role.Priest : Role.Merchant);
+            if (sub == 2)
+                for (int s = -1; s <= 1; s += 2) Barrel(r, new Vector3(0.75f * s, 0, 0.75f), wood, Lit(new Color(0.22f, 0.22f, 0.25f), 0.4f));
+            if (name.Length > 0)
+                Label(r, new Vector3(0, 2.75f, 0.5f), name, new Color(1f, 0.9f, 0.55f), 1.2f, 10f, 14, false, true);
+        }
+        // A banded chest; an unopened treasure's lock glints gold.
+        static void Chest(Transform r, int seed, bool spent)
+        {
+            Material wood = Lit(new Color(0.40f, 0.25f, 0.13f), 0.1f);
+            Material iron = Lit(new Color(0.22f, 0.22f, 0.25f), 0.4f);
+            Transform c = new GameObject("Chest").transform; c.SetParent(r, false);
+            c.localPosition = new Vector3(0f, 0f, 0.6f); c.localRotation = Quaternion.Euler(0f, seed % 21 - 10f, 0f);
+            Prim(PrimitiveType.Cube, c, new Vector3(0, 0.22f, 0), new Vector3(0.8f, 0.44f, 0.5f), wood, "Box");
+            Prim(PrimitiveType.Cylinder, c, new Vector3(0, 0.44f, 0), new Vector3(0.5f, 0.4f, 0.5f), wood, "Lid").transform.localRotation = Quaternion.Euler(0, 0, 90);
+            for (int s = -1; s <= 1; s += 2)
+                Prim(PrimitiveType.Cube, c, new Vector3(0.26f * s, 0.35f, 0), new Vector3(0.06f, 0.7f, 0.54f), iron, "Band");
+            Prim(PrimitiveType.Cube, c, new Vector3(0, 0.4f, -0.26f), new Vector3(0.1f, 0.12f, 0.03f), spent ? iron : Lit(new Color(0.85f, 0.68f, 0.22f), 0.6f), "Lock");
+        }
         static void Sight(Transform f, int seed, string label, string said, bool plate = true, bool notice = false)
         {
             Transform r = new GameObject("Sight " + label).transform; r.SetParent(f, false);

@@ -99,6 +99,37 @@ namespace DragonWars
             return t * t * (3f - 2f * t);
         }
 
+        // ---------- floor rings ----------
+
+        /// A flat ring on the floor round point c, in a material of its own so that
+        /// RingPulse can breathe its size and alpha.
+        public static GameObject GroundRing(Transform parent, Vector3 c, Color color)
+        {
+            var mat = new Material(Shader.Find("Sprites/Default")) { mainTexture = RingTexture(), color = color };
+            var ring = Prim(PrimitiveType.Quad, parent, c + Vector3.up * 0.02f, Vector3.one, mat, "Ring");
+            ring.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
+            ring.AddComponent<RingPulse>().Init(mat, color);
+            return ring;
+        }
+
+        static Texture2D RingTexture()
+        {
+            if (ringTex != null) return ringTex;
+            ringTex = new Texture2D(64, 64, TextureFormat.RGBA32, true)
+                { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
+            var px = new Color[64 * 64];
+            for (int y = 0; y < 64; y++)
+            for (int x = 0; x < 64; x++)
+            {
+                float u = (x + 0.5f) / 64f * 2f - 1f, v = (y + 0.5f) / 64f * 2f - 1f;
+                float band = Mathf.Abs(Mathf.Sqrt(u * u + v * v) - 0.8f);   // a band at 0.8 of the radius
+                px[y * 64 + x] = new Color(1f, 1f, 1f, 1f - EdgeStep(0.04f, 0.14f, band));
+            }
+            ringTex.SetPixels(px);
+            ringTex.Apply();
+            return ringTex;
+        }
+
         // ---------- spider webs ----------
         // A shared corner-web texture for the cobweb triangles, so all webs in
         // the dungeon go into one mesh with one material.
@@ -465,6 +496,38 @@ namespace DragonWars
             // Old rubble at the ring's edge.
             for (int i = 0; i < 4; i++)
                 Rock(g, new Vector3(Mathf.Cos(i * 1.7f) * 1.6f, 0, Mathf.Sin(i * 1.7f) * 1.6f), i * 50f, 0.35f);
+        }
+
+        static void Grove(Transform g, int seed)
+        {
+            var leaf = Lit(new Color(0.18f, 0.42f, 0.18f));
+            var leaf2 = Lit(new Color(0.26f, 0.50f, 0.22f));
+            var needle = Lit(new Color(0.12f, 0.32f, 0.18f));
+            var bark = Lit(new Color(0.34f, 0.23f, 0.14f));
+            // A close stand of broadleaves and pines, undergrowth at their feet.
+            for (int i = 0; i < 5; i++)
+            {
+                float a = i * 1.26f + (seed & 7) * 0.3f, d = 0.9f + ((seed >> i) & 3) * 0.25f;
+                var pos = new Vector3(Mathf.Cos(a) * d, 0f, Mathf.Sin(a) * d);
+                float s = 0.75f + ((seed >> (i + 2)) & 3) * 0.12f;
+                if (i % 2 == 0) Tree(g, pos, leaf, leaf2, bark, s);
+                else Pine(g, pos, needle, bark, s);
+            }
+            for (int i = 0; i < 3; i++)
+                Bush(g, new Vector3(Mathf.Cos(i * 2.1f + 0.6f) * 0.5f, 0f, Mathf.Sin(i * 2.1f + 0.6f) * 0.5f), leaf2, 0.5f + i * 0.1f);
+        }
+
+        static void Peak(Transform g, int seed)
+        {
+            var rock = Lit(new Color(0.42f, 0.40f, 0.38f));
+            var snow = Lit(new Color(0.92f, 0.93f, 0.96f), 0.3f);
+            // A crag under a cap of snow, a lesser shoulder beside it and scree at its foot.
+            float h = 2.6f + (seed & 3) * 0.3f;
+            Cone(g, new Vector3(0f, h * 0.5f, 0.3f), new Vector3(2.4f, h, 2.2f), rock);
+            Cone(g, new Vector3(0f, h * 0.85f, 0.3f), new Vector3(0.8f, h * 0.3f, 0.74f), snow);
+            Cone(g, new Vector3(-1.0f, 0.8f, -0.2f), new Vector3(1.5f, 1.6f, 1.4f), rock);
+            for (int i = 0; i < 4; i++)
+                Rock(g, new Vector3(Mathf.Cos(i * 1.9f) * 1.5f, 0f, Mathf.Sin(i * 1.9f) * 1.5f), i * 70f, 0.25f + i * 0.05f);
         }
     }
 }

@@ -49,7 +49,7 @@ namespace DragonWars
                             var tilt = Quaternion.AngleAxis((R01(h, 11 + k) - 0.5f) * 14f, normal);
                             float shade = 0.36f + R01(h, 13 + k) * 0.26f; // dark paper
                             paper.Quad(At(u, y) + normal * (0.012f + k * 0.003f), tilt * right, tilt * Vector3.up,
-                                normal, ph, pw, post[j],
+                                normal, ph, pw, pUV[j],
                                 new Color(shade, shade * 0.92f, shade * 0.8f, 1f));
                         }
                     }
@@ -68,7 +68,7 @@ namespace DragonWars
                         var tilt = Quaternion.AngleAxis((R01(h, 23) - 0.5f) * 16f, normal);
                         float shade = 0.78f + R01(h, 27) * 0.2f;
                         ink.Quad(At(u, y) + normal * 0.02f, tilt * right, tilt * Vector3.up, normal,
-                            gw, gh, graf[j], new Color(1f, 1f, 1f, shade));
+                            gw, gh, gUV[j], new Color(1f, 1f, 1f, shade));
                     }
                 }
             }
