@@ -103,6 +103,7 @@ namespace DragonWars {
 
         DragonWars.Vm.DwVm probeVm;
         ProbeHost probe;
+        bool placesOpen;
 
         Dictionary<int, MapData> pristineMaps;
         volatile bool townMap;
