@@ -67,7 +67,7 @@ LIB = {
     10: [FRAME_IN, ARG(2), STA, 0x73, ARG(0), PUSHA, POPDS,
          page("Who will buy?"), MENU, 0, 0, 1, at("list"), ESC, at("out"), 0xff,
          "list", CLS, say("The party has "), MOV, 6, 0x7e, CLR, 6, WIDE, PCLD, 85, STA, 0x78, PCLD, 87, STA, 0x7a,
-         NARROW, MOV, 0x7e, 6, NUM32, 0x78, say(" gold.\n"), CLR, 0x74,
+         NARROW, MOV, 0x7e, 6, NUM32, 0x78, say(" gold. For sale:\n"), CLR, 0x74,
          "ware", LDAR, 0x74, ADDI, 0x41, CHAR, say(") "), CALL, at("rec"), ADDI, 11, 0, NAMEDS, say(" -- $"),
          CALL, at("price"), NUM, NARROW, say("\n"), INC, 0x74, LDAR, 0x74, CMPR, 0x73, JNZ, at("ware"),
          say("Buy which?"), MENU, 0, 0, 0x41, 0x5a, at("buy"), ESC, at("out"), 0xff,
@@ -126,7 +126,7 @@ ART = {
 ########## #########
 ###        #########
 ### ###### #########
-### ###F  S   ######
+### ###F   S  ######
 ##  ###       ### ##
 # H              W #
 #######       ## ###
@@ -198,7 +198,7 @@ EVENTS = {  # art letter: (event number, code); None: a door from DOORS
                    "scratched underneath: 'What purse?'")),
      "B": (2, [page("A beggar in the rags of a magistrate's robe plucks at your sleeve. \"A secret, friends, for "
                     "nothing at all. Will you hear it?\""), YESNO, JNZ, at("no2"),
-               page("\"The guard at the north arch opens for one word: MERCY,\" he whispers. \"Nobody here ever "
+               page("\"The watchman at the north arch opens for one word: MERCY,\" he whispers. \"Nobody here ever "
                     "thinks to ask for it.\" He laughs until he coughs."), END,
                "no2", page("\"Nor would I,\" he sighs. \"Nor would I.\""), END]),
      "G": (3, [page("A guard lounges against a barred arch, picking his teeth with a dagger. \"Word?\" he says."),
@@ -233,7 +233,7 @@ EVENTS = {  # art letter: (event number, code); None: a door from DOORS
 
 PARAGRAPHS = {
 1: "They told us Purgatory was a holding pen, a place to wait until the courts of Dilmun remembered us. The courts "
-   "have forgotten. The guards have forgotten. Only the rats remember, and they are patient. If you can read this, "
+   "have forgotten. The watch has forgotten. Only the rats remember, and they are patient. If you can read this, "
    "you are still alive, which is more than most of us managed. Go south. Do not come back for anyone.",
 2: "Here the miners broke into something they should have left alone. They dug for silver and found a door; they "
    "opened the door and found a stair; they went down the stair. Something came back up it wearing their faces. "
