@@ -491,6 +491,7 @@ public partial class Game {
 				finally { sh.Finished = true; }
 			}) { IsBackground = true, Name = "DragonWarsScript" };
 			scriptThread.Start();
+			scriptFrame = Time.frameCount;
 			// Scripts that finish at once shouldn't cost you a key press before
 			// you're back in the world - let the game wait for a key only if
 			// the script actually said something.

@@ -114,6 +114,7 @@ namespace DragonWars
         // One step toward d; a step off the map's edge asks about the way out, if the map has one.
         void Step(int d)
         {
+            if (Blocked(gx, gy, d)) return;
             int nx = gx + Dx[d], ny = gy + Dy[d];
             if (nx < 0 || ny < 0 || nx >= map.width || ny >= map.height)
             {
@@ -121,7 +122,6 @@ namespace DragonWars
                 if (t != null) BeginTransfer(t, d);
                 return;
             }
-            if (Blocked(gx, gy, d)) return;
             gx = nx; gy = ny; lastStepDir = d;
             steps++; stepsSinceFight++;
             foreach (var h in party) if (h.bandageWait > 0) h.bandageWait--;
@@ -133,13 +133,13 @@ namespace DragonWars
             OnArrive();
         }
 
-        // What the cell the party now stands on sets off: a recorded way to another map, the cell's script,
-        // or now and then a wandering band.
+        // What the cell the party now stands on sets off: its script (or, with no scripts, its recorded
+        // way to another map), and now and then a wandering band.
         void OnArrive()
         {
             Reveal();
             hotDirty = true;
-            var t = FindCell(map.id, map.Byte2(gx, gy));
+            var t = ScriptsOn ? null : FindCell(map.id, map.Byte2(gx, gy));
             if (t != null) BeginTransfer(t, lastStepDir);
             else RunStepScript(gx, gy, lastStepDir);
             if (state == State.Explore && !ScriptRunning && pendingTransfer == null

@@ -116,7 +116,7 @@ namespace DragonWars {
         ScriptHost sh;
         Thread scriptThread;
         bool scriptFinishing;
-        int scriptStepDir;
+        int scriptStepDir, scriptFrame;
         const int MemberSize = 512, GoldOff = 85, ItemOff = 236, ItemSize = 23, ItemSlots = 12, StatusOff = 76;
         Dictionary<int, string> paragraphs;
 
