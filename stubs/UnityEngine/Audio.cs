@@ -67,7 +67,6 @@ namespace UnityEngine
             (playing && !paused && clip != null && (loop || Elapsed < clip.length)) || Time.unscaledTime < oneShotUntil;
 
         public void Play() { playing = true; paused = false; offset = 0f; started = Time.unscaledTime; }
-        public void Stop() { playing = false; paused = false; offset = 0f; }
         public void Pause() { if (playing && !paused) { offset = Elapsed; paused = true; } }
         public void UnPause() { if (paused) { paused = false; started = Time.unscaledTime; } }
         public void PlayOneShot(AudioClip c, float volumeScale)
@@ -85,11 +84,11 @@ namespace UnityEngine
     public struct AudioConfiguration
     {
         public AudioSpeakerMode speakerMode;
-        public int sampleRate, dspBufferSize;
+        public int sampleRate;
     }
 
     public static class AudioSettings
     {
-        public static AudioConfiguration GetConfiguration() => new AudioConfiguration { speakerMode = AudioSpeakerMode.Stereo, sampleRate = 48000, dspBufferSize = 1024 };
+        public static AudioConfiguration GetConfiguration() => new AudioConfiguration { speakerMode = AudioSpeakerMode.Stereo, sampleRate = 48000 };
     }
 }

@@ -55,7 +55,6 @@ namespace UnityEngine
         public static bool isEditor => false;
         public static bool isBatchMode => false;
         public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
         public static void Quit() => Runtime.QuitRequested = true;
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL: " + url);
     }

@@ -43,9 +43,8 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        public UnityWebRequest webRequest { get; internal set; }
-        public override bool isDone => webRequest.isDone;
-        public override float progress => webRequest.downloadProgress;
+        internal UnityWebRequest request;
+        public override bool isDone => request.isDone;
     }
 
     public class UnityWebRequest : IDisposable
@@ -59,17 +58,14 @@ namespace UnityEngine.Networking
         volatile bool done;
         volatile Result outcome = Result.InProgress;
 
-        public UnityWebRequest(string url, string method) { message = new HttpRequestMessage(new HttpMethod(method), url); this.url = url; this.method = method; }
+        public UnityWebRequest(string url, string method) { message = new HttpRequestMessage(new HttpMethod(method), url); }
         public static UnityWebRequest Get(string url) => new UnityWebRequest(url, "GET") { downloadHandler = new DownloadHandlerBuffer() };
 
-        public string url { get; }
-        public string method { get; }
         public int timeout { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public bool isDone => done;
         public Result result => outcome;
         public string error { get; private set; }
-        public long responseCode { get; private set; }
         public ulong downloadedBytes => (ulong)Interlocked.Read(ref received);
         public float downloadProgress
         {
@@ -80,7 +76,7 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            var op = new UnityWebRequestAsyncOperation { webRequest = this };
+            var op = new UnityWebRequestAsyncOperation { request = this };
             if (timeout > 0) cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
             Task.Run(Run);
             return op;
@@ -93,7 +89,6 @@ namespace UnityEngine.Networking
             {
                 downloadHandler?.Begin();
                 using var resp = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancel.Token);
-                responseCode = (long)resp.StatusCode;
                 Interlocked.Exchange(ref expected, resp.Content.Headers.ContentLength ?? -1);
                 using var body = await resp.Content.ReadAsStreamAsync(cancel.Token);
                 var buf = new byte[81920];
@@ -103,7 +98,7 @@ namespace UnityEngine.Networking
                     Interlocked.Add(ref received, n);
                 }
                 ok = resp.IsSuccessStatusCode;
-                if (!ok) { error = "HTTP/1.1 " + responseCode + " " + resp.ReasonPhrase; outcome = Result.ProtocolError; }
+                if (!ok) { error = "HTTP/1.1 " + (int)resp.StatusCode + " " + resp.ReasonPhrase; outcome = Result.ProtocolError; }
             }
             catch (OperationCanceledException) { error = cancel.IsCancellationRequested && timeout > 0 ? "Request timeout" : "Request aborted"; outcome = Result.ConnectionError; }
             catch (HttpRequestException e) { error = e.HttpRequestError == HttpRequestError.NameResolutionError ? "Cannot resolve destination host" : "Cannot connect to destination host"; outcome = Result.ConnectionError; }
@@ -113,7 +108,6 @@ namespace UnityEngine.Networking
             done = true;
         }
 
-        public void Abort() => cancel.Cancel();
         public void Dispose()
         {
             if (!done) cancel.Cancel();

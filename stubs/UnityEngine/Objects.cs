@@ -61,7 +61,6 @@ namespace UnityEngine
         internal bool active = true;
         public Transform transform { get; }
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -72,7 +71,6 @@ namespace UnityEngine
             Runtime.Objects.Add(this);
         }
         public GameObject(string name, params Type[] types) : this(name) { foreach (var t in types) AddComponent(t); }
-        public GameObject gameObject => this;
 
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -82,7 +80,6 @@ namespace UnityEngine
             active = value;
             Runtime.Refresh(this);
         }
-        public bool CompareTag(string t) => tag == t;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type t)
@@ -115,11 +112,6 @@ namespace UnityEngine
             if (deep) foreach (var ch in transform.children.ToArray()) ch.gameObject.Collect(l, true, includeInactive);
         }
 
-        public static GameObject Find(string name)
-        {
-            foreach (var g in Runtime.Objects) if (!g.destroyed && g.activeInHierarchy && g.name == name) return g;
-            return null;
-        }
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var g = new GameObject(type.ToString());
@@ -136,7 +128,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-        public bool CompareTag(string t) => gameObject.tag == t;
         public Component GetComponent(Type t) => gameObject.GetComponent(t);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
@@ -153,7 +144,6 @@ namespace UnityEngine
             get => on;
             set { if (on == value) return; on = value; if (this is MonoBehaviour && gameObject != null) Runtime.Refresh(gameObject, this); }
         }
-        public bool isActiveAndEnabled => on && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -163,15 +153,11 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine c) { if (c != null) c.done = true; }
         public void StopCoroutine(IEnumerator routine) => Runtime.StopCoroutines(this, routine);
         public void StopAllCoroutines() => Runtime.StopCoroutines(this, null);
-        public static void print(object message) => Debug.Log(message);
     }
 
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
-    }
+    public class ScriptableObject : Object { }
 
-    public class Collider : Component { public bool enabled { get; set; } = true; }
+    public class Collider : Component { }
     public class BoxCollider : Collider { }
     public class SphereCollider : Collider { }
     public class CapsuleCollider : Collider { }

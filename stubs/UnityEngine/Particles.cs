@@ -88,10 +88,8 @@ namespace UnityEngine
         public VelocityOverLifetimeModule velocityOverLifetime { get; } = new VelocityOverLifetimeModule();
         public RotationOverLifetimeModule rotationOverLifetime { get; } = new RotationOverLifetimeModule();
 
-        bool playing = true;
-        public bool isPlaying => playing;
-        public void Play() => playing = true;
-        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) => playing = false;
+        public void Play() { }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) { }
     }
 
     public class ParticleSystemRenderer : Renderer

@@ -51,8 +51,6 @@ namespace UnityEngine
         public static int GetInt(string key, int def = 0) => Prefs.TryGetValue(key, out var v) && v is int i ? i : def;
         public static float GetFloat(string key, float def = 0f) => Prefs.TryGetValue(key, out var v) && v is float f ? f : def;
         public static string GetString(string key, string def = "") => Prefs.TryGetValue(key, out var v) && v is string s ? s : def;
-        public static bool HasKey(string key) => Prefs.ContainsKey(key);
-        public static void DeleteKey(string key) { if (Prefs.Remove(key)) Save(); }
 
         public static void Save()
         {

@@ -19,6 +19,7 @@ namespace UnityEngine
             ["Standard"] = new[] { "_Color", "_MainTex", "_Glossiness", "_Metallic", "_EmissionColor" },
             ["Legacy Shaders/Diffuse"] = new[] { "_Color", "_MainTex" },
             ["Sprites/Default"] = new[] { "_Color", "_MainTex" },
+            ["GUI/Text Shader"] = new[] { "_Color", "_MainTex" },
             ["Unlit/Texture"] = new[] { "_MainTex" },
             ["Unlit/Color"] = new[] { "_Color" },
         };
@@ -50,7 +51,7 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureOffset { get; set; }
-        public Vector2 mainTextureScale { get; set; } = Vector2.one;
+        public Vector2 mainTextureScale { get; set; } = new Vector2(1, 1);
         public int renderQueue { get; set; } = -1;
 
         public bool HasProperty(string name) => Array.IndexOf(shader.properties, name) >= 0;
@@ -65,24 +66,21 @@ namespace UnityEngine
         public void SetTexture(int id, Texture t) => props[id] = t;
         public Texture GetTexture(string name) => props.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
         public void EnableKeyword(string k) => keywords.Add(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     }
 
     public class Renderer : Component
     {
-        Material[] mats = new Material[0];
+        Material shared;
         bool instanced;
         public bool enabled { get; set; } = true;
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
-        public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { mats = new[] { value }; instanced = false; } }
-        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set { mats = (Material[])value.Clone(); instanced = false; } }
+        public Material sharedMaterial { get => shared; set { shared = value; instanced = false; } }
+        // the first use of .material gives this renderer its own copy, as Unity does
         public Material material
         {
             get
             {
-                if (!instanced && mats.Length > 0 && mats[0] != null) { mats[0] = new Material(mats[0]) { name = mats[0].name + " (Instance)" }; instanced = true; }
-                return sharedMaterial;
+                if (!instanced && shared != null) { shared = new Material(shared) { name = shared.name + " (Instance)" }; instanced = true; }
+                return shared;
             }
             set => sharedMaterial = value;
         }
@@ -127,18 +125,20 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
         public float shadowStrength { get; set; } = 1f;
     }
 
     public class Camera : Behaviour
     {
+        static readonly List<Camera> all = new List<Camera>();
+        public Camera() { all.Add(this); }
         public static Camera main
         {
             get
             {
-                foreach (var c in Object.FindObjectsOfType<Camera>()) if (c.enabled && c.CompareTag("MainCamera")) return c;
+                all.RemoveAll(c => c.destroyed);
+                foreach (var c in all) if (c.enabled && c.gameObject.activeInHierarchy && c.tag == "MainCamera") return c;
                 return null;
             }
         }
@@ -148,8 +148,6 @@ namespace UnityEngine
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public float aspect => Screen.height > 0 ? Screen.width / (float)Screen.height : 1f;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
 
         // perspective projection from fieldOfView (vertical) and the screen's aspect; screen y grows upward, z is depth along forward
         float Focal => 1f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
@@ -157,11 +155,11 @@ namespace UnityEngine
         {
             var v = Quaternion.Inverse(transform.rotation) * (p - transform.position);
             float f = Focal, z = v.z == 0 ? 1e-6f : v.z;
-            return new Vector3((v.x * f / aspect / z + 1f) * 0.5f * pixelWidth, (v.y * f / z + 1f) * 0.5f * pixelHeight, v.z);
+            return new Vector3((v.x * f / aspect / z + 1f) * 0.5f * Screen.width, (v.y * f / z + 1f) * 0.5f * Screen.height, v.z);
         }
         public Vector3 ScreenToWorldPoint(Vector3 s)
         {
-            float f = Focal, nx = s.x / pixelWidth * 2f - 1f, ny = s.y / pixelHeight * 2f - 1f;
+            float f = Focal, nx = s.x / Screen.width * 2f - 1f, ny = s.y / Screen.height * 2f - 1f;
             return transform.position + transform.rotation * new Vector3(nx * aspect * s.z / f, ny * s.z / f, s.z);
         }
     }
@@ -210,6 +208,5 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum IndexFormat { UInt16, UInt32 }
 }

@@ -9,11 +9,9 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         readonly byte[] data;
-        public TextAsset(string text) { data = Encoding.UTF8.GetBytes(text); }
         internal TextAsset(byte[] bytes) { data = bytes; }
         public byte[] bytes => (byte[])data.Clone();
         public string text => new UTF8Encoding(false).GetString(data).TrimStart('\uFEFF');
-        public override string ToString() => text;
     }
 
     public static class Resources

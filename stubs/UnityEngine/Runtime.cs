@@ -192,7 +192,7 @@ namespace UnityEngine.StandIn
 
         static GameObject CloneTree(GameObject src, Transform parent, Dictionary<Object, Object> map)
         {
-            var g = new GameObject(src.name) { tag = src.tag, layer = src.layer };
+            var g = new GameObject(src.name) { tag = src.tag };
             g.active = parent != null && map.ContainsKey(parent) && src.active;
             map[src] = g; map[src.transform] = g.transform;
             g.transform.SetParent(parent, false);
