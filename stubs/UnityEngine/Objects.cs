@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine.StandIn;
 
 namespace UnityEngine
@@ -70,7 +69,6 @@ namespace UnityEngine
             comps.Add(transform);
             Runtime.Objects.Add(this);
         }
-        public GameObject(string name, params Type[] types) : this(name) { foreach (var t in types) AddComponent(t); }
 
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -89,8 +87,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(t, true);
             c.gameObject = this;
             comps.Add(c);
-            if (c is MonoBehaviour mb) Runtime.Behaviours.Add(mb);
-            if (c is MonoBehaviour) Runtime.Refresh(this, c);
+            if (c is MonoBehaviour mb) { Runtime.Behaviours.Add(mb); Runtime.Refresh(this, mb); }
             return c;
         }
 

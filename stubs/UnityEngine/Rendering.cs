@@ -20,8 +20,6 @@ namespace UnityEngine
             ["Legacy Shaders/Diffuse"] = new[] { "_Color", "_MainTex" },
             ["Sprites/Default"] = new[] { "_Color", "_MainTex" },
             ["GUI/Text Shader"] = new[] { "_Color", "_MainTex" },
-            ["Unlit/Texture"] = new[] { "_MainTex" },
-            ["Unlit/Color"] = new[] { "_Color" },
         };
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         internal string[] properties;
@@ -57,14 +55,12 @@ namespace UnityEngine
         public bool HasProperty(string name) => Array.IndexOf(shader.properties, name) >= 0;
         public void SetFloat(string name, float v) => props[Shader.PropertyToID(name)] = v;
         public void SetFloat(int id, float v) => props[id] = v;
-        public float GetFloat(string name) => props.TryGetValue(Shader.PropertyToID(name), out var v) && v is float f ? f : 0f;
-        public void SetInt(string name, int v) => SetFloat(name, v);
         public void SetColor(string name, Color c) => props[Shader.PropertyToID(name)] = c;
         public void SetColor(int id, Color c) => props[id] = c;
-        public Color GetColor(string name) => props.TryGetValue(Shader.PropertyToID(name), out var v) && v is Color c ? c : Color.white;
+        Color GetColor(string name) => props.TryGetValue(Shader.PropertyToID(name), out var v) && v is Color c ? c : Color.white;
         public void SetTexture(string name, Texture t) => props[Shader.PropertyToID(name)] = t;
         public void SetTexture(int id, Texture t) => props[id] = t;
-        public Texture GetTexture(string name) => props.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
+        Texture GetTexture(string name) => props.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
         public void EnableKeyword(string k) => keywords.Add(k);
     }
 
@@ -104,7 +100,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh ??= new Mesh(); set => sharedMesh = value; }
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -194,8 +189,7 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point, normal;
-        public float distance;
+        public Vector3 point;
     }
 
     public static class Physics
