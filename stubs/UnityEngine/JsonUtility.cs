@@ -32,11 +32,6 @@ namespace UnityEngine
             Overwrite(json, obj);
             return obj;
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrWhiteSpace(json)) return;
-            Overwrite(json, objectToOverwrite);
-        }
 
         static void Overwrite(string json, object obj)
         {

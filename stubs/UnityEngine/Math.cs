@@ -30,21 +30,10 @@ namespace UnityEngine
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
         public static float Repeat(float t, float len) => Clamp(t - MathF.Floor(t / len) * len, 0f, len);
-        public static float PingPong(float t, float len) { t = Repeat(t, len * 2f); return len - MathF.Abs(t - len); }
         public static float DeltaAngle(float a, float b) { float d = Repeat(b - a, 360f); return d > 180f ? d - 360f : d; }
         public static float MoveTowards(float a, float b, float step) => MathF.Abs(b - a) <= step ? b : a + MathF.Sign(b - a) * step;
         public static float MoveTowardsAngle(float a, float b, float step) { float d = DeltaAngle(a, b); return -step < d && d < step ? b : MoveTowards(a, a + d, step); }
         public static float SmoothStep(float a, float b, float t) { t = Clamp01(t); t = t * t * (3f - 2f * t); return a + (b - a) * t; }
-        public static float SmoothDamp(float cur, float target, ref float vel, float smoothTime)
-        {
-            // critically damped spring, stepped exactly over deltaTime
-            float w = 2f / MathF.Max(0.0001f, smoothTime), x = w * Time.deltaTime, k = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
-            float d = cur - target, tmp = (vel + w * d) * Time.deltaTime;
-            vel = (vel - w * tmp) * k;
-            float r = target + (d + tmp) * k;
-            if ((target - cur > 0f) == (r > target)) { r = target; vel = 0f; }
-            return r;
-        }
         public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8f);
 
         // gradient noise on the integer lattice, mapped to about [0,1]
@@ -210,11 +199,6 @@ namespace UnityEngine
         Quaternion Normalized() { float m = MathF.Sqrt(Dot(this, this)); return m < 1e-8f ? identity : new Quaternion(x / m, y / m, z / m, w / m); }
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t); float s = Dot(a, b) < 0 ? -1f : 1f;
-            return new Quaternion(a.x + (s * b.x - a.x) * t, a.y + (s * b.y - a.y) * t, a.z + (s * b.z - a.z) * t, a.w + (s * b.w - a.w) * t).Normalized();
-        }
         static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
         {
             float d = Dot(a, b);

@@ -11,8 +11,6 @@ namespace UnityEngine
         readonly List<int[]> subMeshes = new List<int[]> { new int[0] };
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
-        public Vector2[] uv2 { get; set; } = new Vector2[0];
-        public Vector4[] tangents { get; set; } = new Vector4[0];
         public Color[] colors { get; set; } = new Color[0];
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
@@ -22,7 +20,7 @@ namespace UnityEngine
         public int subMeshCount => subMeshes.Count;
 
         public void SetVertices(IList<Vector3> v) => vertices = v.ToArray();
-        public void SetUVs(int channel, IList<Vector2> v) { if (channel == 0) uv = v.ToArray(); else if (channel == 1) uv2 = v.ToArray(); }
+        public void SetUVs(int channel, IList<Vector2> v) { if (channel == 0) uv = v.ToArray(); }
         public void SetColors(IList<Color> c) => colors = c.ToArray();
         public void SetTriangles(IList<int> tris, int submesh)
         {
@@ -31,11 +29,10 @@ namespace UnityEngine
         }
         public void Clear()
         {
-            verts = new Vector3[0]; normals = new Vector3[0]; uv = new Vector2[0]; uv2 = new Vector2[0]; tangents = new Vector4[0]; colors = new Color[0];
+            verts = new Vector3[0]; normals = new Vector3[0]; uv = new Vector2[0]; colors = new Color[0];
             subMeshes.Clear(); subMeshes.Add(new int[0]); bounds = default;
         }
 
-        public void MarkDynamic() { }
         public void RecalculateBounds()
         {
             if (verts.Length == 0) { bounds = default; return; }

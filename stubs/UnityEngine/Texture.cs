@@ -39,9 +39,7 @@ namespace UnityEngine
         Color32 Store(Color32 c) { if (format == TextureFormat.RGB24) c.a = 255; return c; }
         public Color GetPixel(int x, int y) => px[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) px[y * width + x] = Store(c); }
-        public Color[] GetPixels() { var r = new Color[px.Length]; for (int i = 0; i < r.Length; i++) r[i] = px[i]; return r; }
         public void SetPixels(Color[] colors) { for (int i = 0; i < px.Length; i++) px[i] = Store(colors[i]); }
-        public Color32[] GetPixels32() => (Color32[])px.Clone();
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < px.Length; i++) px[i] = Store(colors[i]); }
         public void Apply() { }
         // nothing is rendered, so there is nothing to read back: the pixels stay as they are
