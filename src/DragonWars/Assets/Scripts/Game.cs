@@ -271,13 +271,16 @@ namespace DragonWars {
             if (Input.GetKeyDown(KeyCode.C)) sheetOpen = !sheetOpen;
             else if (sheetOpen && Input.GetKeyDown(KeyCode.Tab)) sheetOpen = false;
             if (Input.GetKeyDown(KeyCode.P)) placesOpen = !placesOpen;
-            if (sheetOpen || walkDirs.Count > 0 || Moving()) return;
-            if (Input.GetKey(KeyCode.W) || Input.GetKey(KeyCode.UpArrow)) Step(dir);
-            else if (Input.GetKey(KeyCode.S) || Input.GetKey(KeyCode.DownArrow)) Step((dir + 2) & 3);
-            else if (Input.GetKey(KeyCode.Q)) Step((dir + 3) & 3);
-            else if (Input.GetKey(KeyCode.E)) Step((dir + 1) & 3);
-            else if (Input.GetKey(KeyCode.A) || Input.GetKey(KeyCode.LeftArrow)) Turn((dir + 3) & 3);
-            else if (Input.GetKey(KeyCode.D) || Input.GetKey(KeyCode.RightArrow)) Turn((dir + 1) & 3);
+            if (sheetOpen || walkDirs.Count > 0) return;
+            // a press counts at once; a key held down repeats once the last move has settled
+            bool settled = !Moving();
+            Func<KeyCode, KeyCode, bool> pressed = (a, b) => Input.GetKeyDown(a) || Input.GetKeyDown(b) || settled && (Input.GetKey(a) || Input.GetKey(b));
+            if (pressed(KeyCode.W, KeyCode.UpArrow)) Step(dir);
+            else if (pressed(KeyCode.S, KeyCode.DownArrow)) Step((dir + 2) & 3);
+            else if (pressed(KeyCode.Q, KeyCode.Q)) Step((dir + 3) & 3);
+            else if (pressed(KeyCode.E, KeyCode.E)) Step((dir + 1) & 3);
+            else if (pressed(KeyCode.A, KeyCode.LeftArrow)) Turn((dir + 3) & 3);
+            else if (pressed(KeyCode.D, KeyCode.RightArrow)) Turn((dir + 1) & 3);
         }
 
         // The screens are laid out on a 1280x720 stage, scaled to the window.
