@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 
@@ -11,6 +12,7 @@ namespace DragonWars.Tests
         public static readonly string Resources = Environment.GetEnvironmentVariable("DW_RESOURCES") ?? Find(Path.Combine("src", "Assets", "Resources"));
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "dw-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         public string Out = "", Err = "";
+        public readonly Dictionary<string, string> Env = new Dictionary<string, string>();   // more settings for the player
 
         public PlayerRun() { Directory.CreateDirectory(Dir); }
 
@@ -22,6 +24,7 @@ namespace DragonWars.Tests
             foreach (var a in args) psi.ArgumentList.Add(a);
             psi.Environment["DW_RESOURCES"] = Resources;
             psi.Environment["DW_PERSISTENT"] = Path.Combine(Dir, "persistent");
+            foreach (var e in Env) psi.Environment[e.Key] = e.Value;
             using (var p = Process.Start(psi))
             {
                 var err = p.StandardError.ReadToEndAsync();
