@@ -237,7 +237,7 @@ namespace DragonWars {
             BeatsGuard();
             switch (state) {
                 case State.Title:
-                    if (Input.anyKeyDown && !Input.GetKeyDown(KeyCode.Escape)) state = State.Explore;
+                    if (Input.anyKeyDown && !Input.GetKeyDown(KeyCode.Escape) && !Input.GetMouseButtonDown(0)) state = State.Explore;
                     break;
                 case State.Explore:
                     ExploreKeys();
@@ -315,7 +315,7 @@ namespace DragonWars {
             int cut = Intro.IndexOf('\n');
             GUI.Label(new Rect(140, 50, 1000, 80), Intro.Substring(0, cut), new GUIStyle(title) { fontSize = 56 });
             GUI.Label(new Rect(220, 150, 840, 380), Intro.Substring(cut).Trim(), new GUIStyle(body) { fontSize = 20, alignment = TextAnchor.UpperCenter });
-            if (GUI.Button(new Rect(490, 560, 300, 52), "Begin  (any key)", button)) state = State.Explore;
+            if (!slotsOpen && GUI.Button(new Rect(490, 560, 300, 52), "Begin  (any key)", button)) state = State.Explore;
             if (HasSaves && GUI.Button(new Rect(490, 624, 300, 52), "Load game", button)) OpenSlots(false);
         }
 
