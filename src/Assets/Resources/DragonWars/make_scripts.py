@@ -90,74 +90,38 @@ LIB = {
          PAY],
 }
 
-# ---- the maps. Art: a character a cell, north row first; '#' solid ground, '~' solid water, ' ' open, a letter an
-# event (EVENTS). Walls stand between open and solid cells and round the rim; EDGES overrides the north ('N') or
-# west ('W') side of a cell: 0 open, 1 wall, 2 door, 3 soft stone, 5 illusory wall.
-ART = {
-70: """
-######################
-######D###############
-####           #######
-####           #######
-####           #######
-####     ~~~~  #######
-#        ~~~~  #######
-#        ~~~~        #
-#                    #
-#     S              #
-#                    #
-#                 ####
-#                 ####
-######  ####      ####
-######  ####      ####
-######  ####      ####
-######            ####
-######        B      #
-###### #######       #
-###### #######   #####
-###### #######   #####
-############### ######""",
-71: """
-####################
-#############    P##
-#############     ##
-###############G####
-##########      ####
-########## #########
-###        #########
-### ###### #########
-### ###F   S  ######
-##  ###       ### ##
-# H              W #
-#######       ## ###
-#######      B## ###
-########## ##### ###
-##########       ###
-########## #########
-####  A    #########
-########## #########
-########## #########
-##########D#########""",
-86: """
-################
-###L############
-### ############
-### ######   V##
-### ####      ##
-### ####      ##
-### ######    ##
-##     #### ####
-##           ###
-##     ## ######
-##     ## ######
-#### #### ###  #
-##     ##     T#
-##   M   ####  #
-##       #######
-################"""}
+# ---- the maps: W x H cells of solid ground, rectangles (x0, y0, x1, y1, c) painted over them in turn, then the events'
+# letters (EVENTS). c: '#' solid ground, '~' solid water, ' ' open. Walls stand between open and solid cells and round
+# the rim; EDGES overrides the north ('N') or west ('W') side of a cell: 0 open, 1 wall, 2 door, 3 soft stone,
+# 5 illusory wall. The game walks off a map only through an open north or west side of the rim.
+O = " "
+LAYOUT = {
+70: (24, 32, [(1, 1, 22, 30, O), (6, 0, 6, 0, O),                                   # open country, the road out north
+              (1, 1, 4, 5, "#"), (15, 1, 22, 7, "#"), (1, 12, 4, 20, "#"), (18, 11, 22, 16, "#"), (8, 13, 10, 15, "#"),
+              (9, 4, 12, 6, "~"), (1, 28, 12, 30, "~")],                             # hills, a lake, the sea
+     {"D": (13, 27), "S": (6, 9), "B": (17, 22)}),
+71: (28, 36, [(3, 8, 24, 28, O)] + [(x, y, x + 5, y + 4, "#") for x in (5, 17) for y in (10, 21)]   # streets, 4 blocks
+             + [(8, 2, 16, 4, O), (11, 5, 11, 7, O),                                # the court behind the north arch
+                (21, 29, 26, 33, O), (8, 29, 8, 31, O), (4, 31, 7, 31, O)],         # the gate yard; a blind alley
+     {"P": (16, 2), "G": (11, 5), "W": (25, 12), "S": (11, 15), "F": (16, 15), "B": (16, 20), "H": (2, 24),
+      "A": (4, 31), "D": (26, 34)}),
+86: (16, 16, [(3, 1, 3, 6, O), (2, 7, 6, 10, O), (7, 8, 12, 8, O), (10, 3, 13, 6, O), (11, 7, 11, 7, O), (8, 4, 9, 5, O),
+              (9, 9, 9, 12, O), (9, 12, 12, 12, O), (13, 11, 14, 13, O), (4, 11, 4, 11, O), (2, 12, 6, 14, O),
+              (7, 13, 8, 14, O)],
+     {"L": (3, 1), "V": (13, 3), "M": (5, 13), "T": (14, 12)})}
 FLOORS = {70: {" ": 1, "#": 5, "~": 0}, 71: {" ": 0, "#": 3}, 86: {" ": 0, "#": 4}}    # byte 1 = floor << 4
-EDGES = {71: {(15, 3, "N"): 1, (2, 10, "N"): 2, (17, 10, "N"): 2},
+EDGES = {70: {(6, 0, "N"): 0}, 71: {(11, 5, "N"): 1, (3, 24, "W"): 2, (25, 12, "W"): 2},
          86: {(13, 12, "W"): 1, (7, 13, "W"): 3, (7, 14, "W"): 1, (10, 5, "W"): 5, (10, 4, "W"): 1}}
+
+def art(w, h, rects, marks):        # the rows of characters, north row first
+    g = [["#"] * w for _ in range(h)]
+    for x0, y0, x1, y1, c in rects:
+        for y in range(y0, y1 + 1): g[y][x0:x1 + 1] = c * (x1 - x0 + 1)
+    for c, (x, y) in marks.items(): g[y][x] = c
+    return ["".join(r) for r in g]
+ART = {m: art(*LAYOUT[m]) for m in LAYOUT}
+H = {m: len(ART[m]) for m in ART}
+
 STRINGS = {
 70: ["A band of bandits rises out of the ditch, asking a toll in silver or in blood.",
      "Snakes, woken in the long grass, come at you in a knot.",
@@ -180,16 +144,15 @@ def password(word, wrong):          # the typed line, upper-cased, must be the w
     return [LINE, [[LDAR, 0xC6 + k, ANDI, 0xDF, CMPI, ord(c) | 0x80, JNZ, at(wrong)] for k, c in enumerate(word)],
             LDAR, 0xC6 + len(word), CMPI, 0x8D, JNZ, at(wrong)]
 
-H = {m: len(ART[m].strip("\n").split("\n")) for m in ART}
 DOORS = {  # map, event: the map it leads to, x, y there (as in the art), the facing there, the question
-    (71, 4): (70, 6, 2, 2, "Leave Purgatory by the south gate"),
-    (70, 1): (71, 10, 18, 0, "Enter Purgatory by the south gate"),
-    (86, 1): (70, 15, 20, 0, "Leave the mine by the ladder")}
-EDGE_OUT = (70, 86, 3, 2, 2, "Follow the old road south to the mine")   # walking off the wilds
+    (71, 4): (70, 13, 26, 0, "Leave Purgatory by the south gate"),
+    (70, 1): (71, 26, 33, 0, "Enter Purgatory by the south gate"),
+    (86, 1): (70, 6, 1, 2, "Leave the mine by the ladder")}
+EDGE_OUT = (70, 86, 3, 2, 2, "Follow the old road north to the mine")   # walking off the wilds' north rim
 WARES = [("Short Sword", 1, 6, 0, 25), ("Jerkin", 2, 0, 2, 30), ("Small Shield", 2, 0, 1, 15)]   # type, weight, AC, $
 
 EVENTS = {  # art letter: (event number, code); None: a door from DOORS
-70: {"S": (2, page("A sign leans at the crossroads: \"PURGATORY, NORTH. SUMP HOLLOW MINE, SOUTH.\" Below it, in "
+70: {"S": (2, page("A sign leans at the crossroads: \"PURGATORY, SOUTH. SUMP HOLLOW MINE, NORTH.\" Below it, in "
                    "another hand: 'Neither, if you can help it.'")),
      "B": (3, fight(3, "Bandits step out of the bracken with knives and grins. \"Toll road,\" says the tallest. "
                        "The toll is everything.", "\nThese bandits will collect no more tolls.")),
@@ -202,7 +165,7 @@ EVENTS = {  # art letter: (event number, code); None: a door from DOORS
                     "thinks to ask for it.\" He laughs until he coughs."), END,
                "no2", page("\"Nor would I,\" he sighs. \"Nor would I.\""), END]),
      "G": (3, [page("A guard lounges against a barred arch, picking his teeth with a dagger. \"Word?\" he says."),
-               password("MERCY", "no3"), open_wall(H[71], 15, 3, "N"), CLEAREV,
+               password("MERCY", "no3"), open_wall(H[71], 11, 5, "N"), CLEAREV,
                page("He lifts the bar without looking at you. \"Mind the smell.\" Then he wanders off to be bored "
                     "somewhere else."), END,
                "no3", page("\"Wrong,\" he says, and goes back to his teeth."), END]),
@@ -240,7 +203,7 @@ PARAGRAPHS = {
    "Seal this place, traveller, or follow them down. But do not linger where they passed."}
 
 def cells(m):
-    g = ART[m].strip("\n").split("\n")
+    g = ART[m]
     w, h = len(g[0]), len(g)
     solid = lambda x, y: x < 0 or y < 0 or g[y][x] in "#~"
     out = []
