@@ -27,16 +27,15 @@ namespace DragonWars.Tests
         public void SavingToASlotAndLoadingItPutsThePartyBackAndSoDoTheQuickKeys()
         {
             var run = new PlayerRun().Play("wait 1;key Return;hold W 0.7;key Escape;click Save game;click Slot 1;screen;click Close;"
-                + "click Resume;hold W 0.7;key F6;wait 0.3;screen;key Escape;click Load game;click Slot 2;screen;click Slot 1;wait 0.5;screen;"
+                + "click Resume;hold W 0.7;key F6;wait 0.3;screen;key Escape;click Load game;click Slot 1;wait 0.5;screen;"
                 + "key F9;wait 0.5;screen;quit");
             var at = Places(run);
-            Assert.True(at.Length == 5, run.Out);
+            Assert.True(at.Length == 4, run.Out);
             Assert.Contains("Saved to slot 1.", run.Out);
             Assert.True(File.Exists(Path.Combine(run.Dir, "persistent", "save1.json")));
             Assert.NotEqual(at[0], at[1]);
-            Assert.Contains("That slot is empty.", run.Out);
-            Assert.Equal(at[0], at[3]);
-            Assert.Equal(at[1], at[4]);
+            Assert.Equal(at[0], at[2]);
+            Assert.Equal(at[1], at[3]);
             Assert.DoesNotContain("Exception", run.Err);
         }
 

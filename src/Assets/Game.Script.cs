@@ -143,7 +143,7 @@ public partial class Game {
 			bool canSave = slotsSave && state == State.Explore;
 			for (int s = slotsSave ? 1 : 0; s < 4; s++) {
 				int row = slotsSave ? s - 1 : s;
-				GUI.enabled = !slotsSave || canSave;
+				GUI.enabled = slotsSave ? canSave : slotInfo[s] != null;
 				if (GUI.Button(new Rect(r.x + 40, r.y + 80 + row * 88, r.width - 80, 76), SlotLabel(s), button)) {
 					if (slotsSave) {
 						slotNote = WriteSave(s) ? "Saved to slot " + s + "." : "Could not save.";

@@ -8,10 +8,12 @@ namespace UnityEngine
     public static class GUILayout
     {
         const float Gap = 4f;
-        class Frame { public Rect r; public bool row, group; public float at, across; }
+        class Frame { public Rect r; public bool row, group; public float at, across; public int id; }
         static readonly Stack<Frame> frames = new Stack<Frame>();
+        static readonly Dictionary<int, float> contentHeight = new Dictionary<int, float>();
+        static int scrollViews;
 
-        internal static void Reset() { frames.Clear(); frames.Push(new Frame { r = new Rect(0, 0, Screen.width, Screen.height) }); }
+        internal static void Reset() { frames.Clear(); scrollViews = 0; frames.Push(new Frame { r = new Rect(0, 0, Screen.width, Screen.height) }); }
 
         // The next rect of the innermost frame: rows run left to right, columns top to bottom and stretch across.
         static Rect Next(float w, float h)
@@ -77,11 +79,15 @@ namespace UnityEngine
             Frame f = frames.Peek();
             float h = f.r.height - f.at;
             foreach (GUILayoutOption o in options) if (o.height >= 0f) h = o.height;
+            // as in Unity, past the layout pass the position stays within the content it laid out
+            int id = scrollViews++;
+            if (Event.current.type != EventType.Layout && contentHeight.TryGetValue(id, out float content)) scrollPosition.y = Mathf.Clamp(scrollPosition.y, 0f, Mathf.Max(0f, content - h));
             Push(Next(f.r.width, h), false, true);
             frames.Peek().r.position = -scrollPosition;
+            frames.Peek().id = id;
             return scrollPosition;
         }
 
-        public static void EndScrollView() => Pop();
+        public static void EndScrollView() { Frame f = Pop(); contentHeight[f.id] = f.at - Gap; }
     }
 }
