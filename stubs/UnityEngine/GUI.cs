@@ -90,8 +90,8 @@ namespace UnityEngine
         }
 
         public static void Label(Rect r, string text) => Note(r, text, false);
-        public static void Label(Rect r, string text, GUIStyle style) => Note(r, text, false);
-        public static void Label(Rect r, GUIContent content, GUIStyle style) => Note(r, content.text, false);
+        public static void Label(Rect r, string text, GUIStyle style) => Note(r, style.Plain(new GUIContent(text)), false);
+        public static void Label(Rect r, GUIContent content, GUIStyle style) => Note(r, style.Plain(content), false);
         public static void Box(Rect r, GUIContent content) => Note(r, content.text, false);
         public static bool Button(Rect r, string text, GUIStyle style) => Press(r, text);
         public static bool Button(Rect r, GUIContent content, GUIStyle style) => Press(r, content.text);

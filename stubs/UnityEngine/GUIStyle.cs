@@ -48,7 +48,7 @@ namespace UnityEngine
 
         // A glyph is 0.55 em wide, a line 1.25 em high; size 0 is the default 13.
         float Em => fontSize > 0 ? fontSize : 13;
-        string Plain(GUIContent c) => richText ? Regex.Replace(c.text ?? "", "</?(b|i|size|color)(=[^>]*)?>", "") : c.text ?? "";
+        internal string Plain(GUIContent c) => richText ? Regex.Replace(c.text ?? "", "</?(b|i|size|color)(=[^>]*)?>", "") : c.text ?? "";
 
         public Vector2 CalcSize(GUIContent c)
         {
