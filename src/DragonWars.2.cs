@@ -77,7 +77,7 @@ public partial class Game : MonoBehaviour {
         return sh.Title.Length == 0 && text.Length > 0 && text.Length <= 48 && text.IndexOf('\n') < 0;
     }
     void ScriptKeys() {
-        if (Time.frameCount == scriptFrame) return;    // the key that walked in answers nothing
+        if (Time.frameCount == scriptFrame) { if (Event.current.type == EventType.KeyDown) Event.current.Use(); return; }    // the key that walked in answers nothing, nor types
         Event e = Event.current;
         int pending = sh.Pending;
         bool anyPress = e.type == EventType.MouseDown || e.type == EventType.KeyDown && (e.keyCode != KeyCode.None || e.character != 0);
