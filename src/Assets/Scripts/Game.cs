@@ -23,7 +23,6 @@ namespace DragonWars
         // Puts the party on map file.maps[index] at (x, y); -1, -1 is the open cell nearest the middle.
         void LoadMap(int index, int x, int y)
         {
-            if (map != null) exploredByMap[map.id] = explored;
             mapIndex = index;
             map = file.maps[index];
             if (!exploredByMap.TryGetValue(map.id, out explored)) explored = new bool[map.width, map.height];

@@ -241,7 +241,7 @@ namespace DragonWars {
                     break;
                 case State.Explore:
                     ExploreKeys();
-                    InteractTick();
+                    if (!page) InteractTick();
                     BeatsTick();
                     OmenTick();
                     Glide();
@@ -298,7 +298,7 @@ namespace DragonWars {
             if (state == State.Title) DrawTitle();
             else if (!tourHideHud) {
                 DrawHud();
-                if (state == State.Explore) DrawInteractSpots();
+                if (state == State.Explore && !helpOpen && !journalOpen && !chartOpen && !beatOpen) DrawInteractSpots();
                 if (state == State.Script && !ScriptWindowHidden()) DrawScript();
                 else if (state == State.Combat) DrawCombat();
                 else if (state == State.Defeat) DrawDefeat();
