@@ -46,6 +46,7 @@ namespace DragonWars
         private IEnumerator ShipTour(string logPath)
         {
             int start = Array.FindIndex(file.maps, m => m.id == 73);
+            if (start < 0) yield break;
             state = State.Explore;
             SetPaused(false);
             sheetOpen = false;

@@ -95,7 +95,7 @@ namespace DragonWars
             foes.Clear();
             ClearActors();
             state = State.Explore;
-            LoadMap(mapIndex + 5, -1, -1);
+            if (mapIndex + 5 < file.maps.Length) LoadMap(mapIndex + 5, -1, -1);
             yield return new WaitForSeconds(1f);
             yield return Shot("06_other_map");
             LoadMap(0, 13, 26);
@@ -275,7 +275,7 @@ namespace DragonWars
                 yield return new WaitForSecondsRealtime(0.4f);
                 yield return Shot("15_companions");
                 sheetOpen = true;
-                sheetHero = 4;
+                sheetHero = 3;
                 yield return new WaitForSecondsRealtime(0.3f);
                 yield return Shot("16_sheet_companion");
                 sheetOpen = false;

@@ -134,6 +134,7 @@ public partial class Game : MonoBehaviour {
 
     IEnumerator Tour() {
         const string dir = TourDir;
+        System.IO.Directory.CreateDirectory(dir);
         pendingTransfer = null;
         yield return HealTour(dir + "heal.txt");
         yield return ShopTour(dir + "shop.txt");
@@ -226,6 +227,7 @@ public partial class Game : MonoBehaviour {
     // Foes on the floor at three spots of one map, with the ground under
     // each logged, then every creature the game names against one floor.
     IEnumerator FoeFloorTour(string logPath) {
+        if (!Array.Exists(file.maps, m => m.id == 90)) yield break;
         state = State.Explore;
         SetPaused(false);
         sheetOpen = false;
