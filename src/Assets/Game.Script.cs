@@ -559,6 +559,7 @@ public partial class Game {
 		void ScriptFightOver(bool won) {
 			if (sh == null || sh.Pending != -1) return;
 			sh.FightWon = won;
+			for (int i = 0; i < party.Length; i++) WriteMember(i, party[i]);	// the script reads the party back
 			state = State.Script;
 			sh.Release();
 		}

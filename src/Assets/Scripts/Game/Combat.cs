@@ -279,6 +279,7 @@ namespace DragonWars
                     Sfx.Play("levelup", 0.8f); Vfx.Spawn("Prefabs/Interactive/Level Up/Nova/LevelupNovaYellow", HeroFxPos(i) + Vector3.down * 0.2f, cam, 0.5f);
                 }
             }
+            Scavenge();
             if (Random.value < 0.06f) GiveItem(Items.Dragonstone());
             foes.Clear(); ClearActors();
             state = State.Explore;

@@ -235,6 +235,7 @@ namespace DragonWars {
             JournalInput();
             ChartInput();
             BeatsGuard();
+            CombatTick();
             switch (state) {
                 case State.Title:
                     if (Input.anyKeyDown && !Input.GetKeyDown(KeyCode.Escape) && !Input.GetMouseButtonDown(0)) state = State.Explore;
@@ -250,7 +251,6 @@ namespace DragonWars {
                     ScriptTick();
                     break;
                 case State.Combat:
-                    CombatTick();
                     cam.fieldOfView = combatFov;
                     cam.transform.rotation = Quaternion.Euler(combatPitch, yaw, 0f);
                     break;
