@@ -36,15 +36,17 @@ def asm(items, base=0):
 
 # ---- the opcodes used here (src/dwarfs_win/Vm/DwVm.cs); R is the register file, A:B the accumulator, X the index
 WIDE, NARROW, POPDS, LDX, LDA, LDAR, LDAW, LDAIX, LDAFAR = 0x00, 0x01, 0x03, 0x06, 0x09, 0x0a, 0x0c, 0x0e, 0x0f
-CLR, STA, MOV, SETR, TAX, INC, DECA, SHL = 0x11, 0x12, 0x19, 0x1a, 0x21, 0x23, 0x27, 0x2a
-ADD, ADDI, SUB, SUBI, ANDI, CMPR, CMPI, JC, JZ, JNZ = 0x2f, 0x30, 0x31, 0x32, 0x38, 0x3d, 0x3e, 0x42, 0x44, 0x45
+CLR, STA, FARST, MOV, SETR, TAX, INC, INX, DECA, SHL = 0x11, 0x12, 0x17, 0x19, 0x1a, 0x21, 0x23, 0x25, 0x27, 0x2a
+ADD, ADDI, SUB, SUBI, ANDI, CMPR, CMPI = 0x2f, 0x30, 0x31, 0x32, 0x38, 0x3d, 0x3e
+JNC, JC, JZ, JNZ = 0x41, 0x42, 0x44, 0x45
 SEC, CLC, JMP, CALL, RET, POPA, PUSHA, FAR, FARRET, END = 0x4b, 0x4c, 0x52, 0x53, 0x54, 0x55, 0x56, 0x58, 0x59, 0x5a
 CLEAREV, EACHPC, PCLD, PCST, PCBITOFF = 0x5b, 0x5c, 0x5d, 0x5e, 0x60
 GIVE, TAKE, GETCELL, SETCELL = 0x64, 0x67, 0x6f, 0x70
-CLS, SAYCLS, SAY, SAYDS, NAMEDS, NUM, NUM32, CHAR = 0x76, 0x77, 0x78, 0x79, 0x7f, 0x81, 0x82, 0x83
+CLS, SAYCLS, SAY, SAYDS, NAMEIT, NAMEDS, NUM, NUM32, CHAR = 0x76, 0x77, 0x78, 0x79, 0x7e, 0x7f, 0x81, 0x82, 0x83
 KEY, MENU, YESNO, LINE, TEST, ESC = 0x88, 0x89, 0x8c, 0x8d, 0x99, 0x9b
 say, page = lambda s: [SAY, T(s)], lambda s: [SAYCLS, T(s)]              # page clears the window first
 FIGHT, DOOR, PARA, SHOP, HEAL = [FAR, 3, 0, 0], [FAR, 8, 6, 0], [FAR, 8, 21, 0], [FAR, 10, 0, 0], [FAR, 17, 0, 0]
+LOOT = [FAR, 11, 15, 0]
 
 # ---- library routines, run when the host leaves a far call to the VM. The caller's frame is popped into R[0x70]
 # (a word: where its inline operands start) and R[0x72] (its resource), and pushed back pointing past them.
@@ -65,7 +67,7 @@ LIB = {
         "para", FRAME_IN, WIDE, LDAR, 0x70, ADDI, 2, 0, FRAME_OUT],
     # 10: 0 a shop: the item data resource, 0, n, then n wares of 4 bytes (item number, price word, 0)
     10: [FRAME_IN, ARG(2), STA, 0x73, ARG(0), PUSHA, POPDS,
-         page("Who will buy?"), MENU, 0, 0, 1, at("list"), ESC, at("out"), 0xff,
+         say("\n\nWho will buy?"), MENU, 0, 0, 1, at("list"), ESC, at("out"), 0xff,
          "list", CLS, say("The party has "), MOV, 6, 0x7e, CLR, 6, WIDE, PCLD, 85, STA, 0x78, PCLD, 87, STA, 0x7a,
          NARROW, MOV, 0x7e, 6, NUM32, 0x78, say(" gold. For sale:\n"), CLR, 0x74,
          "ware", LDAR, 0x74, ADDI, 0x41, CHAR, say(") "), CALL, at("rec"), ADDI, 11, 0, NAMEDS, say(" -- $"),
@@ -80,6 +82,23 @@ LIB = {
          "price", NARROW, LDAR, 0x74, SHL, SHL, ADDI, 4, TAX, WIDE, LDAFAR, 0x70, RET,      # A = price of ware R74
          "rec", NARROW, LDAR, 0x74, SHL, SHL, ADDI, 3, TAX, LDAFAR, 0x70, SHL, STA, 0x7c, CLR, 0x7d,  # A = its record
          WIDE, LDAW, 6, 0, ADD, 0x7c, STA, 0x7c, LDX, 0, LDAIX, 0x7c, RET, PAY],
+    # 11: 15 loot: gold (word), the item data resource, 0, then item numbers each with 0 (1 once taken), 0xff.
+    # Member 0 gets the gold (once), the first member with room each item; carry: something was left
+    11: [pad(15), FRAME_IN, ARG(2), PUSHA, POPDS, CLR, 0x78, WIDE, ARG(0), TEST, JZ, at("items"), STA, 0x76,
+         say("\nThere are "), NUM, say(" gold pieces inside."), LDA, 0, 0, FARST, 0x70,
+         CLR, 6, PCLD, 85, ADD, 0x76, PCST, 85, JNC, at("items"), PCLD, 87, ADDI, 1, 0, PCST, 87,
+         "items", NARROW, SETR, 0x74, 4,
+         "item", LDAR, 0x74, TAX, LDAFAR, 0x70, CMPI, 0xff, JZ, at("done"), INX, LDAFAR, 0x70, TEST, JNZ, at("next"),
+         LDAR, 0x74, TAX, LDAFAR, 0x70, SHL, STA, 0x7c, CLR, 0x7d, WIDE, LDAW, 6, 0, ADD, 0x7c, STA, 0x7c,
+         LDX, 0, LDAIX, 0x7c, STA, 0x7a, NARROW, CLR, 6,                                   # R7a: the item's record
+         "who", LDAR, 6, CMPR, 0x1f, JC, at("room"), WIDE, LDAR, 0x7a, TEST, GIVE, NARROW, JZ, at("got"), INC, 6,
+         JMP, at("who"),
+         "room", say("\nNo one has room for the "), WIDE, LDAR, 0x7a, ADDI, 11, 0, NAMEDS, NARROW, say("."), INC, 0x78,
+         JMP, at("next"),
+         "got", say("\nYou find: "), NAMEIT, say("."), LDAR, 0x74, TAX, INX, LDA, 1, FARST, 0x70,
+         "next", INC, 0x74, INC, 0x74, JMP, at("item"),
+         "done", LDAR, 0x74, WIDE, ADD, 0x70, ADDI, 1, 0, STA, 0x7c, NARROW, LDAR, 0x78, CMPI, 1, WIDE, LDAR, 0x7c,
+         FRAME_OUT],
     # 17: 0 a healer: the offset where the caller goes on (word), the price (word)
     17: [FRAME_IN, WIDE, ARG(2), STA, 0x76, say("\nThe price is "), NUM, NARROW,
          say(" gold for the whole party. Agreed?"), YESNO, JNZ, at("no"), CALL, at("pay"), JC, at("broke"),
@@ -104,7 +123,7 @@ LAYOUT = {
              + [(8, 2, 16, 4, O), (11, 5, 11, 7, O),                                # the court behind the north arch
                 (21, 29, 26, 33, O), (8, 29, 8, 31, O), (4, 31, 7, 31, O)],         # the gate yard; a blind alley
      {"P": (16, 2), "G": (11, 5), "W": (25, 12), "S": (11, 15), "F": (16, 15), "B": (16, 20), "H": (2, 24),
-      "A": (4, 31), "D": (26, 34)}),
+      "A": (4, 31), "D": (26, 34), "C": (3, 8)}),
 86: (16, 16, [(3, 1, 3, 6, O), (2, 7, 6, 10, O), (7, 8, 12, 8, O), (10, 3, 13, 6, O), (11, 7, 11, 7, O), (8, 4, 9, 5, O),
               (9, 9, 9, 12, O), (9, 12, 12, 12, O), (13, 11, 14, 13, O), (4, 11, 4, 11, O), (2, 12, 6, 14, O),
               (7, 13, 8, 14, O)],
@@ -150,6 +169,7 @@ DOORS = {  # map, event: the map it leads to, x, y there (as in the art), the fa
     (86, 1): (70, 6, 1, 2, "Leave the mine by the ladder")}
 EDGE_OUT = (70, 86, 3, 2, 2, "Follow the old road north to the mine")   # walking off the wilds' north rim
 WARES = [("Short Sword", 1, 6, 0, 25), ("Jerkin", 2, 0, 2, 30), ("Small Shield", 2, 0, 1, 15)]   # type, weight, AC, $
+ITEMS = WARES + [("Lesser Heal", 0, 0, 0, 0, 0x83)]      # then the chest's scroll (record byte 6 0x83: a scroll)
 
 EVENTS = {  # art letter: (event number, code); None: a door from DOORS
 70: {"S": (2, page("A sign leans at the crossroads: \"PURGATORY, SOUTH. SUMP HOLLOW MINE, NORTH.\" Below it, in "
@@ -158,7 +178,8 @@ EVENTS = {  # art letter: (event number, code); None: a door from DOORS
                        "The toll is everything.", "\nThese bandits will collect no more tolls.")),
      "D": (1, None)},
 71: {"S": (1, page("A sign is nailed above the square: \"WELCOME TO PURGATORY. MIND YOUR PURSE.\" Someone has "
-                   "scratched underneath: 'What purse?'")),
+                   "scratched underneath: 'What purse?'\nBelow it hangs a longer notice under the magistrates' seal.\n"
+                   "Read paragraph 3.")),
      "B": (2, [page("A beggar in the rags of a magistrate's robe plucks at your sleeve. \"A secret, friends, for "
                     "nothing at all. Will you hear it?\""), YESNO, JNZ, at("no2"),
                page("\"The watchman at the north arch opens for one word: MERCY,\" he whispers. \"Nobody here ever "
@@ -185,7 +206,10 @@ EVENTS = {  # art letter: (event number, code); None: a door from DOORS
                 "c21", page("She spits into the fire and goes back to her smoke."), END]),
      "W": (23, [page("A one-eyed smith looks up from his anvil. \"Blades and leather. No credit, no haggling, no "
                      "refunds.\""), SHOP, 31, 0, len(WARES),
-                [[i, p & 255, p >> 8, 0] for i, (_, _, _, _, p) in enumerate(WARES)], END])},
+                [[i, p & 255, p >> 8, 0] for i, (_, _, _, _, p) in enumerate(WARES)], END]),
+     "C": (8, [page("Wedged into the corner where the two streets meet is an iron-bound chest, its lid swollen shut "
+                    "with rain. Everybody in Purgatory walks past it. You heave, and the lid gives."),
+               LOOT, 12, 0, 31, 0, len(WARES), 0, 0xFF, JC, at("left8"), CLEAREV, "left8", END])},
 86: {"L": (1, None),
      "V": (2, [page("Above a rusted lever, an inscription: \"PULL, IF YOU MUST.\" You heave on it, and somewhere to "
                     "the south-east stone grinds against stone."), open_wall(H[86], 13, 12, "W"), CLEAREV, END]),
@@ -200,7 +224,12 @@ PARAGRAPHS = {
    "you are still alive, which is more than most of us managed. Go south. Do not come back for anyone.",
 2: "Here the miners broke into something they should have left alone. They dug for silver and found a door; they "
    "opened the door and found a stair; they went down the stair. Something came back up it wearing their faces. "
-   "Seal this place, traveller, or follow them down. But do not linger where they passed."}
+   "Seal this place, traveller, or follow them down. But do not linger where they passed.",
+3: "BY ORDER OF THE MAGISTRATES. Those held in Purgatory are reminded that this is a place of waiting, not of living. "
+   "Bread will be given out when the courts of Dilmun so decide. Arms may be bought from licensed smiths only. "
+   "Gathering in the streets after dark is forbidden, as is gathering before dark. The south gate is closed to all "
+   "who have not been pardoned. No pardons have been issued. Any prisoner found beyond the walls will be presumed "
+   "dead, and treated accordingly."}
 
 def cells(m):
     g = ART[m]
@@ -233,10 +262,10 @@ for m in (70, 71, 86):
     table += struct.pack("<BBBHHH", m - 70, w, h, 0, len(grid), slots)
     mapfile.append({"id": m, "width": w, "height": h, "flags": 0, "cells": grid, "strings": STRINGS[m]})
 for k, c in LIB.items(): res[k] = asm(c)
-rec = lambda n, t, wt, ac: (bytes([0, t, wt, ac] + [0] * 7)                       # 23 bytes, the name from 11 on
+rec = lambda n, t, wt, ac, fx=0: (bytes([0, t, wt, ac, 0, 0, fx] + [0] * 4)      # 23 bytes, the name from 11 on
        + (bytes(ord(c) | 0x80 for c in n[:-1]) + n[-1].encode()).ljust(12, b"\0"))
-tbl = [10 + 2 * len(WARES) + 23 * i for i in range(len(WARES))] + [0]                 # item table of map 71's data
-res[31] = struct.pack("<6xH%dH" % len(tbl), 8, *tbl) + b"".join(rec(*w[:4]) for w in WARES)
+tbl = [10 + 2 * len(ITEMS) + 23 * i for i in range(len(ITEMS))] + [0]                 # item table of map 71's data
+res[31] = struct.pack("<6xH%dH" % len(tbl), 8, *tbl) + b"".join(rec(*w[:4], *w[5:]) for w in ITEMS)
 blob = b"DWSC" + struct.pack("<HH", 1, len(res)) + CHARS + struct.pack("<H", len(ART)) + table
 blob += b"".join(struct.pack("<HI", k, len(v)) + v for k, v in sorted(res.items()))
 open(os.path.join(here, "scripts.bytes"), "wb").write(blob)
