@@ -358,7 +358,7 @@ namespace DragonWars
 
         // The crowd's names for the same folk: residents and citizens are the
         // everywhere folk, shop and inn keepers trade, soldiers guard; nobles are
-        // their own, in the everywhere folk's clothes for now.
+        // their own kind, dressed as the everywhere folk.
         public enum Role { Peasant, Merchant, Guard, Priest, Thief, Spirit, Noble,
             Resident = Peasant, Citizen = Peasant, Shopkeeper = Merchant, Innkeeper = Merchant, Soldier = Guard }
 
