@@ -15,9 +15,7 @@ namespace DragonWars.Tests
             int[] dx = { 0, 1, 0, -1 }, dy = { -1, 0, 1, 0 };
             int d = Enumerable.Range(0, 4).First(s => ((s == 0 ? map.cells[k * 3] >> 4 : s == 3 ? map.cells[k * 3]
                 : s == 2 ? map.cells[(k + w) * 3] >> 4 : map.cells[(k + 1) * 3]) & 3) == 0);
-            var run = new PlayerRun();
-            Directory.CreateDirectory(Path.Combine(run.Dir, "persistent"));
-            File.WriteAllText(Path.Combine(run.Dir, "persistent", "quicksave.json"), $"{{\"map\":71,\"gx\":{k % w + dx[d]},"
+            var run = new PlayerRun().With("quicksave.json", $"{{\"map\":71,\"gx\":{k % w + dx[d]},"
                 + $"\"gy\":{k / w + dy[d]},\"dir\":{(d + 2) & 3},\"steps\":1,\"gold\":5,\"version\":2,\"heroes\":[{{\"name\":\"Ana\","
                 + "\"str\":14,\"dex\":12,\"intel\":10,\"spr\":10,\"health\":30,\"stun\":15,\"level\":1,\"items\":[{\"name\":\"Pebble\"}]}]}");
             run.Play("wait 1;key F9;wait 1;key P;wait 0.3;screen;key W;wait 1;screen;key A;wait 1;key Return;wait 0.5;screen;"

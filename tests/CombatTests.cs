@@ -35,9 +35,7 @@ namespace DragonWars.Tests
         {
             for (int tries = 1; ; tries++)
             {
-                var run = new PlayerRun();
-                Directory.CreateDirectory(Path.Combine(run.Dir, "persistent"));
-                File.WriteAllText(Path.Combine(run.Dir, "persistent", "quicksave.json"), $"{{\"version\":2,\"map\":70,\"gx\":{Bandits[0]},"
+                var run = new PlayerRun().With("quicksave.json", $"{{\"version\":2,\"map\":70,\"gx\":{Bandits[0]},"
                     + $"\"gy\":{Bandits[1] + 1},\"dir\":0,\"gold\":10,\"beats\":[\"dilmun\"],\"heroes\":[{heroes}]}}");
                 run.Play("wait 1;key F9;wait 0.5;key W;wait 1.5;screen;" + then + ";quit", args);
                 if (!run.Out.Contains("You slip past unnoticed") || tries == 6) return run;

@@ -13,11 +13,8 @@ namespace DragonWars.Tests
         // (one may come every 4th step from the 8th on).
         internal static PlayerRun WithSave(string name, int map, int x, int y, int dir, PlayerRun run = null)
         {
-            run = run ?? new PlayerRun();
-            Directory.CreateDirectory(Path.Combine(run.Dir, "persistent"));
-            File.WriteAllText(Path.Combine(run.Dir, "persistent", name), $"{{\"map\":{map},\"gx\":{x},\"gy\":{y},\"dir\":{dir},\"steps\":1,"
+            return (run ?? new PlayerRun()).With(name, $"{{\"map\":{map},\"gx\":{x},\"gy\":{y},\"dir\":{dir},\"steps\":1,"
                 + "\"heroes\":[{\"name\":\"Aldric\",\"str\":17,\"dex\":14,\"intel\":8,\"spr\":10,\"health\":37,\"stun\":18}]}");
-            return run;
         }
 
         // The HUD's facing, cell and step count on each screen of the run.

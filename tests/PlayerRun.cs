@@ -14,7 +14,14 @@ namespace DragonWars.Tests
         public string Out = "", Err = "";
         public readonly Dictionary<string, string> Env = new Dictionary<string, string>();   // more settings for the player
 
-        public PlayerRun() { Directory.CreateDirectory(Dir); }
+        public PlayerRun() { Directory.CreateDirectory(Path.Combine(Dir, "persistent")); }
+
+        // A file in the run's persistent folder (a save, the PlayerPrefs), there when the game starts.
+        public PlayerRun With(string name, string text)
+        {
+            File.WriteAllText(Path.Combine(Dir, "persistent", name), text);
+            return this;
+        }
 
         public PlayerRun Play(string commands, params string[] args)
         {

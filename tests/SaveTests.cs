@@ -15,14 +15,6 @@ namespace DragonWars.Tests
             return all;
         }
 
-        static PlayerRun WithFile(string name, string text)
-        {
-            var run = new PlayerRun();
-            Directory.CreateDirectory(Path.Combine(run.Dir, "persistent"));
-            File.WriteAllText(Path.Combine(run.Dir, "persistent", name), text);
-            return run;
-        }
-
         [Fact]
         public void SavingToASlotAndLoadingItPutsThePartyBackAndSoDoTheQuickKeys()
         {
@@ -42,8 +34,8 @@ namespace DragonWars.Tests
         [Fact]
         public void ASaveThatCannotBeReadIsShownEmptyOrRefused()
         {
-            var run = WithFile("save1.json", "not json {");
-            File.WriteAllText(Path.Combine(run.Dir, "persistent", "save2.json"), "{\"map\":999,\"heroes\":[{\"name\":\"X\"}]}");
+            var run = new PlayerRun().With("save1.json", "not json {");
+            run.With("save2.json", "{\"map\":999,\"heroes\":[{\"name\":\"X\"}]}");
             run.Play("wait 1;click Load game;click Slot 2;wait 0.3;screen;quit");
             Assert.Contains("Could not read save 1", run.Err);
             Assert.Contains("Slot 1\nempty", run.Screen);
@@ -55,7 +47,7 @@ namespace DragonWars.Tests
         public void AVersionOneSaveHasItsSkillIdsRenumbered()
         {
             // Before version 2, skill ids counted from 0: 14 was Swords, 0 Bandage. No version field: version 1.
-            var run = WithFile("save1.json", "{\"map\":70,\"gx\":8,\"gy\":20,\"dir\":1,\"gold\":77,\"beats\":[\"dilmun\"],\"heroes\":[{\"name\":\"Old Hero\","
+            var run = new PlayerRun().With("save1.json", "{\"map\":70,\"gx\":8,\"gy\":20,\"dir\":1,\"gold\":77,\"beats\":[\"dilmun\"],\"heroes\":[{\"name\":\"Old Hero\","
                 + "\"str\":15,\"dex\":12,\"intel\":10,\"spr\":10,\"health\":20,\"level\":2,\"skillIds\":[14,0],\"skillLevels\":[3,2]}]}");
             run.Play("wait 1;click Load game;click Slot 1;wait 0.5;key C;wait 0.3;screen;quit");
             Assert.Contains("Map 70", run.Screen);
@@ -68,11 +60,9 @@ namespace DragonWars.Tests
         [Fact]
         public void TheOptionsAreKeptForTheNextRun()
         {
-            var first = WithFile("playerprefs.txt", "float musicVol=0.25\n")
+            var first = new PlayerRun().With("playerprefs.txt", "float musicVol=0.25\n")
                 .Play("wait 1;key Return;key Escape;click Options;click Lightning;click Share anonymous;click Aldric;type Bob;click Back;quit");
-            var second = new PlayerRun();
-            Directory.CreateDirectory(Path.Combine(second.Dir, "persistent"));
-            File.Copy(Path.Combine(first.Dir, "persistent", "playerprefs.txt"), Path.Combine(second.Dir, "persistent", "playerprefs.txt"));
+            var second = new PlayerRun().With("playerprefs.txt", File.ReadAllText(Path.Combine(first.Dir, "persistent", "playerprefs.txt")));
             second.Play("wait 1;key Return;key Escape;click Options;screen;click Lightning;quit");
             Assert.Contains("Music volume   25%", second.Screen);
             Assert.Contains("AldricBob", second.Screen);

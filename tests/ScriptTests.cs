@@ -71,12 +71,10 @@ namespace DragonWars.Tests
             Grid(id, out int w);
             run ??= new PlayerRun();
             string file = Path.Combine(run.Dir, "persistent", "quicksave.json");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
             var s = File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file)) : JsonNode.Parse("{\"beats\":[\"dilmun\"],\"heroes\":"
                 + "[{\"name\":\"Ana\",\"str\":14,\"dex\":12,\"intel\":10,\"spr\":10,\"health\":30,\"level\":1}]}");
             s["map"] = id; s["gx"] = k % w; s["gy"] = k / w; s["dir"] = dir;
-            File.WriteAllText(file, s.ToJsonString());
-            return run;
+            return run.With("quicksave.json", s.ToJsonString());
         }
 
         // The open cell beside cell k of map id from which a step in direction dir enters it.

@@ -16,14 +16,11 @@ namespace DragonWars.Tests
             int w = m.GetProperty("width").GetInt32(), i = 0;
             var cells = m.GetProperty("cells").EnumerateArray().Select(c => c.GetInt32()).ToArray();
             while (cells[i * 3 + 2] != 23) i++;
-            var run = new PlayerRun();
-            Directory.CreateDirectory(Path.Combine(run.Dir, "persistent"));
-            File.WriteAllText(Path.Combine(run.Dir, "persistent", "quicksave.json"), "{\"map\":71,\"gx\":" + i % w + ",\"gy\":" + i / w
+            return new PlayerRun().With("quicksave.json", "{\"map\":71,\"gx\":" + i % w + ",\"gy\":" + i / w
                 + ",\"gold\":20,\"version\":2,\"heroes\":[{\"name\":\"Aldric\",\"str\":17,\"dex\":14,\"intel\":8,\"spr\":10,\"health\":37,"
                 + "\"stun\":18,\"level\":2,\"charPoints\":12,\"skillIds\":[54],\"skillLevels\":[2],\"items\":[{\"name\":\"Long Sword\","
                 + "\"isWeapon\":true,\"skill\":54,\"dmin\":2,\"dmax\":8,\"strReq\":12}]},{\"name\":\"Mira\",\"str\":11,\"dex\":17,\"intel\":11,"
                 + "\"spr\":10,\"health\":31,\"stun\":15,\"level\":1,\"items\":[" + string.Join(",", Enumerable.Repeat("{\"name\":\"Pebble\"}", 12)) + "]}]}");
-            return run;
         }
 
         [Fact]
