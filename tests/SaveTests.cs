@@ -61,14 +61,17 @@ namespace DragonWars.Tests
         public void TheOptionsAreKeptForTheNextRun()
         {
             var first = new PlayerRun().With("playerprefs.txt", "float musicVol=0.25\n")
-                .Play("wait 1;key Return;key Escape;click Options;click Lightning;click Share anonymous;click Aldric;type Bob;click Back;quit");
+                .Play("wait 1;key Return;key Escape;click Options;click Lightning;click Mute music;click Mute effects;click Share anonymous;click Aldric;type Bob;click Back;quit");
             var second = new PlayerRun().With("playerprefs.txt", File.ReadAllText(Path.Combine(first.Dir, "persistent", "playerprefs.txt")));
-            second.Play("wait 1;key Return;key Escape;click Options;screen;click Lightning;quit");
+            second.Play("wait 1;key Return;key Escape;click Options;screen;click Lightning;click Mute music;click Mute effects;quit");
             Assert.Contains("Music volume   25%", second.Screen);
             Assert.Contains("AldricBob", second.Screen);
             Assert.Contains("usage stats are off", second.Err);
-            // The switch showed the kept "off": clicking it turns the flashes back on.
-            Assert.Contains("int lightning=1", File.ReadAllText(Path.Combine(second.Dir, "persistent", "playerprefs.txt")));
+            // The switches showed what was kept: clicking them turns the flashes back on and the sound back up.
+            string prefs = File.ReadAllText(Path.Combine(second.Dir, "persistent", "playerprefs.txt"));
+            Assert.Contains("int lightning=1", prefs);
+            Assert.Contains("int musicMuted=0", prefs);
+            Assert.Contains("int sfxMuted=0", prefs);
         }
     }
 }

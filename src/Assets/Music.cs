@@ -21,7 +21,11 @@ namespace DragonWars
         private static readonly Dictionary<string, Track> tracks = new Dictionary<string, Track>();
         private static GameObject host;
         private static string current = "";
-        public static bool Muted;
+        public static bool Muted                  // the options' music switch, kept between runs
+        {
+            get { return PlayerPrefs.GetInt("musicMuted", 0) != 0; }
+            set { PlayerPrefs.SetInt("musicMuted", value ? 1 : 0); }
+        }
         public static float Volume;               // mirrors the saved volume pref (0…1)
 
         private static float nextAudit;           // diagnostics: periodic dump under -selftest

@@ -43,7 +43,11 @@ namespace DragonWars
 
 		public static float Volume = PlayerPrefs.GetFloat("sfxVol", 1f);
 		public static float Master = PlayerPrefs.GetFloat("masterVol", 1f);
-		public static bool  Muted;
+		public static bool  Muted        // the options' effects switch, kept between runs
+		{
+			get { return PlayerPrefs.GetInt("sfxMuted", 0) != 0; }
+			set { PlayerPrefs.SetInt("sfxMuted", value ? 1 : 0); }
+		}
 
 		public static void Play(string group, float volume = 1f, float pitch = 1f)
 		{

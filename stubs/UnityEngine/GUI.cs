@@ -28,7 +28,7 @@ namespace UnityEngine
         internal static Vector2 origin;
         static Rect clip;
         static readonly Stack<(Vector2, Rect)> groups = new Stack<(Vector2, Rect)>();
-        static int ids, hot, lastField;
+        static int ids, hot;
         static string nextName, wantFocus;
         static readonly Dictionary<string, int> names = new Dictionary<string, int>();
         static readonly List<int> fields = new List<int>();
@@ -44,7 +44,6 @@ namespace UnityEngine
 
         internal static void End(EventType pass)
         {
-            lastField = fields.Count > 0 ? fields[fields.Count - 1] : 0;
             if (pass == EventType.Repaint && !fields.Contains(GUIUtility.keyboardControl)) GUIUtility.keyboardControl = 0;
             if (pass == EventType.MouseUp) hot = 0;
         }
@@ -98,7 +97,7 @@ namespace UnityEngine
         public static bool Toggle(Rect r, bool value, string text, GUIStyle style) => Press(r, text) ? !value : value;
         public static float HorizontalSlider(Rect r, float value, float leftValue, float rightValue) => Mathf.Clamp(value, Mathf.Min(leftValue, rightValue), Mathf.Max(leftValue, rightValue));
 
-        // Keys go to the focused field; when none is focused, to the last field the previous pass drew.
+        // Keys go to the focused field.
         public static string TextField(Rect r, string text, int maxLength, GUIStyle style)
         {
             int id = Id();
@@ -106,7 +105,7 @@ namespace UnityEngine
             fields.Add(id);
             Event e = Event.current;
             if (e != null && enabled && e.type == EventType.MouseDown && Note(r, null, true).Contains(e.screenMouse)) { GUIUtility.keyboardControl = id; e.Use(); }
-            else if (e != null && enabled && e.type == EventType.KeyDown && (GUIUtility.keyboardControl == id || GUIUtility.keyboardControl == 0 && id == lastField))
+            else if (e != null && enabled && e.type == EventType.KeyDown && GUIUtility.keyboardControl == id)
             {
                 if (e.keyCode == KeyCode.Backspace && text.Length > 0) { text = text.Substring(0, text.Length - 1); e.Use(); }
                 else if (e.character >= ' ' && text.Length < maxLength) { text += e.character; e.Use(); }
