@@ -60,8 +60,8 @@ namespace DragonWars.Tests
         [Fact]
         public void TheOptionsAreKeptForTheNextRun()
         {
-            var first = new PlayerRun().With("playerprefs.txt", "float musicVol=0.25\n")
-                .Play("wait 1;key Return;key Escape;click Options;click Lightning;click Mute music;click Mute effects;click Share anonymous;click Aldric;type Bob;click Back;quit");
+            var first = new PlayerRun()
+                .Play("wait 1;key Return;key Escape;click Options;slide 2 0.25;click Lightning;click Mute music;click Mute effects;click Share anonymous;click Aldric;type Bob;click Back;quit");
             var second = new PlayerRun().With("playerprefs.txt", File.ReadAllText(Path.Combine(first.Dir, "persistent", "playerprefs.txt")));
             second.Play("wait 1;key Return;key Escape;click Options;screen;click Lightning;click Mute music;click Mute effects;quit");
             Assert.Contains("Music volume   25%", second.Screen);

@@ -53,6 +53,14 @@ static class Player
                     events.Add((EventType.MouseUp, KeyCode.None, '\0'));
                     if (!Press(KeyCode.Mouse0)) Console.WriteLine("click: no control took the click on \"" + arg + "\"");
                     break;
+                case "slide":
+                    string[] q = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    if (!GuiHost.Slider(int.Parse(q[0]), float.Parse(q[1], CultureInfo.InvariantCulture), out Vector2 on)) { Console.WriteLine("slide: no slider " + q[0] + " on screen"); Frame(); break; }
+                    GuiHost.Mouse = on;
+                    events.Add((EventType.MouseDown, KeyCode.None, '\0'));
+                    events.Add((EventType.MouseUp, KeyCode.None, '\0'));
+                    if (!Press(KeyCode.Mouse0)) Console.WriteLine("slide: no control took the press on slider " + q[0]);
+                    break;
                 case "type":
                     foreach (char c in arg) { events.Add((EventType.KeyDown, KeyCode.None, c)); typed = c.ToString(); Frame(); }
                     if (arg.Length == 0) Frame();

@@ -33,12 +33,13 @@ namespace UnityEngine
         static readonly Dictionary<string, int> names = new Dictionary<string, int>();
         static readonly List<int> fields = new List<int>();
         internal static readonly List<(string text, Rect rect, bool control)> drawn = new List<(string, Rect, bool)>();
+        internal static readonly List<Rect> sliders = new List<Rect>();
 
         internal static void Begin()
         {
             matrix = Matrix4x4.identity; color = Color.white; enabled = true;
             origin = Vector2.zero; clip = new Rect(0, 0, Screen.width, Screen.height); groups.Clear();
-            ids = 0; nextName = null; names.Clear(); fields.Clear(); drawn.Clear();
+            ids = 0; nextName = null; names.Clear(); fields.Clear(); drawn.Clear(); sliders.Clear();
             GUILayout.Reset();
         }
 
@@ -95,7 +96,23 @@ namespace UnityEngine
         public static bool Button(Rect r, string text, GUIStyle style) => Press(r, text);
         public static bool Button(Rect r, GUIContent content, GUIStyle style) => Press(r, content.text);
         public static bool Toggle(Rect r, bool value, string text, GUIStyle style) => Press(r, text) ? !value : value;
-        public static float HorizontalSlider(Rect r, float value, float leftValue, float rightValue) => Mathf.Clamp(value, Mathf.Min(leftValue, rightValue), Mathf.Max(leftValue, rightValue));
+
+        // A press on the track takes the value under the mouse, a drag while held follows it.
+        public static float HorizontalSlider(Rect r, float value, float leftValue, float rightValue)
+        {
+            int id = Id();
+            Rect s = Note(r, null, true);
+            if (color.a > 0f && s.width > 0f && s.height > 0f) sliders.Add(s);
+            Event e = Event.current;
+            if (e != null && enabled && (e.type == EventType.MouseDown && s.Contains(e.screenMouse) || e.type == EventType.MouseDrag && hot == id))
+            {
+                hot = id;
+                value = leftValue + (rightValue - leftValue) * (e.mousePosition.x - r.x) / r.width;
+                e.Use();
+            }
+            else if (e != null && enabled && e.type == EventType.MouseUp && hot == id) { hot = 0; e.Use(); }
+            return Mathf.Clamp(value, Mathf.Min(leftValue, rightValue), Mathf.Max(leftValue, rightValue));
+        }
 
         // Keys go to the focused field.
         public static string TextField(Rect r, string text, int maxLength, GUIStyle style)

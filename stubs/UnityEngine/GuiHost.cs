@@ -8,6 +8,7 @@ namespace UnityEngine.StandIn
     {
         static EventType pass;
         static List<(string text, Rect rect, bool control)> shown = new List<(string, Rect, bool)>();
+        static List<Rect> sliders = new List<Rect>();
 
         public static void SetScreen(int width, int height) { Screen.width = width; Screen.height = height; }
 
@@ -38,7 +39,7 @@ namespace UnityEngine.StandIn
             bool used = Event.current.type == EventType.Used;
             Event.current = null;
             GUI.End(pass);
-            if (pass == EventType.Repaint) shown = new List<(string, Rect, bool)>(GUI.drawn);
+            if (pass == EventType.Repaint) { shown = new List<(string, Rect, bool)>(GUI.drawn); sliders = new List<Rect>(GUI.sliders); }
             return used;
         }
 
@@ -52,6 +53,16 @@ namespace UnityEngine.StandIn
                     if (d.control == control && d.text.Contains(text, StringComparison.Ordinal)) { at = d.rect.center; return true; }
             at = default;
             return false;
+        }
+
+        // Where to press FRACTION along the N-th slider (1-based) of the last Repaint, halfway down it.
+        public static bool Slider(int n, float fraction, out Vector2 at)
+        {
+            at = default;
+            if (n < 1 || n > sliders.Count) return false;
+            Rect r = sliders[n - 1];
+            at = new Vector2(r.x + fraction * r.width, r.center.y);
+            return true;
         }
     }
 }
