@@ -101,6 +101,38 @@ namespace DragonWars.Tests
             Assert.DoesNotContain("(press any key or click)", run.Screen);
         }
 
+        // One hero carrying items, as a quick save's heroes.
+        static PlayerRun Carrying(string items) => new PlayerRun().With("quicksave.json", "{\"beats\":[\"dilmun\"],\"heroes\":[{\"name\":\"Ana\","
+            + "\"str\":14,\"dex\":12,\"intel\":10,\"spr\":10,\"health\":30,\"level\":1,\"armorIndex\":0,\"items\":[" + items + "]}]}");
+
+        [Fact]
+        public void GearWithALongNameIsStillWornAfterAnEvent()
+        {
+            int sign = Find(71, "MIND YOUR PURSE");
+            int from = Beside(71, sign, out int dir);
+            var run = SavedAt(71, from, dir, Carrying("{\"name\":\"Leather Scraps\",\"isArmor\":true,\"ac\":2}"));
+            run.Play("wait 1;key F9;wait 1;key W;wait 1;key Return;wait 0.5;screen;quit");
+            Assert.Contains("MIND YOUR PURSE", run.Out);
+            Assert.Contains("AC 2  Lv 1", run.Screen);
+            Assert.DoesNotContain("Ana gets", run.Out);
+        }
+
+        [Fact]
+        public void TheRustyKeyOpensItsDoorForGoodAndOnAnotherEventNothingHappens()
+        {
+            int door = Find(71, "its lock red with rust"), sign = Find(71, "MIND YOUR PURSE");
+            Grid(71, out int w);
+            var run = SavedAt(71, door + 1, 3, Carrying("{\"name\":\"Rusty Key\"}"));     // east of the door cell, the door in its west wall
+            run.Play("wait 1;key F9;wait 1;key W;wait 1;key Return;key C;wait 0.3;click Use here;wait 0.5;screen;key Return;"
+                + "key F6;wait 0.3;key F9;wait 1;key W;wait 1;screen;quit");
+            Assert.Contains("The rusty key grinds round in the lock", run.Out);
+            Assert.Contains("cell " + (door % w - 1) + "," + door / w, run.Screen);
+            int from = Beside(71, sign, out int dir);
+            run = SavedAt(71, from, dir, Carrying("{\"name\":\"Rusty Key\"}")).Play("wait 1;key F9;wait 1;key W;wait 1;key Return;key C;wait 0.3;"
+                + "click Use here;wait 0.5;screen;quit");
+            Assert.Contains("Nothing happens.", run.Screen);
+        }
+
         [Fact]
         public void YesAndNoTakeTheirOwnBranch()
         {

@@ -8,8 +8,8 @@ namespace DragonWars.Tests
     public class SheetTests
     {
         // A quick save: Aldric (12 points, a Long Sword) and Mira (a full pack) with 20 gold on the smith's cell of
-        // Purgatory, the cell of map 71 whose event is the smith's (23 in make_scripts.py).
-        static PlayerRun Saved()
+        // Purgatory, the cell of map 71 whose event is the smith's (23 in make_scripts.py); more: Aldric's other items.
+        static PlayerRun Saved(string more = "")
         {
             var maps = JsonDocument.Parse(File.ReadAllText(Path.Combine(PlayerRun.Resources, "DragonWars", "maps.json"))).RootElement;
             var m = maps.GetProperty("maps").EnumerateArray().First(e => e.GetProperty("id").GetInt32() == 71);
@@ -19,7 +19,7 @@ namespace DragonWars.Tests
             return new PlayerRun().With("quicksave.json", "{\"map\":71,\"gx\":" + i % w + ",\"gy\":" + i / w
                 + ",\"gold\":20,\"version\":2,\"heroes\":[{\"name\":\"Aldric\",\"str\":17,\"dex\":14,\"intel\":8,\"spr\":10,\"health\":37,"
                 + "\"stun\":18,\"level\":2,\"charPoints\":12,\"skillIds\":[54],\"skillLevels\":[2],\"items\":[{\"name\":\"Long Sword\","
-                + "\"isWeapon\":true,\"skill\":54,\"dmin\":2,\"dmax\":8,\"strReq\":12}]},{\"name\":\"Mira\",\"str\":11,\"dex\":17,\"intel\":11,"
+                + "\"isWeapon\":true,\"skill\":54,\"dmin\":2,\"dmax\":8,\"strReq\":12}" + more + "]},{\"name\":\"Mira\",\"str\":11,\"dex\":17,\"intel\":11,"
                 + "\"spr\":10,\"health\":31,\"stun\":15,\"level\":1,\"items\":[" + string.Join(",", Enumerable.Repeat("{\"name\":\"Pebble\"}", 12)) + "]}]}");
         }
 
@@ -93,6 +93,32 @@ namespace DragonWars.Tests
             Assert.Contains("You cannot afford that.", run.Out);
             Assert.Contains("Gold 5 ", run.Screen);
             Assert.Contains("Aldric gets Small Shield.", run.Screen);
+        }
+
+        [Fact]
+        public void TheSmithBuysTheItemTheChosenHeroSellsAndEscLeavesAllAsItWas()
+        {
+            var run = Saved(",{\"name\":\"Jerkin\",\"isArmor\":true,\"ac\":2}").Play("wait 1;key F9;wait 1;key P;wait 0.3;click Weaponsmith;"
+                + "wait 0.5;key S;key 1;key Escape;key Return;wait 0.3;screen;key P;wait 0.3;click Weaponsmith;wait 0.5;key S;key 1;"
+                + "wait 0.3;screen;key B;key Return;key Escape;key Return;wait 0.3;key C;wait 0.3;screen;quit");
+            var seen = run.Out.Split("--- screen");
+            Assert.Contains("Gold 20 ", seen[1]);
+            Assert.Contains("Aldric has 20 gold. Sell which item?\n[A]\nLong Sword\n", seen[2]);
+            Assert.Contains("Jerkin\nAC 2   +2 vs no body armour\n30 gold", seen[2]);
+            Assert.Contains("Gold 50 ", seen[3]);
+            Assert.Contains("Items (1/12)", seen[3]);
+        }
+
+        [Fact]
+        public void SoftenedStoneStaysOpenThroughAQuickSaveAndLoad()
+        {
+            // Aldric with Druid Magic, facing the mine's soft-stone wall from the west (make_scripts.py: 86, (7, 13) W).
+            var run = new PlayerRun().With("quicksave.json", "{\"map\":86,\"gx\":6,\"gy\":13,\"dir\":1,\"steps\":1,\"version\":2,"
+                + "\"heroes\":[{\"name\":\"Aldric\",\"str\":17,\"dex\":14,\"intel\":18,\"spr\":16,\"health\":37,\"stun\":18,\"power\":30,"
+                + "\"level\":2,\"skillIds\":[48,46],\"skillLevels\":[1,1],\"spells\":[\"Soften Stone\"]}]}");
+            run.Play("wait 1;key F9;wait 1;key C;wait 0.3;click Soften Stone;wait 0.3;click Cast (6);wait 1;key F6;wait 0.3;key F9;wait 1;key W;wait 1;screen;quit");
+            Assert.Contains("The stone ahead crumbles away.", run.Out);
+            Assert.Contains("Facing E   cell 7,13   steps 2", run.Screen);
         }
     }
 }

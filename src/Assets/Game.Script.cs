@@ -375,7 +375,7 @@ public partial class Game {
 				int o = b + ItemOff + k * ItemSize;
 				if (m[o + 11] == 0) continue;
 				string nm = RecordName(m, o);
-				var have = before.Find(x => x.name == nm);
+				var have = before.Find(x => RecordName(RecordFromItem(x), 0) == nm);
 				if (have != null) { before.Remove(have); after.Add(have); }
 				else {
 					var it = ItemFromRecord(m, o);

@@ -288,6 +288,7 @@ namespace DragonWars
             if (d == 2) cy++; else if (d == 1) cx++;
             int i = (cy * map.width + cx) * 3;
             map.cells[i] = hor ? map.cells[i] & ~0x30 : map.cells[i] & ~0x03;
+            if (vm != null) { var mi = vm.Data.GetMap(map.id - 70); var bytes = mi != null ? vm.Mem(mi.Resource) : null; if (bytes != null && mi.GridOffset + i < bytes.Length) bytes[mi.GridOffset + i] = (byte)map.cells[i]; }
         }
 
         /// <summary>The original game's field spells: light, soft stone, and the like.</summary>

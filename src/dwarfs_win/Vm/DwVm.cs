@@ -529,6 +529,7 @@ namespace DragonWars.Vm
             for (int i = off; i < off + 0x40; i++)
             {
                 int w = (m != null && i >= 0 && i < m.Length) ? m[i] : 0;
+                if (w == 0) break;              // names the game writes back end in a zero, not a plain last letter
                 sb.Append((char)(w & 0x7f));
                 if ((w & 0x80) == 0) break;
             }

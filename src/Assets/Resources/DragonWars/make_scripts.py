@@ -41,8 +41,8 @@ ADD, ADDI, SUB, SUBI, ANDI, CMPR, CMPI = 0x2f, 0x30, 0x31, 0x32, 0x38, 0x3d, 0x3
 JNC, JC, JZ, JNZ = 0x41, 0x42, 0x44, 0x45
 SEC, CLC, JMP, CALL, RET, POPA, PUSHA, FAR, FARRET, END = 0x4b, 0x4c, 0x52, 0x53, 0x54, 0x55, 0x56, 0x58, 0x59, 0x5a
 CLEAREV, EACHPC, PCLD, PCST, PCBITOFF = 0x5b, 0x5c, 0x5d, 0x5e, 0x60
-GIVE, TAKE, GETCELL, SETCELL = 0x64, 0x67, 0x6f, 0x70
-CLS, SAYCLS, SAY, SAYDS, NAMEIT, NAMEDS, NUM, NUM32, CHAR = 0x76, 0x77, 0x78, 0x79, 0x7e, 0x7f, 0x81, 0x82, 0x83
+EACHITEM, GIVE, TAKE, ITEMLD, GETCELL, SETCELL = 0x63, 0x64, 0x67, 0x68, 0x6f, 0x70
+CLS, SAYCLS, SAY, SAYDS, PCNAME, NAMEIT, NAMEDS, NUM, NUM32, CHAR = 0x76, 0x77, 0x78, 0x79, 0x7d, 0x7e, 0x7f, 0x81, 0x82, 0x83
 KEY, MENU, YESNO, LINE, TEST, ESC = 0x88, 0x89, 0x8c, 0x8d, 0x99, 0x9b
 say, page = lambda s: [SAY, T(s)], lambda s: [SAYCLS, T(s)]              # page clears the window first
 FIGHT, DOOR, PARA, SHOP, HEAL = [FAR, 3, 0, 0], [FAR, 8, 6, 0], [FAR, 8, 21, 0], [FAR, 10, 0, 0], [FAR, 17, 0, 0]
@@ -65,11 +65,11 @@ LIB = {
         YESNO, JNZ, at("stay"), [[ARG(k), STA, r] for k, r in enumerate((2, 1, 0, 3))],
         "stay", WIDE, LDAR, 0x74, FRAME_OUT,
         "para", FRAME_IN, WIDE, LDAR, 0x70, ADDI, 2, 0, FRAME_OUT],
-    # 10: 0 a shop: the item data resource, 0, n, then n wares of 4 bytes (item number, price word, 0)
+    # 10: 0 a shop: the item data resource, 0, n, then n wares of 4 bytes (item number, price word, 0). It buys any
+    # item for the price word at byte 4 of its record
     10: [FRAME_IN, ARG(2), STA, 0x73, ARG(0), PUSHA, POPDS,
-         say("\n\nWho will buy?"), MENU, 0, 0, 1, at("list"), ESC, at("out"), 0xff,
-         "list", CLS, say("The party has "), MOV, 6, 0x7e, CLR, 6, WIDE, PCLD, 85, STA, 0x78, PCLD, 87, STA, 0x7a,
-         NARROW, MOV, 0x7e, 6, NUM32, 0x78, say(" gold. For sale:\n"), CLR, 0x74,
+         say("\n\nWho will buy?\nS) Sell something"), MENU, 0, 0, 1, at("list"), 0xd3, at("sell"), ESC, at("out"), 0xff,
+         "list", CLS, say("The party has "), CALL, at("purse"), say(" gold. For sale:\n"), CLR, 0x74,
          "ware", LDAR, 0x74, ADDI, 0x41, CHAR, say(") "), CALL, at("rec"), ADDI, 11, 0, NAMEDS, say(" -- $"),
          CALL, at("price"), NUM, NARROW, say("\n"), INC, 0x74, LDAR, 0x74, CMPR, 0x73, JNZ, at("ware"),
          say("Buy which?"), MENU, 0, 0, 0x41, 0x5a, at("buy"), ESC, at("out"), 0xff,
@@ -77,6 +77,16 @@ LIB = {
          CALL, at("price"), STA, 0x76, CALL, at("rec"), TEST, GIVE, JNZ, at("full"), NARROW, CALL, at("pay"),
          JC, at("dear"), page("Sold: "), CALL, at("rec"), ADDI, 11, 0, NAMEDS, NARROW, say("."), KEY, JMP, at("list"),
          "dear", TAKE, page("You cannot afford that."), KEY, JMP, at("list"),
+         "sell", page("Who will sell?"), MENU, 0, 0, 1, at("pack"), ESC, at("out"), 0xff,
+         "pack", CLS, PCNAME, say(" has "), CALL, at("purse"), say(" gold. Sell which item?\n"), EACHITEM, at("line"),
+         MENU, 0, 0, 0x41, 0x5a, at("sold"), ESC, at("out"), 0xff,
+         "sold", ANDI, 0x7f, SUBI, 0x41, STA, 7, CMPI, 12, JC, at("pack"), ITEMLD, 11, TEST, JZ, at("pack"),
+         WIDE, ITEMLD, 4, STA, 0x76, NARROW, page("Sold: "), NAMEIT, say(" for "), WIDE, LDAR, 0x76, NUM, NARROW,
+         say(" gold."), TAKE, MOV, 6, 0x7e, CLR, 6, WIDE, PCLD, 85, ADD, 0x76, PCST, 85, JNC, at("kept"),
+         PCLD, 87, ADDI, 1, 0, PCST, 87, "kept", NARROW, MOV, 0x7e, 6, KEY, JMP, at("pack"),
+         "line", LDAR, 7, ADDI, 0x41, CHAR, say(") "), NAMEIT, say(" -- $"), WIDE, ITEMLD, 4, NUM, NARROW, say("\n"), END,
+         "purse", MOV, 6, 0x7e, CLR, 6, WIDE, PCLD, 85, STA, 0x78, PCLD, 87, STA, 0x7a,     # prints the party's gold
+         NARROW, MOV, 0x7e, 6, NUM32, 0x78, RET,
          "full", NARROW, page("No one has room to carry it."), KEY, JMP, at("list"),
          "out", page("You leave the shop."), LDAR, 0x73, SHL, SHL, ADDI, 3, WIDE, ADD, 0x70, FRAME_OUT,
          "price", NARROW, LDAR, 0x74, SHL, SHL, ADDI, 4, TAX, WIDE, LDAFAR, 0x70, RET,      # A = price of ware R74
@@ -121,15 +131,16 @@ LAYOUT = {
      {"D": (13, 27), "S": (6, 9), "B": (17, 22)}),
 71: (28, 36, [(3, 8, 24, 28, O)] + [(x, y, x + 5, y + 4, "#") for x in (5, 17) for y in (10, 21)]   # streets, 4 blocks
              + [(8, 2, 16, 4, O), (11, 5, 11, 7, O),                                # the court behind the north arch
-                (21, 29, 26, 33, O), (8, 29, 8, 31, O), (4, 31, 7, 31, O)],         # the gate yard; a blind alley
-     {"P": (16, 2), "G": (11, 5), "W": (25, 12), "S": (11, 15), "F": (16, 15), "B": (16, 20), "H": (2, 24),
+                (21, 29, 26, 33, O), (8, 29, 8, 31, O), (4, 31, 7, 31, O),          # the gate yard; a blind alley
+                (6, 3, 7, 3, O)],                                                  # a locked cell off the court
+     {"P": (16, 2), "K": (8, 3), "G": (11, 5), "W": (25, 12), "S": (11, 15), "F": (16, 15), "B": (16, 20), "H": (2, 24),
       "A": (4, 31), "D": (26, 34), "C": (3, 8)}),
 86: (16, 16, [(3, 1, 3, 6, O), (2, 7, 6, 10, O), (7, 8, 12, 8, O), (10, 3, 13, 6, O), (11, 7, 11, 7, O), (8, 4, 9, 5, O),
               (9, 9, 9, 12, O), (9, 12, 12, 12, O), (13, 11, 14, 13, O), (4, 11, 4, 11, O), (2, 12, 6, 14, O),
               (7, 13, 8, 14, O)],
      {"L": (3, 1), "V": (13, 3), "M": (5, 13), "T": (14, 12)})}
 FLOORS = {70: {" ": 1, "#": 5, "~": 0}, 71: {" ": 0, "#": 3}, 86: {" ": 0, "#": 4}}    # byte 1 = floor << 4
-EDGES = {70: {(6, 0, "N"): 0}, 71: {(11, 5, "N"): 1, (3, 24, "W"): 2, (25, 12, "W"): 2},
+EDGES = {70: {(6, 0, "N"): 0}, 71: {(11, 5, "N"): 1, (8, 3, "W"): 1, (3, 24, "W"): 2, (25, 12, "W"): 2},
          86: {(13, 12, "W"): 1, (7, 13, "W"): 3, (7, 14, "W"): 1, (10, 5, "W"): 5, (10, 4, "W"): 1}}
 
 def art(w, h, rects, marks):        # the rows of characters, north row first
@@ -169,7 +180,8 @@ DOORS = {  # map, event: the map it leads to, x, y there (as in the art), the fa
     (86, 1): (70, 6, 1, 2, "Leave the mine by the ladder")}
 EDGE_OUT = (70, 86, 3, 2, 2, "Follow the old road north to the mine")   # walking off the wilds' north rim
 WARES = [("Short Sword", 1, 6, 0, 25), ("Jerkin", 2, 0, 2, 30), ("Small Shield", 2, 0, 1, 15)]   # type, weight, AC, $
-ITEMS = WARES + [("Lesser Heal", 0, 0, 0, 0, 0x83)]      # then the chest's scroll (record byte 6 0x83: a scroll)
+ITEMS = WARES + [("Lesser Heal", 0, 0, 0, 0, 0x83), ("Rusty Key", 0, 0, 0, 2)]   # then the chest's scroll (record
+# byte 6 0x83: a scroll) and the grave's key
 
 EVENTS = {  # art letter: (event number, code); None: a door from DOORS
 70: {"S": (2, page("A sign leans at the crossroads: \"PURGATORY, SOUTH. SUMP HOLLOW MINE, NORTH.\" Below it, in "
@@ -194,7 +206,9 @@ EVENTS = {  # art letter: (event number, code); None: a door from DOORS
      "H": (5, [page("A temple healer with tired eyes looks up from a row of groaning cots. \"Wounds, fevers, the "
                     "newly dead. I mend them all, for a price.\""), HEAL, at("end5"), 20, 0, "end5", END]),
      "P": (6, [page("In the corner of the court stands a grave, its stone scratched with small, careful words, as if "
-                    "whoever wrote them had all the time in the world:"), PARA, 1, 0, END]),
+                    "whoever wrote them had all the time in the world:"), PARA, 1, 0,
+               LOOT, 0, 0, 31, 0, len(WARES) + 1, 0, 0xFF, END]),
+     "K": (9, page("A narrow door is set into the west wall of the court, iron-bound, its lock red with rust.")),
      "A": (7, fight(7, "Three militia men come round the corner, clubs out and eyes wrong. \"Papers!\" one shouts. "
                        "You have none.", "\nThe alley is quiet again.")),
      "F": (21, [page("An old woman squats by a brazier of burning dung, reading the smoke.\n\"Sit or go, it is all "
@@ -217,6 +231,12 @@ EVENTS = {  # art letter: (event number, code); None: a door from DOORS
                     "\nThe last of them scurries off into the dark.")),
      "T": (4, [page("An altar of black stone stands in the chamber, older than the mine. Words are cut into its "
                     "face:"), PARA, 2, 0, END])}}
+
+TRIGGERS = {  # map: its item triggers (0x80, item number, the event where it is used, the event it runs; 0xFF), the
+# events that only a trigger runs
+71: ([0x80, len(WARES) + 1, 9, 10, 0xFF],
+     {10: [page("The rusty key grinds round in the lock, and the door swings in on a cell no bigger than a cupboard. "
+                "Whoever was kept in it is long gone."), open_wall(H[71], 8, 3, "W"), CLEAREV]})}
 
 PARAGRAPHS = {
 1: "They told us Purgatory was a holding pen, a place to wait until the courts of Dilmun remembered us. The courts "
@@ -253,19 +273,21 @@ res, table, mapfile = {}, b"", []
 for m in (70, 71, 86):
     w, h, grid = cells(m)
     evs = dict(EVENTS[m].values())
+    trig, only = TRIGGERS.get(m, ([0xFF], {}))
+    evs.update(only)
     for (dm, ev), (to, x, y, f, q) in DOORS.items():
         if dm == m: evs[ev] = [DOOR, to - 70, x, H[to] - 1 - y, f, [0] * 9, T(q + "?"), END]
-    slots = max(evs) + 2            # 0 runs after every step, 1 is the (empty) item trigger table, e + 1 is event e
-    code = ["step", END, "triggers", 0xFF, [["ev%d" % e, c, END] for e, c in evs.items()]]
+    slots = max(evs) + 2            # 0 runs after every step, 1 is the item trigger table, e + 1 is event e
+    code = ["step", END, "triggers", trig, [["ev%d" % e, c, END] for e, c in evs.items()]]
     names = ["step", "triggers"] + ["ev%d" % e if e in evs else "step" for e in range(1, slots - 1)]
     res[m] = bytes(grid) + asm([at(n) for n in names] + code, len(grid))
     table += struct.pack("<BBBHHH", m - 70, w, h, 0, len(grid), slots)
     mapfile.append({"id": m, "width": w, "height": h, "flags": 0, "cells": grid, "strings": STRINGS[m]})
 for k, c in LIB.items(): res[k] = asm(c)
-rec = lambda n, t, wt, ac, fx=0: (bytes([0, t, wt, ac, 0, 0, fx] + [0] * 4)      # 23 bytes, the name from 11 on
-       + (bytes(ord(c) | 0x80 for c in n[:-1]) + n[-1].encode()).ljust(12, b"\0"))
+rec = lambda n, t, wt, ac, price, fx=0: (bytes([0, t, wt, ac, price & 255, price >> 8, fx] + [0] * 4)   # 23 bytes,
+       + (bytes(ord(c) | 0x80 for c in n[:-1]) + n[-1].encode()).ljust(12, b"\0"))         # the name from 11 on
 tbl = [10 + 2 * len(ITEMS) + 23 * i for i in range(len(ITEMS))] + [0]                 # item table of map 71's data
-res[31] = struct.pack("<6xH%dH" % len(tbl), 8, *tbl) + b"".join(rec(*w[:4], *w[5:]) for w in ITEMS)
+res[31] = struct.pack("<6xH%dH" % len(tbl), 8, *tbl) + b"".join(rec(*w) for w in ITEMS)
 blob = b"DWSC" + struct.pack("<HH", 1, len(res)) + CHARS + struct.pack("<H", len(ART)) + table
 blob += b"".join(struct.pack("<HI", k, len(v)) + v for k, v in sorted(res.items()))
 open(os.path.join(here, "scripts.bytes"), "wb").write(blob)
