@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
+using UnityEngine.StandIn;
 using Xunit;
 
 namespace DragonWars.Tests
@@ -85,6 +86,32 @@ namespace DragonWars.Tests
                 Assert.Equal(id == 86, root.transform.Find("Roof") != null);
                 UnityEngine.Object.Destroy(root);
             }
+        }
+
+        [Fact]
+        public void OnPurgatoryAStrikeBrightensTheSunOnlyWithTheLightningSwitchOnAndTheThunderSoundsEitherWay()
+        {
+            var cam = new GameObject("Camera").AddComponent<Camera>();
+            cam.tag = "MainCamera";
+            var root = DungeonBuilder.Build(ExploreTests.Map(71), false);
+            var sky = root.GetComponentInChildren<SkyDirector>();
+            var sun = root.transform.Find("Sun").GetComponent<Light>();
+            Action<int> frames = n => { for (int i = 0; i < n; i++) { Runtime.BeginFrame(1f / 30f); Runtime.Update(); Runtime.EndFrame(); } };
+            SkyDirector.Flashes = false;
+            frames(1);
+            float calm = sun.intensity;
+            sky.Strike();
+            frames(1);
+            Assert.Equal(calm, sun.intensity);
+            frames(140);     // the thunder lags the light by up to 4.5 s; the storm's own first strike comes after 5 s
+            Assert.True(sky.GetComponent<AudioSource>().isPlaying);
+            SkyDirector.Flashes = true;
+            sky.Strike();
+            frames(1);
+            Assert.True(sun.intensity > calm * 1.5f, sun.intensity + " after a strike, " + calm + " before");
+            UnityEngine.Object.Destroy(root);
+            UnityEngine.Object.Destroy(cam.gameObject);
+            Runtime.EndFrame();
         }
     }
 }

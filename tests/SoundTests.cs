@@ -23,8 +23,9 @@ namespace DragonWars.Tests
             var audit = Regex.Matches(run.Err, @"\[Audio\] music '(\w*)' .* muted (\w+); sources playing \d+ \(loudest ([\d.]+)\)")
                 .Select(m => (track: m.Groups[1].Value, muted: m.Groups[2].Value, loudest: m.Groups[3].Value)).ToList();
             Assert.True(audit.Count >= 4, run.Err);
-            Assert.Equal(("title", "False", "0.45"), audit[1]);
-            Assert.Equal(("game", "False", "0.45"), audit[2]);
+            // 1.00: the start map's storm may be rolling its thunder then
+            Assert.Contains(audit[1], new[] { ("title", "False", "0.45"), ("title", "False", "1.00") });
+            Assert.Contains(audit[2], new[] { ("game", "False", "0.45"), ("game", "False", "1.00") });
             Assert.Equal(("game", "True", "0.00"), audit[3]);
             Assert.Matches(@"Sfx: loaded [1-9]\d* sound groups", run.Err);
             Assert.DoesNotContain("Exception", run.Err);

@@ -1,6 +1,8 @@
 // Stand-in for Unity's rendering types (Shader, Material, renderers, Light, Camera, RenderSettings, TextMesh, particles): data holders, nothing is drawn.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Text.RegularExpressions;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -13,7 +15,7 @@ namespace UnityEngine
 
     public class Shader : Object
     {
-        // the engine's built-in shaders and the properties the game asks about; the project's own shaders are not present
+        // the engine's built-in shaders and the properties the game asks about; the project's own are the .shader files under Resources
         static readonly Dictionary<string, string[]> builtIn = new Dictionary<string, string[]>
         {
             ["Standard"] = new[] { "_Color", "_MainTex", "_Glossiness", "_Metallic", "_EmissionColor" },
@@ -23,7 +25,31 @@ namespace UnityEngine
         };
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         internal string[] properties;
-        public static Shader Find(string name) => builtIn.TryGetValue(name, out var p) ? new Shader { name = name, properties = p } : null;
+        public static Shader Find(string name) => builtIn.TryGetValue(name, out var p) ? new Shader { name = name, properties = p } : Project(name);
+
+        // a project shader by the name its `Shader "..."` line declares, with the property names of its Properties block
+        static Shader Project(string name)
+        {
+            if (!Directory.Exists(Resources.Root)) return null;
+            foreach (var f in Directory.GetFiles(Resources.Root, "*.shader", SearchOption.AllDirectories))
+            {
+                var text = File.ReadAllText(f);
+                var m = Regex.Match(text, @"^\s*Shader\s+""([^""]*)""", RegexOptions.Multiline);
+                if (!m.Success || m.Groups[1].Value != name) continue;
+                var props = new List<string>();
+                int at = text.IndexOf("Properties", m.Index, StringComparison.Ordinal);
+                if (at >= 0)
+                {
+                    // to the block's own closing brace: a texture's default ("white" {}) holds braces too
+                    int open = text.IndexOf('{', at), close = open, depth = 0;
+                    do { if (text[close] == '{') depth++; else if (text[close] == '}') depth--; } while (depth > 0 && ++close < text.Length);
+                    foreach (Match p in Regex.Matches(text.Substring(open, close - open), @"^\s*(?:\[[^\]]*\]\s*)*(\w+)\s*\(", RegexOptions.Multiline))
+                        props.Add(p.Groups[1].Value);
+                }
+                return new Shader { name = name, properties = props.ToArray() };
+            }
+            return null;
+        }
         public static int PropertyToID(string name)
         {
             lock (ids) { if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1; return id; }

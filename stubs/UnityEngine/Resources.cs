@@ -20,7 +20,7 @@ namespace UnityEngine
         static readonly Dictionary<(string, Type), Object> loaded = new Dictionary<(string, Type), Object>();
 
         // DW_RESOURCES, else src/Assets/Resources found walking up from the working folder, then from the program's folder
-        static string Root
+        internal static string Root
         {
             get
             {

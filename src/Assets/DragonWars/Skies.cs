@@ -495,6 +495,7 @@ namespace DragonWars {
 			this.flash = flash;
 			// sound travels: thunder lags the light
 			if (thunderAt > 0f && now >= thunderAt) { thunderAt = -1f; Rumble(thunderVol); }
+			if (thunderSrc != null) thunderSrc.volume = Sfx.Muted ? 0f : 1f;   // X mutes the effects, rolling thunder too
 
 			// shooting stars only under a starry sky, at most two at a time
 			float starry = Mathf.Lerp(a.stars ? 1f : 0f, b.stars ? 1f : 0f, f);
