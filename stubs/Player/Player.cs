@@ -48,18 +48,12 @@ static class Player
                     break;
                 case "click":
                     if (!GuiHost.Find(arg, out Vector2 at)) { Console.WriteLine("click: nothing on screen shows \"" + arg + "\""); Frame(); break; }
-                    GuiHost.Mouse = at;
-                    events.Add((EventType.MouseDown, KeyCode.None, '\0'));
-                    events.Add((EventType.MouseUp, KeyCode.None, '\0'));
-                    if (!Press(KeyCode.Mouse0)) Console.WriteLine("click: no control took the click on \"" + arg + "\"");
+                    if (!Click(at)) Console.WriteLine("click: no control took the click on \"" + arg + "\"");
                     break;
                 case "slide":
                     string[] q = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                     if (!GuiHost.Slider(int.Parse(q[0]), float.Parse(q[1], CultureInfo.InvariantCulture), out Vector2 on)) { Console.WriteLine("slide: no slider " + q[0] + " on screen"); Frame(); break; }
-                    GuiHost.Mouse = on;
-                    events.Add((EventType.MouseDown, KeyCode.None, '\0'));
-                    events.Add((EventType.MouseUp, KeyCode.None, '\0'));
-                    if (!Press(KeyCode.Mouse0)) Console.WriteLine("slide: no control took the press on slider " + q[0]);
+                    if (!Click(on)) Console.WriteLine("slide: no control took the press on slider " + q[0]);
                     break;
                 case "type":
                     foreach (char c in arg) { events.Add((EventType.KeyDown, KeyCode.None, c)); typed = c.ToString(); Frame(); }
@@ -88,6 +82,15 @@ static class Player
     }
 
     // Down for one frame (Unity sends the key's event, then its character's), up the next; true when a GUI control used an event.
+    // A press and release of the mouse at a point of the screen; true when a control took it.
+    static bool Click(Vector2 at)
+    {
+        GuiHost.Mouse = at;
+        events.Add((EventType.MouseDown, KeyCode.None, '\0'));
+        events.Add((EventType.MouseUp, KeyCode.None, '\0'));
+        return Press(KeyCode.Mouse0);
+    }
+
     static bool Press(KeyCode k)
     {
         if (k == KeyCode.None) { Frame(); return false; }
