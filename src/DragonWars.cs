@@ -101,7 +101,7 @@ namespace DragonWars {
                     int nw = m.NorthWall(x, y), ww = m.WestWall(x, y);
                     Vector3 c = DungeonBuilder.CellCenter(x, y);
                     Vector3 p;
-                    if (nw != 0 && (ww == 0 || h % 2 == 0)) p = new Vector3(c.x, 1.55f, c.z + half - 0.12f);
+                    if (nw != 0 && (ww == 0 || h / 6 % 2 == 0)) p = new Vector3(c.x, 1.55f, c.z + half - 0.12f);
                     else if (ww != 0) p = new Vector3(c.x - half + 0.12f, 1.55f, c.z);
                     else continue;
                     Prim(PrimitiveType.Cube, tx, p + Vector3.down * 0.1f, new Vector3(0.1f, 0.3f, 0.1f), iron, "Torch bracket");
@@ -246,7 +246,7 @@ namespace DragonWars {
             var sb = new System.Text.StringBuilder();
             int col = 0;
             foreach (string w in words) {
-                if (col + w.Length > width && col > 0) { sb.Append('\n'); col = 0; }
+                if (col + 1 + w.Length > width && col > 0) { sb.Append('\n'); col = 0; }
                 else if (col > 0) { sb.Append(' '); col++; }
                 sb.Append(w); col += w.Length;
             }

@@ -89,6 +89,29 @@ namespace DragonWars.Tests
         }
 
         [Fact]
+        public void ACampsTentsStandOnTheGround()
+        {
+            var cell = new GameObject("Cell");
+            Scenery.Landmark(cell.transform, Vector3.zero, "Camp", 0);
+            var tents = cell.GetComponentsInChildren<MeshFilter>().Where(f => f.name == "Cone").ToArray();
+            Assert.Equal(3, tents.Length);
+            foreach (var t in tents) Assert.Equal(0f, t.transform.position.y, 3);     // the cone's base, as its doorway's
+            UnityEngine.Object.Destroy(cell);
+        }
+
+        [Fact]
+        public void DrawnArtIsWhole()
+        {
+            // The rowhouse's ground-floor arch over the window at x 34..79: both halves in timber, not the plaster.
+            var front = Facades.Make(1, 7);
+            for (int b = 5; b < 18; b++)
+                Assert.True(front.GetPixel(34 + b, 211).b < 0.25f && front.GetPixel(79 - b, 211).b < 0.25f, "arch column " + b);
+            // A portrait's parts overlap without a see-through seam: the head's rim crosses the torso, yet the middle stays solid.
+            var art = ProceduralArt.MonsterPortrait(new MonsterType("Horned", 10, 3, 10, new Color(0.6f, 0.4f, 0.3f), 2, 1f));
+            for (int y = 40; y < 140; y++) Assert.True(art.GetPixel(art.width / 2, y).a > 0.99f, "seam at " + y);
+        }
+
+        [Fact]
         public void OnPurgatoryAStrikeBrightensTheSunOnlyWithTheLightningSwitchOnAndTheThunderSoundsEitherWay()
         {
             var cam = new GameObject("Camera").AddComponent<Camera>();

@@ -95,8 +95,12 @@ namespace DragonWars.Tests
         [Fact]
         public void WalkingOntoTheSignShowsItsText()
         {
-            var run = new PlayerRun().Play("wait 1;key Return;wait 1;key P;wait 0.5;click Read the sign;wait 4;screen;key Return;wait 0.5;screen;quit");
+            // Aldric goes by a 14-letter name, longer than the 12 the script's member record holds.
+            var run = new PlayerRun().Play("wait 1;key Return;key Escape;click Options;click Aldric;type the Bold;click Back;key Escape;"
+                + "wait 1;key P;wait 0.5;click Read the sign;wait 4;screen;key Return;wait 0.5;screen;quit");
             Assert.Contains("WELCOME TO PURGATORY. MIND YOUR PURSE.\" Someone has scratched underneath", run.Out);
+            Assert.Contains("Aldricthe Bold", run.Screen);
+            Assert.DoesNotContain("joins the party", run.Out);
             Assert.Contains("(press any key or click)", run.Out);
             Assert.DoesNotContain("(press any key or click)", run.Screen);
         }

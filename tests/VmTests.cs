@@ -14,8 +14,8 @@ namespace DragonWars.Tests
             public override void Print(string text) { Text += text; }
         }
 
-        // A one-cell map (number 0, resource 70) whose event 1 says "hi" and ends.
-        static byte[] Blob()
+        // A one-cell map (number 0, resource 70) whose event 1, at offset 11, runs the code: by default it says "hi" and ends.
+        static byte[] Blob(params byte[] code)
         {
             var b = new List<byte>();
             void U16(int v) { b.Add((byte)v); b.Add((byte)(v >> 8)); }
@@ -25,8 +25,9 @@ namespace DragonWars.Tests
             b.AddRange(chars);
             U16(1); b.AddRange(new byte[] { 0, 1, 1 }); U16(0); U16(3); U16(3);
             // grid, the slot table (step, triggers, event 1), then the code; "hi" is 00001 00010 00000
-            byte[] res = { 0x11, 0x00, 0x01, 9, 0, 10, 0, 11, 0, 0x5a, 0xff, 0x77, 0x08, 0x80, 0x5a };
-            U16(70); U16(res.Length); U16(0);
+            var res = new List<byte> { 0x11, 0x00, 0x01, 9, 0, 10, 0, 11, 0, 0x5a, 0xff };
+            res.AddRange(code.Length > 0 ? code : new byte[] { 0x77, 0x08, 0x80, 0x5a });
+            U16(70); U16(res.Count); U16(0);
             b.AddRange(res);
             return b.ToArray();
         }
@@ -57,6 +58,34 @@ namespace DragonWars.Tests
             vm.LoadMap(0);
             vm.StepOnCell();
             Assert.Equal("hi", host.Text);
+        }
+
+        // Narrow: compare 0 (zero set), give the item at 0, and say "hi" only if the give set zero again.
+        static readonly byte[] GiveThenSayIfStored = { 0x01, 0x3e, 0x00, 0x64, 0x45, 21, 0, 0x77, 0x08, 0x80, 0x5a };
+
+        [Fact]
+        public void AGiveSaysStoredOnlyWhenTheMemberHadAFreeSlot()
+        {
+            foreach (bool full in new[] { false, true })
+            {
+                var host = new Printer();
+                var vm = new DwVm(DwData.Load(Blob(GiveThenSayIfStored)), host);
+                vm.LoadMap(0);
+                for (int slot = 0; full && slot < DwVm.ItemSlots; slot++) vm.PartyMem[DwVm.ItemBase + DwVm.ItemSize * slot + 11] = 0x81;
+                vm.StepOnCell();
+                Assert.Equal(full ? "" : "hi", host.Text);
+            }
+        }
+
+        [Fact]
+        public void ANarrowShiftRightTakesNoBitFromTheNextRegister()
+        {
+            // narrow; R[0x70] = 2; R[0x71] = 1; shift R[0x70] right; end
+            var vm = new DwVm(DwData.Load(Blob(0x01, 0x1a, 0x70, 2, 0x1a, 0x71, 1, 0x2c, 0x70, 0x5a)), new Printer());
+            vm.LoadMap(0);
+            vm.StepOnCell();
+            Assert.Equal(1, vm.R[0x70]);
+            Assert.Equal(1, vm.R[0x71]);
         }
     }
 }

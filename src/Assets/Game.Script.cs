@@ -309,7 +309,7 @@ public partial class Game {
 			var m = vm.PartyMem; int b = i * MemberSize;
 			vm.R[10 + i] = (byte)(i * 2);
 			for (int k = 0; k < 16; k++) m[b + k] = 0;
-			for (int k = 0; k < h.name.Length && k < 14; k++) m[b + k] = (byte)(h.name[k] | 0x80);
+			for (int k = 0; k < h.name.Length && k < 12; k++) m[b + k] = (byte)(h.name[k] | 0x80);
 			// Two copies of each attribute; write both.
 			int[] attrs = { h.str, h.dex, h.intel, h.spr };
 			for (int k = 0; k < 4; k++) { m[b + 12 + k * 2] = (byte)attrs[k]; m[b + 13 + k * 2] = (byte)attrs[k]; }
@@ -335,7 +335,7 @@ public partial class Game {
 
 		static string MemberName(byte[] m, int b) {
 			var sb = new StringBuilder();
-			for (int k = 0; k < 14; k++) { int c = m[b + k] & 0x7F; if (m[b + k] == 0 || c < 32) break; sb.Append((char)c); }
+			for (int k = 0; k < 12; k++) { int c = m[b + k] & 0x7F; if (m[b + k] == 0 || c < 32) break; sb.Append((char)c); }
 			return sb.ToString().Trim();
 		}
 
@@ -433,7 +433,7 @@ public partial class Game {
 			var leveled = new List<Hero>();
 			for (int i = 0; i < n; i++) {
 				string nm = MemberName(vm.PartyMem, i * MemberSize);
-				Hero h = named.Find(p => p.name == nm);
+				Hero h = named.Find(p => p.name == nm || p.name.Length > 12 && p.name.Substring(0, 12).Trim() == nm);
 				bool fresh = h == null;
 				if (fresh) {
 					h = new Hero { name = nm.Length > 0 ? nm : "Companion", companion = true,

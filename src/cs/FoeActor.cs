@@ -194,7 +194,7 @@ namespace DragonWars
 					if (b != null && b.position.y < foot) foot = b.position.y;
 			if (foot == float.MaxValue && rends != null)
 				foreach (var r in rends)
-					if (r != null && r.bounds.min.y < mesh) mesh = r.bounds.min.y - 0.1f * kScale;
+					if (r != null && r.bounds.min.y + 0.1f * kScale < mesh) mesh = r.bounds.min.y + 0.1f * kScale;
 			float floor = foot < float.MaxValue ? foot : mesh;
 			// The gap closes at a fraction per frame, at least 3 m/s; inside 4 mm the pose holds still.
 			if (floor == float.MaxValue) return;

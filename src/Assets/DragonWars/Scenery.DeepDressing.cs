@@ -459,7 +459,7 @@ namespace DragonWars
             {
                 float a = i * 2.1f + 0.4f;
                 var dir = new Vector3(Mathf.Cos(a) * 1.0f, 0f, Mathf.Sin(a) * 1.0f);
-                Cone(g, dir + new Vector3(0, 1.3f, 0), new Vector3(1.4f, 1.3f, 1.4f), Lit(tent[i]));
+                Cone(g, dir + new Vector3(0, 0.65f, 0), new Vector3(1.4f, 1.3f, 1.4f), Lit(tent[i]));
                 var door = -dir.normalized;
                 Prim(PrimitiveType.Quad, g, dir + door * 0.52f + new Vector3(0, 0.36f, 0), new Vector3(0.32f, 0.66f, 1f), dark, "Doorway")
                     .transform.localRotation = Quaternion.LookRotation(-(door * 0.883f + Vector3.up * 0.469f));

@@ -307,8 +307,8 @@ namespace DragonWars
             }
             // lintel
             t.R(x - 7, y - 8, x + w + 7, y - 5, new Color(0.32f, 0.30f, 0.28f, 1f));
-            for (int b = 0; b < 6; b++)
-                t.R(x - 7 + rng.Next(w + 10), y - 8, x - 7 + rng.Next(w + 10) + 4, y - 5, Mul(t.p[(y - 3) * t.N + Mathf.Clamp(x, 0, t.N - 1)], 1f));
+            for (int b = 0, s; b < 6; b++)
+                t.R(s = x - 7 + rng.Next(w + 10), y - 8, s + 4, y - 5, Mul(t.p[(y - 3) * t.N + Mathf.Clamp(x, 0, t.N - 1)], 1f));
             // soot plume above the opening
             if (state == 1 || state == 2 || state == 3)
                 for (int cy = y + h + 4; cy < y + h + 46; cy++)
@@ -555,7 +555,7 @@ namespace DragonWars
             Color g = lit ? new Color(1.0f, 0.82f, 0.45f, 1f) : new Color(0.12f, 0.16f, 0.24f, 1f);
             t.R(x, y, x + w, y + h, g);
             if (arch)
-                for (int b = 0; b < w / 2; b++)
+                for (int b = 0; b < w; b++)
                 {
                     int d = (int)(Mathf.Sqrt(w / 2f * (w / 2f) - (b - w / 2f + 0.5f) * (b - w / 2f + 0.5f)) * 0.7f);
                     t.R(x + b, y + h, x + b + 1, y + h + d, TimberLight);

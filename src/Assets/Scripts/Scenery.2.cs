@@ -145,8 +145,10 @@ namespace DragonWars
                         Cart(still, p, yaw, rotWoodDark, rotWood);
                     else if (r < 350)
                         BrokenLamp(still, p, h, rotWoodDark, rotPost);
-                    else if (r < 400 && (nsDead || ewDead))
-                        Washing(still, c, nsDead, h, junk);
+                    else if (r < 400)
+                    {
+                        if (nsDead || ewDead) Washing(still, c, nsDead, h, junk);
+                    }
                     else if (r < 412)
                         Gibbet(still, live, p, h, rotWoodDark, rotPost);
                     else if (r < 450)

@@ -144,7 +144,7 @@ namespace DragonWars
             Color32 floor = FloorCol[(map.Byte1(x, y) >> 4) & 7];
             for (int yy = 0; yy < H; yy++)
                 for (int xx = 0; xx < W; xx++)
-                    px[yy * W + xx] = yy < H / 2
+                    px[(H - 1 - yy) * W + xx] = yy < H / 2
                         ? new Color32(14, 14, 24, 255)
                         : Color32.Lerp(new Color32(10, 10, 10, 255), floor, (yy - H / 2) / (float)(H / 2));
 

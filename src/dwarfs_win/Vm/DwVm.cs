@@ -722,7 +722,7 @@ namespace DragonWars.Vm
                     case 0x29: { int reg = U8(); int v = RW(reg) << 1; R[reg] = (byte)v; if (Wide) R[reg + 1] = (byte)(v >> 8); break; }
                     case 0x2a: LoadA(A << 1); break;
                     case 0x2b: X <<= 1; break;
-                    case 0x2c: { int reg = U8(); int v = RW(reg) >> 1; R[reg] = (byte)v; if (Wide) R[reg + 1] = (byte)(v >> 8); break; }
+                    case 0x2c: { int reg = U8(); int v = (Wide ? RW(reg) : R[reg]) >> 1; R[reg] = (byte)v; if (Wide) R[reg + 1] = (byte)(v >> 8); break; }
                     case 0x2d: A >>= 1; break;
                     case 0x2e: X >>= 1; break;
 
@@ -1218,6 +1218,7 @@ namespace DragonWars.Vm
                     return;
                 }
             }
+            Zero = false;                       // all twelve slots were taken
         }
 
         void RemoveItem()
@@ -1244,7 +1245,7 @@ namespace DragonWars.Vm
             {
                 int ch = (R[RLineBuf + i] & 0x7f); i++;
                 int d = ch ^ '0';
-                if (d > 10) break;
+                if (d > 9) break;
                 ulong x = (ulong)v * 10 + (uint)d;
                 if (x > 0xffff0000ul + 0xffff) { over = true; break; }
                 v = (uint)x;

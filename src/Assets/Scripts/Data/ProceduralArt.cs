@@ -287,13 +287,13 @@ namespace DragonWars
                         if (d >= r) continue;
                         float edge = Mathf.Clamp01((r - d) / 1.5f);
                         float shade = 0.62f + 0.38f * (1f - d / r) - 0.22f * ((p.x - q.x) / r) + 0.06f * Mathf.Sin(y * 0.5f);
-                        c = new Color(cap.col.r * shade, cap.col.g * shade, cap.col.b * shade, edge);
+                        c = new Color(cap.col.r * shade, cap.col.g * shade, cap.col.b * shade, Mathf.Max(c.a, edge));
                     }
                     px[y * W + x] = c;
                 }
             }
             // Eye glows.
-            float ey = m.shape == 2 ? 134f : (m.shape == 3 ? 103f : 122f);
+            float ey = m.shape == 2 ? 134f : (m.shape == 3 ? 107f + 13f * sc : 122f);
             float hx = (m.shape == 2) ? cx + 6f : cx;
             Glow(px, W, H, (int)(hx - 5f * sc), (int)ey, 4, new Color(1f, 0.85f, 0.30f));
             Glow(px, W, H, (int)(hx + 5f * sc), (int)ey, 4, new Color(1f, 0.85f, 0.30f));
@@ -306,7 +306,9 @@ namespace DragonWars
         static void Put(Color[] px, int W, int H, int x, int y, Color c)
         {
             if (x < 0 || y < 0 || x >= W || y >= H) return;
-            px[y * W + x] = c;
+            Color e = px[y * W + x], o = Color.Lerp(e.a > 0f ? e : c, c, c.a);     // over what is there
+            o.a = Mathf.Max(e.a, c.a);
+            px[y * W + x] = o;
         }
 
         static void Glow(Color[] px, int W, int H, int cx, int cy, int r, Color c)

@@ -391,6 +391,7 @@ namespace DragonWars
             int h = map.height;
             int texW = w * 8;
             int texH = h * 8;
+            if (chartTex != null) Destroy(chartTex);
             chartTex = new Texture2D(texW, texH, TextureFormat.RGBA32, false);
             chartTex.filterMode = FilterMode.Bilinear;
             chartTex.wrapMode = TextureWrapMode.Clamp;
