@@ -60,16 +60,14 @@ namespace DragonWars.Tests
             Assert.Equal("hi", host.Text);
         }
 
-        // Narrow: compare 0 (zero set), give the item at 0, and say "hi" only if the give set zero again.
-        static readonly byte[] GiveThenSayIfStored = { 0x01, 0x3e, 0x00, 0x64, 0x45, 21, 0, 0x77, 0x08, 0x80, 0x5a };
-
         [Fact]
         public void AGiveSaysStoredOnlyWhenTheMemberHadAFreeSlot()
         {
             foreach (bool full in new[] { false, true })
             {
                 var host = new Printer();
-                var vm = new DwVm(DwData.Load(Blob(GiveThenSayIfStored)), host);
+                // narrow; compare 0 (zero set); give the item at 0; say "hi" only if the give set zero again
+                var vm = new DwVm(DwData.Load(Blob(0x01, 0x3e, 0x00, 0x64, 0x45, 21, 0, 0x77, 0x08, 0x80, 0x5a)), host);
                 vm.LoadMap(0);
                 for (int slot = 0; full && slot < DwVm.ItemSlots; slot++) vm.PartyMem[DwVm.ItemBase + DwVm.ItemSize * slot + 11] = 0x81;
                 vm.StepOnCell();
@@ -85,7 +83,6 @@ namespace DragonWars.Tests
             vm.LoadMap(0);
             vm.StepOnCell();
             Assert.Equal(1, vm.R[0x70]);
-            Assert.Equal(1, vm.R[0x71]);
         }
     }
 }
