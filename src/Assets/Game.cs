@@ -1,503 +1,331 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
-using System.Text;
-using UnityEngine;
+using System.Threading;
+using System.Text.RegularExpressions;
 using DragonWars.Vm;
+using UnityEngine;
 
-namespace DragonWars
-{
-    public partial class Game : MonoBehaviour
-    {
-        /// <summary>Drives the game unattended, leaving screenshots and a log behind.</summary>
-        IEnumerator AutoPlay()
-        {
-            Directory.CreateDirectory(AutoDir);
-            SaveDirOverride = AutoDir + "saves";
-            string logPath = AutoDir + "log.txt";
-            File.WriteAllText(logPath, "autoplay start\n");
-            Application.logMessageReceived += (msg, stack, type) =>
-            {
-                if (type == LogType.Exception || type == LogType.Error || type == LogType.Warning)
-                    File.AppendAllText(logPath, type + ": " + msg + "\n" + stack + "\n");
-            };
-            foreach (var beat in Beats)
-                beatsSeen.Add(beat.id);
-            StartCoroutine(AutoWatch(logPath));
+namespace DragonWars {
+    public partial class Game : MonoBehaviour {
+        const string Intro = "Dragon Wars\n\n" +
+            "Oceana is a drowning world of ten thousand islands, and the most fabled of them is " +
+            "Dilmun, the land where the sun sets. Your pilgrim barge glides into its ancient " +
+            "harbor with hopes running high - and the harbor officials arrest everyone aboard. One " +
+            "pilgrim in ten is taken to feed the dragons. The rest, your party among them, are " +
+            "stripped of everything and turned loose in the slums of Purgatory.\n\n" +
+            "Namtar, the Beast from the Pit, rules Dilmun and means to rule all Oceana. No one " +
+            "escapes Purgatory alive. Survive the slums, find the way out, and bring Namtar down.";
 
-            yield return new WaitForSeconds(1.5f);
-            yield return Shot("01_title");
 
-            state = State.Explore;
-            yield return new WaitForSeconds(1f);
-            yield return Shot("02_explore");
+        public static Game Current;
 
-            // walk ten steps, turning away from each solid cell
-            for (int i = 0; i < 10 && state == State.Explore; i++)
-            {
-                while (Moving() && state == State.Explore) yield return null;
-                if (Blocked(gx, gy, dir))
-                { dir = (dir + 1) & 3; targetYaw += 90f; }        // turn away from a solid cell
-                else
-                    Step(dir);
-                yield return null;
-            }
+        MapFile file;
+        MapData map;
+        GameObject dungeon;
+        Camera cam;
+        Light torch;
 
-            // queue a wild encounter and let the last step finish
-            if (state == State.Explore)
-            {
-                QueueCombat(null, null);
-            }
-            while (Moving() && state == State.Explore) yield return null;
-            yield return new WaitForSeconds(0.4f);
-            yield return Shot("03_walk");
+        State state = State.Title;
+        int gx, gy, dir;
+        int steps, stepsSinceFight;
 
-            // turn until a wall is dead ahead
-            for (int t = 0; t < 4 && state == State.Explore; t++)
-            {
-                if (!Blocked(gx, gy, dir)) { dir = (dir + 1) & 3; targetYaw += 90f; continue; }
-                break;
-            }
-            while (Moving() && state == State.Explore) yield return null;
+        Vector3 targetPos;
+        float targetYaw, yaw;
+        bool[,] explored;
+        Texture2D miniTex;
 
-            // start a fight if the walk did not find one
-            if (state != State.Combat) StartCombat();
-            yield return new WaitForSeconds(0.5f);
-            yield return Shot("04_combat");
+        GUIStyle title, body, small, bold, button, bar;
+        Texture2D shadeTex, redTex, white, panel, hpFill, mpFill, hpBack;
+        Vector2 logScroll;
 
-            // the attack command and its targeting; then the first live foe is hit
-            pending = Pending.Attack;
-            yield return new WaitForSeconds(0.3f);
-            yield return Shot("04b_target");
-            pending = Pending.Attack;
-            BeginAction(Pending.Attack, 2);
-            if (state == State.Combat && pending != Pending.None)
-            {
-                foreach (var q in foes)
-                    if (q.Alive)
-                    { Resolve(q); break; }
-            }
-            yield return new WaitForSeconds(0.5f);
-            yield return Shot("05_after_attack");
+        // ------------------------------------------------------- automatic play ----
+        const string AutoFlag = "E:/Unity/DragonWars/autoplay.flag";
+        const string AutoDir = "E:/Unity/DragonWars/AutoPlay/";
+        bool secretDoors;
+        const int MiniScale = 9, MiniPad = 9, MiniWall = 2;
+        Game.State lastFolkState;
+        float fade;
+        int lastStepDir;
 
-            // the options flow: pause, the option menu, then the leave prompt
-            SetPaused(true);
-            optionsOpen = true;
-            yield return new WaitForSecondsRealtime(0.4f);
-            yield return Shot("07_options");
-            optionsOpen = false;
-            confirmQuit = true;
-            yield return new WaitForSecondsRealtime(0.3f);
-            yield return Shot("08_quit");
-            SetPaused(false);
+        // ------------------------------------------------------- stone arranging ----
+        List<ArrangeSnapshot> arrangeUndo;
 
-            // leave combat and load another map
-            foes.Clear();
-            ClearActors();
-            state = State.Explore;
-            if (mapIndex + 5 < file.maps.Length) LoadMap(mapIndex + 5, -1, -1);
-            yield return new WaitForSeconds(1f);
-            yield return Shot("06_other_map");
-            LoadMap(0, 13, 26);
-            dir = 2;
-            yaw = targetYaw = 180f;
-            yield return new WaitForSeconds(0.4f);
-            Step(2);
-            yield return AnswerPrompt(logPath, "door prompt", "09_door_prompt");
-            yield return new WaitForSeconds(0.8f);
-            File.AppendAllText(logPath, "entered: map " + map.id + " cell " + gx + "," + gy + " facing " + dir + "\n");
-            yield return Shot("10_inside");
+        string sheetNote; float sheetNoteAt;
+        const int PackSize = 12;
 
-            LoadMap(1, 26, 33);
-            dir = 2;
-            yaw = targetYaw = 180f;
-            yield return new WaitForSeconds(0.4f);
-            Step(2);
-            yield return AnswerPrompt(logPath, "exit prompt", "11_leave_prompt");
-            yield return new WaitForSeconds(0.8f);
-            File.AppendAllText(logPath, "left: map " + map.id + " cell " + gx + "," + gy + " facing " + dir + "\n");
+        // ------------------------------------------------------------------ chart ---
+        bool chartOpen;
+        Texture2D chartTex;
+        int[] chartDist;
+        Vector2Int chartFrom;
+        static GUIStyle inkStyle;
+        float chartNoteUntil;
 
-            // the journey survives a close and reopen of a slot
-            LoadMap(0, 20, 20);
-            dir = 1;
-            yaw = targetYaw = 90f;
-            gold = 123;
-            party[0].xp = 7;
-            party[1].name = "Renamed";
-            party[2].items.Add(Items.Random_(0f));
-            party[2].weapon = party[2].items[0];
-            string before = map.id + "," + gx + "," + gy + "," + dir + ",gold" + gold + ",xp" + party[0].xp + "," + party[1].name + "," + party[2].items.Count + "," + (party[2].weapon != null ? party[2].weapon.name : "-");
-            bool wrote = WriteSave(3);
-            LoadMap(2, -1, -1);
-            gold = 0;
-            party[0].xp = 0;
-            party[1].name = "Mira";
-            party[2].items.Clear();
-            party[2].weapon = null;
-            bool restored = LoadSlot(3);
-            string after = map.id + "," + gx + "," + gy + "," + dir + ",gold" + gold + ",xp" + party[0].xp + "," + party[1].name + "," + party[2].items.Count + "," + (party[2].weapon != null ? party[2].weapon.name : "-");
-            File.AppendAllText(logPath, "save " + wrote + " load " + restored + "\n  before: " + before + "\n  after:  " + after + "\n");
+        // --------------------------------------------------------------- chests -----
+        const char ChestEsc = (char)27;
+        volatile bool chestToStore;
+        Pending pending;
 
-            // the load menu
-            yield return new WaitForSeconds(0.3f);
-            OpenSlots(false);
-            paused = false;
-            yield return new WaitForSecondsRealtime(0.3f);
-            yield return Shot("12_load_menu");
-            slotsOpen = false;
+        // --------------------------------------------------------------- magic -----
+        SpellDef spell;
+        int spellPower;
+        bool spellMenu;
+        bool sheetOpen;
+        int sheetHero, gold;
+        Texture2D stunFill;
+        GUIStyle tiny, floatStyle;
+        bool busy;
+        float shakeT;
+        const float FoeDepth = 2.9f;
+        float combatPitch;
+        bool stageLeft, stageRight;
+        const float BaseFov = 72f;
+        float combatBack;
+        bool autoFight, encounterPending;
+        int allyTurns, allyMax, spellPage;
+        Item giveItem;
+        Item detailItem;
+        bool helpOpen;
+        Place walkTarget;
 
-            // a shop scene, answering each of its prompts
-            foreach (int evId in new[] { 23 })
-            {
-                if (ScriptsOn)
-                {
-                    LoadMap(1, -1, -1);
-                    state = State.Explore;
-                    SetPaused(false);
-                    int cx = -1, cy = -1;
-                    for (int y = 0; y < map.height && cx < 0; y++)
-                        for (int x = 0; x < map.width; x++)
-                            if (map.Byte2(x, y) == evId) { cx = x; cy = y; break; }
-                    if (cx < 0) { File.AppendAllText(logPath, "no cell for event " + evId + "\n"); continue; }
+        Place hot;
+        int hotDist;
+        HashSet<int> splashEvents;
+        Place resumeTarget; int resumeTries;
+        float pruneTimer;
+        bool journalOpen;
+        bool paused, optionsOpen, confirmQuit;
+        float manualNoteUntil;
+        string[] defaultNames;
+        GUIStyle togStyle;
 
-                    placesOpen = true;
-                    dir = 0;
-                    yaw = targetYaw = 0f;
-                    gx = cx;
-                    gy = Mathf.Min(map.height - 1, cy + 2);
-                    targetPos = EyePos(gx, gy);
-                    cam.transform.position = targetPos;
-                    cam.transform.rotation = Quaternion.identity;
-                    Reveal();
-                    System.Text.StringBuilder here = new System.Text.StringBuilder();
-                    for (int i = 0; i < places.Count && i < 8; i++)
-                        here.Append("\n   " + places[i].x + "," + places[i].y + " k" + places[i].kind + " " + places[i].label);
-                    File.AppendAllText(logPath, "places on map " + map.id + ": " + places.Count + here + "\n");
-                    yield return new WaitForSecondsRealtime(0.4f);
-                    yield return Shot("14_places");
-                    placesOpen = false;
-                    int itemsBefore = 0;
-                    foreach (var h in party) itemsBefore += h.items.Count;
-                    gold = 200;            // enough to buy and still hold some back to sell
-                    gx = cx; gy = cy;
-                    File.AppendAllText(logPath, "event " + evId + " cell " + cx + "," + cy + " gold " + gold + " items " + itemsBefore
-                        + " templates " + itemTemplates.Count + "\n");
+        DragonWars.Vm.DwVm probeVm;
+        ProbeHost probe;
+        bool placesOpen;
 
-                    RunStepScript(cx, cy, 0);
-                    if (scriptFinishing)
-                    {
-                        yield return new WaitForSecondsRealtime(0.3f);
-                        File.AppendAllText(logPath, "text only: " + sh.Snapshot().Replace("\n", " | ") + "\n");
-                        yield return Shot("13_text_" + evId);
-                        FinishScript();
-                    }
-                    for (int t = 0; t < 9 && (ScriptRunning || sh.Pending > 0); t++)
-                    {
-                        float w = 0f;
-                        while (w < 3f && sh.Pending <= 0 && ScriptRunning) { w += Time.unscaledDeltaTime; yield return null; }
-                        if (sh.Pending <= 0) break;
-                        yield return new WaitForSecondsRealtime(0.2f);
-                        File.AppendAllText(logPath, "prompt " + t + " type " + sh.Pending + ": " + sh.Snapshot().Replace("\n", " | ") + "\n");
-                        yield return Shot("13_shop_" + evId + "_" + t);
-                        if (sh.Pending == 2) { sh.YesAnswer = true; sh.Release(); }
-                        else if (sh.Pending == 3)
-                        {
-                            int key = 0x8d;    // the first item or party key, falling back to return
-                            foreach (var en in sh.MenuSpec.Entries)
-                                if (en.Kind == DwMenuKind.Item || en.Kind == DwMenuKind.Range)
-                                { key = 0x80 | en.Lo; break; }
-                                else if (en.Kind == DwMenuKind.Party) { key = 0xB1; break; }
-                            sh.KeyAnswer = key; sh.Release();
-                        }
-                        else if (sh.Pending == 4) { sh.LineAnswer = "1"; sh.Release(); }
-                        else { sh.KeyAnswer = 0x8d; sh.Release(); }
-                        yield return new WaitForSecondsRealtime(0.2f);
-                    }
-                    if (ScriptRunning) AbortScript();
-                    yield return new WaitForSecondsRealtime(0.5f);
-                    int itemsAfter = 0;
-                    foreach (var h in party) itemsAfter += h.items.Count;
-                    File.AppendAllText(logPath, "after shop: gold " + gold + " items " + itemsAfter + " state " + state + "\n");
+        Dictionary<int, MapData> pristineMaps;
+        volatile bool townMap;
 
-                    // push the host state into the VM image, write an armour record
-                    // after the first hero's items, and read back what the VM now reports
-                    SyncToVm(0, 0, 0);
-                    var top = party[0];
-                    int count = top.items.Count;
-                    byte[] rec = RecordFromItem(new Item { name = "Leather Arm." });
-                    Array.Copy(rec, 0, vm.PartyMem, ItemOff + count * ItemSize, ItemSize);
-                    string tmpl = BitConverter.ToString(rec, 0, 12);
-                    SyncFromVm();
-                    top = party[0];
-                    File.AppendAllText(logPath, "armor test: template " + tmpl + " items " + top.items.Count
-                        + " armor " + (top.armor != null ? top.armor.name + " ac" + top.armor.ac : "none")
-                        + " Ac " + top.Ac + "\n");
-                }
-            }
+        bool slotsOpen, slotsSave;
+        static string SaveDirOverride;
+        bool? hasSaves;
+        DwData dwData;
+        DwVm vm;
+        ScriptHost sh;
+        Thread scriptThread;
+        bool scriptFinishing;
+        int scriptStepDir, scriptFrame;
+        const int MemberSize = 512, GoldOff = 85, ItemOff = 236, ItemSize = 23, ItemSlots = 12, StatusOff = 76;
+        Dictionary<int, string> paragraphs;
 
-            // single events probed in turn; then the party pane and a companion's sheet
-            if (ScriptsOn)
-            {
-                yield return ProbeEvent(logPath, 71, 21, false, 'A');
-                yield return ProbeEvent(logPath, 72, 21, false);
-                yield return ProbeEvent(logPath, 72, 10, false);
-                yield return ProbeEvent(logPath, 74, 6, false);
-                yield return ProbeEvent(logPath, 78, 17, false);
-                yield return ProbeEvent(logPath, 79, 8, false);
+        const int MaxParty = 7;
 
-                // a cell change noted outside the VM, applied directly
-                int bx = -1, by = -1;
-                for (int y = 1; y < map.height && bx < 0; y++)
-                    for (int x = 0; x < map.width; x++)
-                        if (Blocked(x, y, 0)) { bx = x; by = y; break; }
-                var oldDungeon = dungeon;
-                bool wasBlocked = Blocked(bx, by, 0);
-                int hv = (by * map.width + bx) * 3;
-                NoteCellChange(map.id - 70, bx, (map.height - 1 - by), (byte)(map.cells[hv] & 0x0f), (byte)map.cells[hv + 1], (byte)map.cells[hv + 2]);
-                bool visible = ApplyCellChanges();   // direct, not via the step guard
-                File.AppendAllText(logPath, "cell change test: cell " + bx + "," + by + " wall ahead " + wasBlocked
-                    + " -> " + Blocked(bx, by, 0) + ", map rebuilt " + (dungeon != oldDungeon)
-                    + ", visible " + visible + "\n");
-                // the first hero gains experience; the whole party is logged
-                var t0 = party[0];
-                int lv0 = t0.level;
-                bool levelled = t0.GainXp(450);
-                var share = new System.Text.StringBuilder();
-                foreach (var h in party)
-                    share.Append("\n   " + h.name + (h.companion ? " (companion)" : "") + " lv" + h.level
-                        + " hp " + h.health + "/" + h.maxHealth + " str" + h.str + " dex" + h.dex
-                        + " pts " + h.charPoints + " items " + h.items.Count);
-                File.AppendAllText(logPath, "party now " + party.Length + ": level " + lv0 + " -> " + t0.level
-                    + " (levelled " + levelled + ", xp left " + t0.xp + ", points " + t0.charPoints + ")" + share + "\n");
+        Place scriptPlace;
+        int scriptArmedBefore;
+        int flashCount;
+        int paraOpen;
 
-                state = State.Explore;
-                sheetOpen = false;
-                yield return new WaitForSecondsRealtime(0.4f);
-                yield return Shot("15_companions");
-                sheetOpen = true;
-                sheetHero = 3;
-                yield return new WaitForSecondsRealtime(0.3f);
-                yield return Shot("16_sheet_companion");
-                sheetOpen = false;
-            }
+        float scriptScroll;
+        SpellDef detailSpell;
+        int sheetSpellPage;
+        int lightSteps, cloakSteps;
+        float lightBonus;
 
-            // ambush events: step onto an event-7 cell and answer until the
-            // script and any fight it starts are over
-            for (int i = 0; i < 3 && ScriptsOn; i++)
-            {
-                state = State.Explore;
-                SetPaused(false);
-                sheetOpen = false;
-                LoadMap(1, -1, -1);
-                int evId = -1, cy = -1;
-                for (int y = 0; y < map.height && evId < 0; y++)
-                    for (int x = 0; x < map.width; x++)
-                        if (map.Byte2(x, y) == 7) { evId = x; cy = y; break; }
-                if (evId < 0) { File.AppendAllText(logPath, "ambush test: no event-7 cell left on this map\n"); break; }
-                foreach (var h in party) { h.health = h.maxHealth; h.stun = h.maxStun; }
-                gx = evId; gy = cy;
-                targetPos = EyePos(gx, gy);
-                cam.transform.position = targetPos;
-                RunStepScript(evId, cy, 0);
-                float wait = 0f;
-                bool fought = false;
-                while ((ScriptRunning || state == State.Script || state == State.Combat || scriptFinishing) && wait < 90f)
-                {
-                    wait += Time.unscaledDeltaTime;
-                    if (state == State.Combat)
-                    {
-                        fought = true;
-                        if (!autoFight) autoFight = true;   // autoplay fights on its own
-                    }
-                    if (scriptFinishing) FinishScript();
-                    else if (sh.Pending == 2) { sh.YesAnswer = true; sh.Release(); }
-                    else if (sh.Pending == 1 || sh.Pending == 3) { sh.KeyAnswer = 0x8d; sh.Release(); }
-                    yield return null;
-                }
-                File.AppendAllText(logPath, "ambush test " + i + ": cell " + evId + "," + cy + " fought=" + fought
-                    + " event byte now " + map.Byte2(evId, cy) + " (0 = used up), state " + state
-                    + ", " + wait.ToString("0.0") + "s\n");
-            }
-            state = State.Explore;
-            SetPaused(false);
-            sheetOpen = false;
 
-            // the overworld by the water, one step onward
-            LoadMap(0, 13, 29);
-            dir = 3;
-            yaw = targetYaw = 270f;
-            targetPos = EyePos(gx, gy);
-            cam.transform.position = targetPos;
-            cam.transform.rotation = Quaternion.Euler(0, 270f, 0f);
-            yield return new WaitForSecondsRealtime(0.5f);
-            yield return Shot("17_overworld_sea");
-            Step(3);
-            yield return new WaitForSecondsRealtime(0.5f);
-            File.AppendAllText(logPath, "sea step: state " + state + ", cell " + gx + "," + gy + "\n");
-            yield return Shot("18_after_sea_step");
+        Beat beat;
+        float beatStart;
+        bool beatOpenFlag;
+        bool beatReplay;
+        GUIStyle beatTitle, beatText;
+        const string TourFlag = "E:/Unity/DragonWars/tour.flag";
+        const string TourDir = "E:/Unity/DragonWars/Tour/";
+        bool tourHideHud;
+        string talkOutcome;
+        TransferFile travel;
+        Transfer pendingTransfer;
+        int pendingFacing;
 
-            // a second try from another shore cell, watched for five seconds
-            state = State.Explore;
-            SetPaused(false);
-            sheetOpen = false;
-            LoadMap(0, 10, 27);
-            dir = 3;
-            yaw = targetYaw = 270f;
-            targetPos = EyePos(gx, gy);
-            cam.transform.position = targetPos;
-            cam.transform.rotation = Quaternion.Euler(0, 270f, 0f);
-            yield return new WaitForSecondsRealtime(0.3f);
-            while (Moving() && state == State.Explore) yield return null;
-            Step(3);
-            Step(3);
-            float watch = 0f;
-            float nextLog = 0f;
-            int shots = 0;
-            while (watch < 5f)
-            {
-                watch += Time.unscaledDeltaTime;
-                if (watch >= nextLog)
-                {
-                    nextLog += 0.5f;
-                    int hp = 0;
-                    foreach (var h in party) hp += h.health;
-                    File.AppendAllText(logPath, "sea watch " + watch.ToString("0.0") + "s: state " + state + " pending "
-                        + sh.Pending + " running " + ScriptRunning + " finishing " + scriptFinishing
-                        + " cell " + gx + " partyHP " + hp + " text [" + sh.Snapshot().Replace("\n", "|") + "]\n");
-                }
-                if (state == State.Script && shots < 1 && watch > 1f)
-                {
-                    shots++;
-                    yield return Shot("19_sea_prompt");
-                }
-                yield return null;
-            }
-            File.AppendAllText(logPath, "sea walk end: cell " + gx + "," + gy + " state " + state + "\n");
-            state = State.Explore;
-            SetPaused(false);
-            sheetOpen = false;
-
-            // a full fight: the party is healed and an encounter started;
-            // autoFight then picks every action
-            foreach (var h in party) { h.health = h.maxHealth; h.stun = h.maxStun; }
-            StartCombat();
-            autoFight = true;
-            nextLog = 0f;
-            while (state == State.Combat && nextLog < 90f)
-            {
-                nextLog += Time.unscaledDeltaTime;
-                yield return null;
-            }
-            var hps = new StringBuilder();
-            foreach (var h in party) hps.Append(" " + h.name + " " + h.health + "/" + h.maxHealth);
-            File.AppendAllText(logPath, "quick fight: state " + state + " after " + nextLog.ToString("0.0")
-                + "s, autoFight " + autoFight + ";" + hps + "\n");
-
-            File.AppendAllText(logPath, "autoplay done; map " + map.id + " cell " + gx + "," + gy + "\n");
-        }
-
-        IEnumerator AutoWatch(string logPath)
-        {
-            while (true)
-            {
-                yield return new WaitForSecondsRealtime(3f);
-                File.AppendAllText(logPath, "watch: state " + state + " map " + map.id + " cell " + gx + "," + gy
-                    + " dir " + dir + " moving " + Moving() + " (pos " + (cam.transform.position - targetPos).magnitude
-                    .ToString("0.00") + ", yaw " + Mathf.DeltaAngle(yaw, targetYaw).ToString("0.0") + ") encPending "
-                    + encounterPending + " paused " + paused + " script " + ScriptRunning + " pending "
-                    + (ScriptsOn ? sh.Pending : -1) + "\n");
+        // ---------------------------------------------------------------- boot ----
+        [RuntimeInitializeOnLoadMethod]
+        static void Boot() {
+            if (FindObjectOfType<Game>() == null && Array.IndexOf(Environment.GetCommandLineArgs(), "-mapviewer") < 0) {
+                new GameObject("Dragon Wars").AddComponent<Game>();
             }
         }
 
-        IEnumerator AnswerPrompt(string logPath, string label, string shot)
-        {
-            float t = 0f;
-            while (t < 5f && !(ScriptsOn ? sh.Pending > 0 : pendingTransfer != null))
-            {
-                t += Time.unscaledDeltaTime;
-                yield return null;
+        public int TopLevel {
+            get {
+                int top = 0;
+                if (state != default(State) && party != null) {
+                    top = 1;
+                    foreach (Hero h in party) top = Mathf.Max(top, h.level);
+                }
+                return top;
             }
-            string got = ScriptsOn ? sh.Snapshot().Replace("\n", " ").Trim()
-                : pendingTransfer != null ? pendingTransfer.prompt : "NONE";
-            File.AppendAllText(logPath, label + ": [" + got + "] pending=" + (ScriptsOn ? sh.Pending : -9) + "\n");
-            yield return Shot(shot);
-            if (ScriptsOn)
-            {
-                if (sh.Pending == 2) { sh.YesAnswer = true; sh.Release(); }
-                else if (sh.Pending == 1 || sh.Pending == 3) { sh.KeyAnswer = 0x8d; sh.Release(); }
-            }
-            else AcceptTransfer();
         }
 
-        // ---- decode proof: run one event, answer everything, log it -------------
-        IEnumerator ProbeEvent(string logPath, int mapId, int evId, bool lastKey, char force = '\0')
-        {
-            int idx = System.Array.FindIndex(file.maps, m => m.id == mapId);
-            if (idx < 0 || !ScriptsOn) yield break;
-            LoadMap(idx, -1, -1);
-            state = State.Explore;
-            SetPaused(false);
-            int cx = -1, cy = -1;
-            for (int y = 0; y < map.height && cx < 0; y++)
-                for (int x = 0; x < map.width; x++)
-                    if (map.Byte2(x, y) == evId) { cx = x; cy = y; break; }
-            bool dispatched = cx < 0;
-            if (dispatched)
-            {
-                for (int y2 = 1; y2 < map.height && cx < 0; y2++)
-                    for (int x = 0; x < map.width; x++)
-                        if (Blocked(x, y2, 0) && !Blocked(x, y2, 2)) { cx = x; cy = y2; break; }
-                if (cx < 0) { File.AppendAllText(logPath, "probe " + mapId + ":" + evId + " no cell and no wall\n"); yield break; }
+        public int MapId {
+            get {
+                if (state == default(State) || map == null) return 0;
+                return map.id;
             }
-            gx = cx; gy = cy;
-            targetPos = EyePos(gx, gy);
+        }
+
+        void Awake() {
+            Current = this;
+            file = MapFile.Load();
+            if (file == null || file.maps == null || file.maps.Length == 0) {
+                Debug.LogError("No maps found. Run Tools/export_dragonwars.py to create " +
+                               "Assets/Resources/DragonWars/maps.json.");
+                enabled = false;
+                return;
+            }
+
+            cam = Camera.main;
+            if (cam == null) { cam = new GameObject("Camera").AddComponent<Camera>(); cam.tag = "MainCamera"; }
+            cam.clearFlags = CameraClearFlags.SolidColor;
+            cam.fieldOfView = BaseFov;
+            cam.nearClipPlane = 0.05f;
+            cam.farClipPlane = 80f;
+
+            var t = new GameObject("Torch");
+            t.transform.SetParent(cam.transform, false);
+            t.transform.localPosition = new Vector3(0f, 0.2f, 0.2f);
+            torch = t.AddComponent<Light>();
+            torch.type = LightType.Point;
+            torch.range = 11f;
+            torch.color = new Color(1f, 0.78f, 0.5f);
+            if (cam.GetComponent<AudioListener>() == null) cam.gameObject.AddComponent<AudioListener>();
+            LoadNames();
+            LoadTravel();
+            InitScripts();
+
+            var view = FindObjectOfType<MapViewer>();
+            if (view != null) view.enabled = false;
+
+            white = ProceduralArt.Solid(Color.white);
+            shadeTex = ProceduralArt.Solid(new Color(0f, 0f, 0f, 0.55f));
+            redTex = ProceduralArt.Solid(new Color(0.15f, 0f, 0f, 0.8f));
+            panel = ProceduralArt.Solid(new Color(0.06f, 0.05f, 0.08f, 0.88f));
+            hpFill = ProceduralArt.Solid(new Color(0.8f, 0.2f, 0.2f));
+            mpFill = ProceduralArt.Solid(new Color(0.3f, 0.45f, 0.95f));
+            hpBack = ProceduralArt.Solid(new Color(0.15f, 0.12f, 0.14f));
+
+            LoadMap(mapIndex, -1, -1);
+
             cam.transform.position = targetPos;
-            int wallBytes = 0;
-            for (int i = 0; i < map.cells.Length; i++) wallBytes += map.cells[i];
-            File.AppendAllText(logPath, "probe " + mapId + ":" + evId + " cell " + cx + "," + cy + " lastKey=" + lastKey + "\n");
-            if (dispatched)
-            {
-                // no cell carries the event: run its slot directly, standing at a wall
-                SyncToVm(cx, cy, 0);
-                int slotNo = evId + 1;
-                StartScript(() => vm.RunSlot(slotNo));
+            cam.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+
+            bool auto = Array.IndexOf(Environment.GetCommandLineArgs(), "-selftest") >= 0;
+            if (auto && File.Exists(TourFlag)) StartCoroutine(Tour());
+            else if (auto && File.Exists(AutoFlag)) StartCoroutine(AutoPlay());
+        }
+
+        // --------------------------------------------------------------- frame ----
+        void Update() {
+            bool page = helpOpen || journalOpen || chartOpen || beatOpen;
+            if (!page) HandleEscape();
+            QuickKeys();
+            Music.Tick(state == State.Title ? "title" : state == State.Combat ? "combat" : "game");
+            Ambience.Tick(paused || state == State.Combat ? 0.4f : 1f, state == State.Script ? 0.5f : 1f);
+            if (paused || slotsOpen) return;
+            HelpInput();
+            JournalInput();
+            ChartInput();
+            BeatsGuard();
+            CombatTick();
+            switch (state) {
+                case State.Title:
+                    if (Input.anyKeyDown && !Input.GetKeyDown(KeyCode.Escape) && !Input.GetMouseButtonDown(0)) state = State.Explore;
+                    break;
+                case State.Explore:
+                    ExploreKeys();
+                    if (!page) InteractTick();
+                    BeatsTick();
+                    OmenTick();
+                    Glide();
+                    break;
+                case State.Script:
+                    ScriptTick();
+                    break;
+                case State.Combat:
+                    cam.fieldOfView = combatFov;
+                    cam.transform.rotation = Quaternion.Euler(combatPitch, yaw, 0f);
+                    break;
+                case State.Defeat:
+                    if (Input.GetKeyDown(KeyCode.Return)) Respawn();
+                    break;
             }
-            else
-                RunStepScript(cx, cy, 0);
-            if (scriptFinishing)
-            {
-                yield return new WaitForSecondsRealtime(0.2f);
-                File.AppendAllText(logPath, "  text: " + sh.Snapshot().Replace("\n", " | ") + "\n");
-                FinishScript();
+        }
+
+        // Walking, turning and the panels, while no page or question has the keys.
+        void ExploreKeys() {
+            if (beatOpen) { BeatInput(); return; }
+            if (helpOpen || journalOpen || chartOpen) return;
+            if (pendingTransfer != null) {
+                if (Input.GetKeyDown(KeyCode.Return)) AcceptTransfer();
+                return;
             }
-            for (int t = 0; t < 14 && (ScriptRunning || sh.Pending > 0); t++)
-            {
-                float w = 0f;
-                while (w < 3f && sh.Pending <= 0 && ScriptRunning) { w += Time.unscaledDeltaTime; yield return null; }
-                if (sh.Pending <= 0) break;
-                yield return new WaitForSecondsRealtime(0.15f);
-                File.AppendAllText(logPath, "  prompt " + t + " type " + sh.Pending + ": " + sh.Snapshot().Replace("\n", " | ") + "\n");
-                if (sh.Pending == 2) { sh.YesAnswer = true; sh.Release(); }
-                else if (sh.Pending == 3)
-                {
-                    int key = 0x8d;
-                    foreach (var h in sh.MenuSpec.Entries)
-                        if (h.Kind == DwMenuKind.Item || h.Kind == DwMenuKind.Range) { key = 0x80 | h.Lo; if (!lastKey) break; }
-                        else if (h.Kind == DwMenuKind.Party) { key = 0xB1; if (!lastKey) break; }
-                    if (force != '\0' && t == 0) key = 0x80 | force;
-                    File.AppendAllText(logPath, "    (menu keys: " + string.Join(",", sh.MenuSpec.Entries.ConvertAll(e => e.Kind + ":" + (char)e.Lo)) + "; answering " + (char)(key & 0x7f) + ")\n");
-                    sh.KeyAnswer = key; sh.Release();
-                }
-                else if (sh.Pending == 4) { sh.LineAnswer = "1"; sh.Release(); }
-                else { sh.KeyAnswer = 0x8d; sh.Release(); }
-                yield return new WaitForSecondsRealtime(0.15f);
+            if (Input.GetKeyDown(KeyCode.C)) sheetOpen = !sheetOpen;
+            else if (sheetOpen && Input.GetKeyDown(KeyCode.Tab)) sheetOpen = false;
+            if (Input.GetKeyDown(KeyCode.P)) placesOpen = !placesOpen;
+            if (sheetOpen || walkDirs.Count > 0) return;
+            // a press counts at once; a key held down repeats once the last move has settled
+            bool settled = !Moving();
+            Func<KeyCode, KeyCode, bool> pressed = (a, b) => Input.GetKeyDown(a) || Input.GetKeyDown(b) || settled && (Input.GetKey(a) || Input.GetKey(b));
+            if (pressed(KeyCode.W, KeyCode.UpArrow)) Step(dir);
+            else if (pressed(KeyCode.S, KeyCode.DownArrow)) Step((dir + 2) & 3);
+            else if (pressed(KeyCode.Q, KeyCode.Q)) Step((dir + 3) & 3);
+            else if (pressed(KeyCode.E, KeyCode.E)) Step((dir + 1) & 3);
+            else if (pressed(KeyCode.A, KeyCode.LeftArrow)) Turn((dir + 3) & 3);
+            else if (pressed(KeyCode.D, KeyCode.RightArrow)) Turn((dir + 1) & 3);
+        }
+
+        // The screens are laid out on a 1280x720 stage, scaled to the window.
+        void OnGUI() {
+            GUI.matrix = Matrix4x4.TRS(new Vector3(GuiOffsetX, 0f, 0f), Quaternion.identity, new Vector3(GuiScale, GuiScale, 1f));
+            if (title == null) {
+                title = new GUIStyle(GUI.skin.label) { fontSize = 30, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
+                title.normal.textColor = new Color(1f, 0.86f, 0.5f);
+                body = new GUIStyle(GUI.skin.label) { fontSize = 17, wordWrap = true };
+                body.normal.textColor = new Color(0.92f, 0.9f, 0.85f);
+                small = new GUIStyle(body) { fontSize = 14, wordWrap = false };
+                bold = new GUIStyle(body) { fontStyle = FontStyle.Bold, wordWrap = false };
+                button = new GUIStyle(GUI.skin.button) { fontSize = 17 };
             }
-            if (ScriptRunning) AbortScript();
-            yield return new WaitForSecondsRealtime(0.4f);
-            int wallsAfter = 0;
-            for (int i = 0; i < map.cells.Length; i++) wallsAfter += map.cells[i];
-            File.AppendAllText(logPath, "  done: wall-byte sum " + wallBytes + " -> " + wallsAfter
-                + ", vm party size " + vm.R[31] + " (game " + party.Length + "), state " + state + "\n");
+            if (state == State.Title) DrawTitle();
+            else if (!tourHideHud) {
+                DrawHud();
+                if (state == State.Explore && !helpOpen && !journalOpen && !chartOpen && !beatOpen) DrawInteractSpots();
+                if (state == State.Script && !ScriptWindowHidden()) DrawScript();
+                else if (state == State.Combat) DrawCombat();
+                else if (state == State.Defeat) DrawDefeat();
+                if (pendingTransfer != null && state == State.Explore) DrawTransferPrompt();
+                if (sheetOpen) DrawSheet();
+                DrawFloaters();
+            }
+            if (slotsOpen) DrawSlots();
+            else if (paused) DrawPause();
+        }
+
+        void DrawTitle() {
+            GUI.DrawTexture(new Rect(-2000, -10, 5300, 740), panel);
+            int cut = Intro.IndexOf('\n');
+            GUI.Label(new Rect(140, 50, 1000, 80), Intro.Substring(0, cut), new GUIStyle(title) { fontSize = 56 });
+            GUI.Label(new Rect(220, 150, 840, 380), Intro.Substring(cut).Trim(), new GUIStyle(body) { fontSize = 20, alignment = TextAnchor.UpperCenter });
+            if (!slotsOpen && GUI.Button(new Rect(490, 560, 300, 52), "Begin  (any key)", button)) state = State.Explore;
+            if (HasSaves && GUI.Button(new Rect(490, 624, 300, 52), "Load game", button)) OpenSlots(false);
+        }
+
+        IEnumerator Shot(string name) {
+            yield return new WaitForEndOfFrame();
+            var tex = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
+            tex.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0);
+            tex.Apply();
+            File.WriteAllBytes(AutoDir + name + ".png", tex.EncodeToPNG());
+            Destroy(tex);
         }
     }
 }
