@@ -124,7 +124,7 @@ namespace DragonWars
             gold = 123;
             party[0].xp = 7;
             party[1].name = "Renamed";
-            party[2].items.Add(Items.Random_(0f));
+            party[2].items.Add(Items.Random(0f));
             party[2].weapon = party[2].items[0];
             string before = map.id + "," + gx + "," + gy + "," + dir + ",gold" + gold + ",xp" + party[0].xp + "," + party[1].name + "," + party[2].items.Count + "," + (party[2].weapon != null ? party[2].weapon.name : "-");
             bool wrote = WriteSave(3);

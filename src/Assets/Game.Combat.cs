@@ -448,7 +448,7 @@ namespace DragonWars
 
         void Scavenge()
         {
-            GiveItem(Items.Random_(0.12f));
+            GiveItem(Items.Random(0.12f));
         }
         static float WeaponScore(Item w, Hero h)
             => (w.dmin + w.dmax) / 2f + h.SkillLv(w.skill) * 1.5f + w.avBonus

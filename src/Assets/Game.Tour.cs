@@ -213,8 +213,8 @@ public partial class Game : MonoBehaviour {
                 " -> " + gx + "," + gy + " (wanted " + dest.x + "," + dest.y + ")\n");
         }
         party[0].items.Clear();
-        party[0].items.Add(Items.Random_(0));
-        party[0].items.Add(Items.Random_(0));
+        party[0].items.Add(Items.Random(0));
+        party[0].items.Add(Items.Random(0));
         party[0].weapon = party[0].items[0];
         AbortScript(); state = State.Explore; pendingTransfer = null;
         sheetHero = 0; sheetOpen = true; giveItem = party[0].items[0];

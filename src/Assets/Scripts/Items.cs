@@ -101,7 +101,7 @@ namespace DragonWars
         /// A random find: a dragonstone at the given chance, otherwise a copy of a scrap
         /// from the pile.
         /// </summary>
-        public static Item Random_(float dragonstoneChance)
+        public static Item Random(float dragonstoneChance)
         {
             if (UnityEngine.Random.value < dragonstoneChance) return Dragonstone();
             Item s = Scraps[UnityEngine.Random.Range(0, Scraps.Length)];
