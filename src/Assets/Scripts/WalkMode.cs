@@ -148,11 +148,11 @@ namespace DragonWars
                         ? new Color32(14, 14, 24, 255)
                         : Color32.Lerp(new Color32(10, 10, 10, 255), floor, (yy - H / 2) / (float)(H / 2));
 
-            float dx = Dx[dir], dy = Dy[dir], px2 = -dy * 0.66f, py2 = dx * 0.66f; // camera plane ~66 deg FOV
+            float dx = Dx[dir], dy = Dy[dir], planeX = -dy * 0.66f, planeY = dx * 0.66f; // camera plane ~66 deg FOV
             for (int col = 0; col < W; col++)
             {
                 float cameraX = 2f * col / W - 1f;
-                float rayX = dx + px2 * cameraX, rayY = dy + py2 * cameraX;
+                float rayX = dx + planeX * cameraX, rayY = dy + planeY * cameraX;
                 int mapX = x, mapY = y;
                 float dDx = rayX == 0 ? 1e30f : Mathf.Abs(1f / rayX), dDy = rayY == 0 ? 1e30f : Mathf.Abs(1f / rayY);
                 int sx = rayX < 0 ? -1 : 1, sy = rayY < 0 ? -1 : 1;
@@ -168,12 +168,12 @@ namespace DragonWars
                 float shade = Mathf.Clamp01(1.15f - perp * 0.12f) * (ySide ? 0.7f : 1f);
                 Color32 c = WallCol[Mathf.Clamp(hit, 1, 3)];
                 Color32 wall = new Color32((byte)(c.r * shade), (byte)(c.g * shade), (byte)(c.b * shade), 255);
-                Color32 wall2 = new Color32((byte)(wall.r * 0.75f), (byte)(wall.g * 0.75f), (byte)(wall.b * 0.75f), 255);
+                Color32 wallDark = new Color32((byte)(wall.r * 0.75f), (byte)(wall.g * 0.75f), (byte)(wall.b * 0.75f), 255);
                 int top = (H - h) / 2;
                 for (int yy = top; yy < top + h; yy++)
                 {
                     bool band = (yy - top) * 8 / Mathf.Max(h, 1) != (yy - top + 1) * 8 / Mathf.Max(h, 1) || ((col / 6 + yy / 12) % 7 == 0);
-                    px[(H - 1 - yy) * W + col] = band ? wall2 : wall; // flip rows back to top-down
+                    px[(H - 1 - yy) * W + col] = band ? wallDark : wall; // flip rows back to top-down
                 }
             }
             fb.SetPixels32(px);
