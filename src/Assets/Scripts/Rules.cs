@@ -260,7 +260,7 @@ namespace DragonWars
 
         public void Recompute(bool fill)
         {
-            int oh = maxHealth, op = maxPower;
+            int oldMaxHealth = maxHealth, oldMaxPower = maxPower;
             maxHealth = str + spr + 10 + healthBonus;
             maxStun = maxHealth / 2;
             maxPower = SkillLv(Skill.LowMagic) + SkillLv(Skill.HighMagic)
@@ -268,8 +268,8 @@ namespace DragonWars
             if (fill) { health = maxHealth; stun = maxStun; power = maxPower; }
             else
             {
-                health += maxHealth - oh;
-                power += maxPower - op;
+                health += maxHealth - oldMaxHealth;
+                power += maxPower - oldMaxPower;
                 stun = Mathf.Min(stun, maxStun);
             }
         }
