@@ -1,15 +1,17 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using DragonWars.Vm;
 using UnityEngine;
 
 namespace DragonWars
 {
     public partial class Game : MonoBehaviour
     {
-        System.Collections.IEnumerator HealProbeRoutine(string logPath)
+        IEnumerator HealProbeRoutine(string logPath)
         {
             var host = new HealHost();
-            DragonWars.Vm.DwVm vm = new DragonWars.Vm.DwVm(dwData, host);
+            DwVm vm = new DwVm(dwData, host);
             int events = 0, healerEvents = 0, helped = 0;
             foreach (var m in file.maps)
             {
@@ -40,7 +42,7 @@ namespace DragonWars
                             vm.MaxSteps = 30000;
                             vm.LoadMap(mapId);
                             vm.R[2] = (byte)mapId;
-                            vm.R[31] = (byte)4;
+                            vm.R[31] = 4;
                             vm.R[0] = (byte)(m.height - 1 - ce.Value.y);
                             vm.R[1] = (byte)ce.Value.x;
                             vm.R[62] = 0;
@@ -55,7 +57,7 @@ namespace DragonWars
                                 SetU16(vm.PartyMem, o + 26, 20);
                                 vm.PartyMem[o + 79] = 1;
                             }
-                            vm.PartyMem[GoldOff] = (byte)244;
+                            vm.PartyMem[GoldOff] = 244;
                             vm.PartyMem[0x56] = 1; // party size
                             for (int i = 0; i < 4; i++) { before += U16(vm.PartyMem, i * MemberSize + 20); stun0 += U16(vm.PartyMem, i * MemberSize + 24); }
                             gold0 = U16(vm.PartyMem, GoldOff);
@@ -94,10 +96,10 @@ namespace DragonWars
 
         // Tour of the character sheet on Dilmun: an item list, item details,
         // auto-arranging, the spell book, field casts and every combat spell.
-        System.Collections.IEnumerator SheetTour(string logPath)
+        IEnumerator SheetTour(string logPath)
         {
             state = State.Explore; SetPaused(false); placesOpen = false; tourHideHud = false;
-            int island = System.Array.FindIndex(file.maps, mp => mp.id == 70);
+            int island = Array.FindIndex(file.maps, mp => mp.id == 70);
             LoadMap(island, -1, -1);
             yield return new WaitForSecondsRealtime(0.8f);
             beatOpenFlag = false;
@@ -131,7 +133,7 @@ namespace DragonWars
                 System.IO.File.AppendAllText(logPath, "describe " + p.items[ix].Title + ": " + DescribeItem(p, p.items[ix]).Replace("\n", " | ") + "\n");
             }
             // auto-arrange, logging every member before, after and after undoing
-            System.Action<string> dump = tag =>
+            Action<string> dump = tag =>
             {
                 foreach (var h in party)
                     System.IO.File.AppendAllText(logPath, tag + " " + h.name + " (STR " + h.str + ", magic " + h.KnowsMagic +
@@ -206,13 +208,13 @@ namespace DragonWars
 
         // Runs every event on map 109 in each choice mode and logs what it
         // says, then walks north out of the start cell and takes a shot.
-        System.Collections.IEnumerator Whistler(string logPath)
+        IEnumerator Whistler(string logPath)
         {
             {
                 int mapId = 109;
-                MapData map = System.Array.Find(file.maps, m => m.id == mapId);
+                MapData map = Array.Find(file.maps, m => m.id == mapId);
                 var host = new HealHost();
-                var vm = new DragonWars.Vm.DwVm(dwData, host);
+                var vm = new DwVm(dwData, host);
                 var cells = new Dictionary<int, Vector2Int>();
                 cells[-1] = new Vector2Int(0, 2);
                 for (int y = 0; y < map.height; y++)
@@ -235,7 +237,7 @@ namespace DragonWars
                             vm.MaxSteps = 30000;
                             vm.LoadMap(mapId - 70);
                             vm.R[2] = (byte)(mapId - 70);
-                            vm.R[31] = (byte)4;
+                            vm.R[31] = 4;
                             vm.R[0] = (byte)(map.height - 1 - ce.Value.y);
                             vm.R[1] = (byte)ce.Value.x;
                             vm.R[3] = 1;
@@ -248,7 +250,7 @@ namespace DragonWars
                     }
                 }
                 state = State.Explore; SetPaused(false); tourHideHud = false;
-                LoadMap(System.Array.FindIndex(file.maps, m => m.id == 109), -1, -1);
+                LoadMap(Array.FindIndex(file.maps, m => m.id == 109), -1, -1);
             }
             AbortScript();
             state = State.Explore;
