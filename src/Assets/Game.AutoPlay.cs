@@ -199,8 +199,8 @@ namespace DragonWars
                         yield return new WaitForSecondsRealtime(0.2f);
                         File.AppendAllText(logPath, "prompt " + t + " type " + sh.Pending + ": " + sh.Snapshot().Replace("\n", " | ") + "\n");
                         yield return Shot("13_shop_" + evId + "_" + t);
-                        if (sh.Pending == 2) { sh.YesAnswer = true; sh.Release(); }
-                        else if (sh.Pending == 3)
+                        if (sh.Pending == ScriptHost.YesNoReq) { sh.YesAnswer = true; sh.Release(); }
+                        else if (sh.Pending == ScriptHost.MenuReq)
                         {
                             int key = 0x8d;    // the first item or party key, falling back to return
                             foreach (var en in sh.MenuSpec.Entries)
@@ -209,7 +209,7 @@ namespace DragonWars
                                 else if (en.Kind == DwMenuKind.Party) { key = 0xB1; break; }
                             sh.KeyAnswer = key; sh.Release();
                         }
-                        else if (sh.Pending == 4) { sh.LineAnswer = "1"; sh.Release(); }
+                        else if (sh.Pending == ScriptHost.Line) { sh.LineAnswer = "1"; sh.Release(); }
                         else { sh.KeyAnswer = 0x8d; sh.Release(); }
                         yield return new WaitForSecondsRealtime(0.2f);
                     }
@@ -310,8 +310,8 @@ namespace DragonWars
                         if (!autoFight) autoFight = true;   // autoplay fights on its own
                     }
                     if (scriptFinishing) FinishScript();
-                    else if (sh.Pending == 2) { sh.YesAnswer = true; sh.Release(); }
-                    else if (sh.Pending == 1 || sh.Pending == 3) { sh.KeyAnswer = 0x8d; sh.Release(); }
+                    else if (sh.Pending == ScriptHost.YesNoReq) { sh.YesAnswer = true; sh.Release(); }
+                    else if (sh.Pending == ScriptHost.Key || sh.Pending == ScriptHost.MenuReq) { sh.KeyAnswer = 0x8d; sh.Release(); }
                     yield return null;
                 }
                 File.AppendAllText(logPath, "ambush test " + i + ": cell " + evId + "," + cy + " fought=" + fought
@@ -423,8 +423,8 @@ namespace DragonWars
             yield return Shot(shot);
             if (ScriptsOn)
             {
-                if (sh.Pending == 2) { sh.YesAnswer = true; sh.Release(); }
-                else if (sh.Pending == 1 || sh.Pending == 3) { sh.KeyAnswer = 0x8d; sh.Release(); }
+                if (sh.Pending == ScriptHost.YesNoReq) { sh.YesAnswer = true; sh.Release(); }
+                else if (sh.Pending == ScriptHost.Key || sh.Pending == ScriptHost.MenuReq) { sh.KeyAnswer = 0x8d; sh.Release(); }
             }
             else AcceptTransfer();
         }
@@ -477,8 +477,8 @@ namespace DragonWars
                 if (sh.Pending <= 0) break;
                 yield return new WaitForSecondsRealtime(0.15f);
                 File.AppendAllText(logPath, "  prompt " + t + " type " + sh.Pending + ": " + sh.Snapshot().Replace("\n", " | ") + "\n");
-                if (sh.Pending == 2) { sh.YesAnswer = true; sh.Release(); }
-                else if (sh.Pending == 3)
+                if (sh.Pending == ScriptHost.YesNoReq) { sh.YesAnswer = true; sh.Release(); }
+                else if (sh.Pending == ScriptHost.MenuReq)
                 {
                     int key = 0x8d;
                     foreach (var h in sh.MenuSpec.Entries)
@@ -488,7 +488,7 @@ namespace DragonWars
                     File.AppendAllText(logPath, "    (menu keys: " + string.Join(",", sh.MenuSpec.Entries.ConvertAll(e => e.Kind + ":" + (char)e.Lo)) + "; answering " + (char)(key & 0x7f) + ")\n");
                     sh.KeyAnswer = key; sh.Release();
                 }
-                else if (sh.Pending == 4) { sh.LineAnswer = "1"; sh.Release(); }
+                else if (sh.Pending == ScriptHost.Line) { sh.LineAnswer = "1"; sh.Release(); }
                 else { sh.KeyAnswer = 0x8d; sh.Release(); }
                 yield return new WaitForSecondsRealtime(0.15f);
             }

@@ -611,10 +611,10 @@ namespace DragonWars
                 if (state == State.Combat) { foes.Clear(); ClearActors();
                     if (ScriptRunning) ScriptFightOver(true); else state = State.Explore; }
                 else if (scriptFinishing) FinishScript();
-                else if (sh.Pending == 2) { sh.YesAnswer = false; sh.Release(); }
-                else if (sh.Pending == 3) { sh.KeyAnswer = 155; sh.Release(); }
-                else if (sh.Pending == 1) { sh.KeyAnswer = 141; sh.Release(); }
-                else if (sh.Pending == 4) { sh.LineAnswer = ""; sh.Release(); }
+                else if (sh.Pending == ScriptHost.YesNoReq) { sh.YesAnswer = false; sh.Release(); }
+                else if (sh.Pending == ScriptHost.MenuReq) { sh.KeyAnswer = 155; sh.Release(); }
+                else if (sh.Pending == ScriptHost.Key) { sh.KeyAnswer = 141; sh.Release(); }
+                else if (sh.Pending == ScriptHost.Line) { sh.LineAnswer = ""; sh.Release(); }
                 yield return null;
             }
             if (ScriptRunning) AbortScript();

@@ -519,12 +519,12 @@ public partial class Game {
 		void ScriptTick() {
 			Glide();
 			ApplyCellChanges();
-			if (sh.Pending == 5) {	// the script asked for a fight
+			if (sh.Pending == ScriptHost.Fight) {	// the script asked for a fight
 				sh.Pending = -1;
 				StartFightForScript();
 				return;
 			}
-			if (sh.Pending == 1) {
+			if (sh.Pending == ScriptHost.Key) {
 				string one;
 				if (IsOneLiner(out one)) {
 					// A one-liner mid-walk floats over the world and the step

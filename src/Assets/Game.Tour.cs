@@ -322,14 +322,14 @@ public partial class Game : MonoBehaviour {
             yield return new WaitForSecondsRealtime(0.4f);
             WalkTo(hp, false);
             for (int step = 0; step < 9; step++) {
-                for (float t = 0; t < 4f && (state != State.Script || sh == null || sh.Pending == 0); t += 0.1f)
+                for (float t = 0; t < 4f && (state != State.Script || sh == null || sh.Pending == ScriptHost.None); t += 0.1f)
                     yield return new WaitForSecondsRealtime(0.1f);
                 System.IO.File.AppendAllText(logPath, "  step " + step + " state " + state + " pending " +
                     (sh != null ? sh.Pending : -9) + " text: " +
                     (sh != null ? sh.Snapshot().Replace("\n", " | ") : "-") + Environment.NewLine);
                 yield return ShotTo(TourDir + mid + "_heal_" + step + ".png");
-                if (sh == null || sh.Pending == 0) break;
-                if (sh.Pending == 3) {
+                if (sh == null || sh.Pending == ScriptHost.None) break;
+                if (sh.Pending == ScriptHost.MenuReq) {
                     var choice = Regex.Match(sh.Snapshot(), @"(?m)^\s*([A-Za-z0-9])\)\s");
                     string[] ls = sh.Snapshot().Split('\n');
                     int blank = Array.FindIndex(ls, l2 => l2.Trim().Length == 0);
@@ -338,7 +338,7 @@ public partial class Game : MonoBehaviour {
                     sh.KeyAnswer = step >= 4 ? 155
                         : choice.Success ? 128 | char.ToUpperInvariant(choice.Groups[1].Value[0])
                         : afterBlank != null ? 128 | char.ToUpperInvariant(afterBlank.Trim()[0]) : 141;
-                } else if (sh.Pending == 2) {
+                } else if (sh.Pending == ScriptHost.YesNoReq) {
                     sh.YesAnswer = true;
                 } else {
                     sh.KeyAnswer = 141;
@@ -375,7 +375,7 @@ public partial class Game : MonoBehaviour {
         yield return new WaitForSecondsRealtime(0.4f);
         WalkTo(shop, false);
         for (int step = 0; step < 11; step++) {
-            for (float t = 0; t < 4f && (state != State.Script || sh == null || sh.Pending == 0); t += 0.1f)
+            for (float t = 0; t < 4f && (state != State.Script || sh == null || sh.Pending == ScriptHost.None); t += 0.1f)
                 yield return new WaitForSecondsRealtime(0.1f);
             System.IO.File.AppendAllText(logPath, "shop step " + step + " pending " + (sh != null ? sh.Pending : -9) +
                 " title '" + (sh != null ? sh.Title : "") + "' text: " +
@@ -383,7 +383,7 @@ public partial class Game : MonoBehaviour {
             yield return ShotTo("E:/Unity/DragonWars/Tour/71_shop_" + step + ".png");
             System.IO.File.AppendAllText(logPath, "  gold " + gold + " T-Rex items: " +
                 string.Join(",", party[0].items.ConvertAll(it => it.name)) + Environment.NewLine);
-            if (sh == null || sh.Pending == 0) break;
+            if (sh == null || sh.Pending == ScriptHost.None) break;
             sh.KeyAnswer = step == 0 ? 177 : step == 1 ? 194 : step == 2 ? 193 : step == 3 ? 193 : 155;
             sh.Release();
             yield return new WaitForSecondsRealtime(0.6f);
