@@ -289,12 +289,12 @@ public partial class Game : MonoBehaviour {
     }
 
     IEnumerator HealTour(string logPath) {
-        yield return HealTourOld(logPath);
+        yield return HealerTour(logPath);
     }
 
     // The first healer of the listed maps: the party is hurt, walks up,
     // and each prompt the healer shows is answered and photographed.
-    IEnumerator HealTourOld(string logPath) {
+    IEnumerator HealerTour(string logPath) {
         foreach (int mid in new[] { 71 }) {
             int i = Array.FindIndex(file.maps, m => m.id == mid);
             if (i < 0) continue;
@@ -304,9 +304,9 @@ public partial class Game : MonoBehaviour {
             placesOpen = false;
             LoadMap(i, -1, -1);
             yield return new WaitForSecondsRealtime(1.2f);
-            Place hp = null;
-            foreach (var p in places) if (p.kind == 2 && p.sub == 1) { hp = p; break; }
-            if (hp == null) {
+            Place healer = null;
+            foreach (var p in places) if (p.kind == 2 && p.sub == 1) { healer = p; break; }
+            if (healer == null) {
                 System.IO.File.AppendAllText(logPath, "map " + mid + ": no healer" + Environment.NewLine);
                 continue;
             }
@@ -316,11 +316,11 @@ public partial class Game : MonoBehaviour {
                 h.health = Mathf.Max(1, h.maxHealth / 4);
                 h.stun = Mathf.Max(1, h.maxStun / 4);
             }
-            System.IO.File.AppendAllText(logPath, "map " + mid + " healer '" + hp.label + "' ev " + hp.ev +
+            System.IO.File.AppendAllText(logPath, "map " + mid + " healer '" + healer.label + "' ev " + healer.ev +
                 " hp before " + party[0].health + "/" + party[0].maxHealth + " gold " + gold + Environment.NewLine);
-            Pose(hp.x, hp.y, 0);
+            Pose(healer.x, healer.y, 0);
             yield return new WaitForSecondsRealtime(0.4f);
-            WalkTo(hp, false);
+            WalkTo(healer, false);
             for (int step = 0; step < 9; step++) {
                 for (float t = 0; t < 4f && (state != State.Script || sh == null || sh.Pending == ScriptHost.None); t += 0.1f)
                     yield return new WaitForSecondsRealtime(0.1f);
