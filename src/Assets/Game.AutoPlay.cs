@@ -169,7 +169,7 @@ namespace DragonWars
                     cam.transform.position = targetPos;
                     cam.transform.rotation = Quaternion.identity;
                     Reveal();
-                    System.Text.StringBuilder here = new System.Text.StringBuilder();
+                    StringBuilder here = new StringBuilder();
                     for (int i = 0; i < places.Count && i < 8; i++)
                         here.Append("\n   " + places[i].x + "," + places[i].y + " k" + places[i].kind + " " + places[i].label);
                     File.AppendAllText(logPath, "places on map " + map.id + ": " + places.Count + here + "\n");
@@ -252,8 +252,8 @@ namespace DragonWars
                         if (Blocked(x, y, 0)) { bx = x; by = y; break; }
                 var oldDungeon = dungeon;
                 bool wasBlocked = Blocked(bx, by, 0);
-                int hv = (by * map.width + bx) * 3;
-                NoteCellChange(map.id - 70, bx, (map.height - 1 - by), (byte)(map.cells[hv] & 0x0f), (byte)map.cells[hv + 1], (byte)map.cells[hv + 2]);
+                int cell = (by * map.width + bx) * 3;
+                NoteCellChange(map.id - 70, bx, (map.height - 1 - by), (byte)(map.cells[cell] & 0x0f), (byte)map.cells[cell + 1], (byte)map.cells[cell + 2]);
                 bool visible = ApplyCellChanges();   // direct, not via the step guard
                 File.AppendAllText(logPath, "cell change test: cell " + bx + "," + by + " wall ahead " + wasBlocked
                     + " -> " + Blocked(bx, by, 0) + ", map rebuilt " + (dungeon != oldDungeon)
@@ -262,7 +262,7 @@ namespace DragonWars
                 var t0 = party[0];
                 int lv0 = t0.level;
                 bool levelled = t0.GainXp(450);
-                var share = new System.Text.StringBuilder();
+                var share = new StringBuilder();
                 foreach (var h in party)
                     share.Append("\n   " + h.name + (h.companion ? " (companion)" : "") + " lv" + h.level
                         + " hp " + h.health + "/" + h.maxHealth + " str" + h.str + " dex" + h.dex
@@ -289,16 +289,16 @@ namespace DragonWars
                 SetPaused(false);
                 sheetOpen = false;
                 LoadMap(1, -1, -1);
-                int evId = -1, cy = -1;
-                for (int y = 0; y < map.height && evId < 0; y++)
+                int cx = -1, cy = -1;
+                for (int y = 0; y < map.height && cx < 0; y++)
                     for (int x = 0; x < map.width; x++)
-                        if (map.Byte2(x, y) == 7) { evId = x; cy = y; break; }
-                if (evId < 0) { File.AppendAllText(logPath, "ambush test: no event-7 cell left on this map\n"); break; }
+                        if (map.Byte2(x, y) == 7) { cx = x; cy = y; break; }
+                if (cx < 0) { File.AppendAllText(logPath, "ambush test: no event-7 cell left on this map\n"); break; }
                 foreach (var h in party) { h.health = h.maxHealth; h.stun = h.maxStun; }
-                gx = evId; gy = cy;
+                gx = cx; gy = cy;
                 targetPos = EyePos(gx, gy);
                 cam.transform.position = targetPos;
-                RunStepScript(evId, cy, 0);
+                RunStepScript(cx, cy, 0);
                 float wait = 0f;
                 bool fought = false;
                 while ((ScriptRunning || state == State.Script || state == State.Combat || scriptFinishing) && wait < 90f)
@@ -314,8 +314,8 @@ namespace DragonWars
                     else if (sh.Pending == ScriptHost.Key || sh.Pending == ScriptHost.MenuReq) { sh.KeyAnswer = 0x8d; sh.Release(); }
                     yield return null;
                 }
-                File.AppendAllText(logPath, "ambush test " + i + ": cell " + evId + "," + cy + " fought=" + fought
-                    + " event byte now " + map.Byte2(evId, cy) + " (0 = used up), state " + state
+                File.AppendAllText(logPath, "ambush test " + i + ": cell " + cx + "," + cy + " fought=" + fought
+                    + " event byte now " + map.Byte2(cx, cy) + " (0 = used up), state " + state
                     + ", " + wait.ToString("0.0") + "s\n");
             }
             state = State.Explore;
@@ -429,10 +429,10 @@ namespace DragonWars
             else AcceptTransfer();
         }
 
-        // ---- decode proof: run one event, answer everything, log it -------------
+        // ---- run one event, answer everything, log it -------------
         IEnumerator ProbeEvent(string logPath, int mapId, int evId, bool lastKey, char force = '\0')
         {
-            int idx = System.Array.FindIndex(file.maps, m => m.id == mapId);
+            int idx = Array.FindIndex(file.maps, m => m.id == mapId);
             if (idx < 0 || !ScriptsOn) yield break;
             LoadMap(idx, -1, -1);
             state = State.Explore;
@@ -444,9 +444,9 @@ namespace DragonWars
             bool dispatched = cx < 0;
             if (dispatched)
             {
-                for (int y2 = 1; y2 < map.height && cx < 0; y2++)
+                for (int y = 1; y < map.height && cx < 0; y++)
                     for (int x = 0; x < map.width; x++)
-                        if (Blocked(x, y2, 0) && !Blocked(x, y2, 2)) { cx = x; cy = y2; break; }
+                        if (Blocked(x, y, 0) && !Blocked(x, y, 2)) { cx = x; cy = y; break; }
                 if (cx < 0) { File.AppendAllText(logPath, "probe " + mapId + ":" + evId + " no cell and no wall\n"); yield break; }
             }
             gx = cx; gy = cy;
