@@ -130,7 +130,7 @@ public partial class Game {
 			string head = slot == 0 ? "Autosave" : "Slot " + slot;
 			if (s == null) return head + "\nempty";
 			int top = 0;
-			if (s.heroes != null) foreach (var sh2 in s.heroes) top = Mathf.Max(top, sh2.level);
+			if (s.heroes != null) foreach (var sv in s.heroes) top = Mathf.Max(top, sv.level);
 			return head + "\nMap " + s.map + "   top level " + top + "   " + s.gold + " gold   " + s.stamp;
 		}
 
@@ -327,7 +327,7 @@ public partial class Game {
 			m[b + 89] = (byte)h.BaseAv;
 			m[b + 90] = (byte)h.BaseAv;
 			m[b + 91] = (byte)h.Ac;
-			for (int k = 0; k < 12; k++) {
+			for (int k = 0; k < ItemSlots; k++) {
 				int o = b + ItemOff + k * ItemSize;
 				Array.Copy(k < h.items.Count ? RecordFromItem(h.items[k]) : new byte[ItemSize], 0, m, o, ItemSize);
 			}
@@ -354,7 +354,7 @@ public partial class Game {
 			for (int s = 32; s <= 58; s++) if (m[b + s] > 0) h.skills[(Skill)s] = m[b + s];
 			h.charPoints = m[b + 59];
 			h.level = Mathf.Max(1, GetU16(m, b + 79));
-			h.xp = (int)Mathf.Min(2147483647, GetU32(m, b + 81));
+			h.xp = (int)Mathf.Min(int.MaxValue, GetU32(m, b + 81));
 			if (fresh) h.healthBonus = GetU16(m, b + 22) - (h.str + h.spr + 10);
 			h.UpdateMaxima();
 			if (fresh) {
@@ -371,7 +371,7 @@ public partial class Game {
 			// become new items.
 			var before = new List<Item>(h.items);
 			var after = new List<Item>();
-			for (int k = 0; k < 12; k++) {
+			for (int k = 0; k < ItemSlots; k++) {
 				int o = b + ItemOff + k * ItemSize;
 				if (m[o + 11] == 0) continue;
 				string nm = RecordName(m, o);
@@ -427,7 +427,7 @@ public partial class Game {
 		void SyncFromVm() {
 			// The script's member count, at least the first four heroes and at
 			// most seven; a blank name becomes "Companion".
-			int n = Mathf.Clamp(vm.R[31], Mathf.Min(4, party.Length), 7);
+			int n = Mathf.Clamp(vm.R[31], Mathf.Min(4, party.Length), MaxParty);
 			var next = new List<Hero>();
 			var named = new List<Hero>(party);
 			var leveled = new List<Hero>();
@@ -448,13 +448,13 @@ public partial class Game {
 			}
 			foreach (var lost in named) if (lost.companion) Say(lost.name + " leaves the party.");
 			foreach (var h in named) if (!h.companion) next.Add(h);
-			if (next.Count > 7) next.RemoveRange(7, next.Count - 7);
+			if (next.Count > MaxParty) next.RemoveRange(MaxParty, next.Count - MaxParty);
 			party = next.ToArray();
 			sheetHero = Mathf.Clamp(sheetHero, 0, party.Length - 1);
 			foreach (var h in leveled) Say(h.name + " reaches level " + h.level + "! (+2 points: press C)");
 			long g = 0;
 			for (int i = 0; i < party.Length && i < n; i++) g += GetU32(vm.PartyMem, i * MemberSize + GoldOff);
-			gold = (int)Math.Min(2147483647L, g);
+			gold = (int)Math.Min(int.MaxValue, g);
 		}
 
 		/// <summary>The once-per-step hook.</summary>
