@@ -171,9 +171,9 @@ namespace DragonWars
         void CastSpell(Hero h, SpellDef sp, int p, Monster foe, Hero ally)
         {
             h.power -= sp.variable ? p : sp.power;
-            bool fire = sp.kind == SpellKind.FoeOne || sp.kind == SpellKind.FoeAll;
-            bool hex = sp.kind == SpellKind.HealOne || sp.kind == SpellKind.HealAll;
-            Sfx.Play(fire ? AttackSfx(sp) : (hex ? "heal" : "buff"), 0.9f);
+            bool harm = sp.kind == SpellKind.FoeOne || sp.kind == SpellKind.FoeAll;
+            bool heal = sp.kind == SpellKind.HealOne || sp.kind == SpellKind.HealAll;
+            Sfx.Play(harm ? AttackSfx(sp) : (heal ? "heal" : "buff"), 0.9f);
             switch (sp.kind)
             {
                 case SpellKind.FoeOne: SpellHit(h, sp, p, foe); break;
