@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -481,7 +482,7 @@ namespace DragonWars
         void ReplayBeat(Beat b) { beat = b; beatStart = Time.unscaledTime; beatOpenFlag = true; beatReplay = true; journalOpen = false; }
 
         /// <summary>A PNG of the screen as it is now, for the story tour to catch.</summary>
-        System.Collections.IEnumerator ShotTo(string path)
+        IEnumerator ShotTo(string path)
         {
             yield return new WaitForEndOfFrame();
             var tex = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
@@ -521,7 +522,7 @@ namespace DragonWars
             }
             return s.ToString();
         }
-        System.Collections.IEnumerator ProgressTest(string logPath)
+        IEnumerator ProgressTest(string logPath)
         {
             System.Action<string> L = r => System.IO.File.AppendAllText(logPath, "progress: " + r + "\n");
             yield return new WaitForSecondsRealtime(0.5f);
@@ -602,7 +603,7 @@ namespace DragonWars
 
         /// <summary>Wait for a running script, fight or window to be dismissed the way a player
         /// would, ending it after maxSeconds.</summary>
-        System.Collections.IEnumerator DismissScript(float maxSeconds)
+        IEnumerator DismissScript(float maxSeconds)
         {
             float t = 0;
             while ((ScriptRunning || state == State.Script || scriptFinishing || state == State.Combat) && t < maxSeconds)
@@ -624,7 +625,7 @@ namespace DragonWars
 
         /// <summary>Stand by a place, talk to it (a walk so Transfers fire their onarrival too),
         /// and report what came of it.</summary>
-        System.Collections.IEnumerator VisitPlace(Place p, int id, int ax, int ay, int ad)
+        IEnumerator VisitPlace(Place p, int id, int ax, int ay, int ad)
         {
             Pose(ax, ay, ad);
             yield return new WaitForSecondsRealtime(0.15f);
