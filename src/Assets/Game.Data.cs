@@ -266,7 +266,7 @@ namespace DragonWars
         public volatile bool Unseen;
         public volatile bool Plain;
         public volatile bool Spoke;
-        public System.Exception Error;
+        public Exception Error;
 
         /// <summary>Whether the last fight was won.</summary>
         public bool FightWon;
