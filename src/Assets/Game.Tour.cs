@@ -332,9 +332,9 @@ public partial class Game : MonoBehaviour {
                 if (sh.Pending == ScriptHost.MenuReq) {
                     var choice = Regex.Match(sh.Snapshot(), @"(?m)^\s*([A-Za-z0-9])\)\s");
                     string[] ls = sh.Snapshot().Split('\n');
-                    int blank = Array.FindIndex(ls, l2 => l2.Trim().Length == 0);
+                    int blank = Array.FindIndex(ls, l => l.Trim().Length == 0);
                     string afterBlank = blank >= 0
-                        ? Array.Find(ls, l2 => Array.IndexOf(ls, l2) > blank && l2.Trim().Length > 0) : null;
+                        ? Array.Find(ls, l => Array.IndexOf(ls, l) > blank && l.Trim().Length > 0) : null;
                     sh.KeyAnswer = step >= 4 ? 155
                         : choice.Success ? 128 | char.ToUpperInvariant(choice.Groups[1].Value[0])
                         : afterBlank != null ? 128 | char.ToUpperInvariant(afterBlank.Trim()[0]) : 141;
@@ -401,12 +401,12 @@ public partial class Game : MonoBehaviour {
             LoadMap(i, -1, -1);
             tourHideHud = true;
             yield return new WaitForSecondsRealtime(1.2f);
-            var dir = SkyDirector.Active;
-            if (dir == null) {
+            var director = SkyDirector.Active;
+            if (director == null) {
                 System.IO.File.AppendAllText(logPath, "sky " + id + ": no sky director (indoors, or the baked pictures are missing)\n");
                 continue;
             }
-            var prog = dir.Program;
+            var prog = director.Program;
             // The walker faces the first open direction.
             int d = 0;
             for (int k = 0; k < 4; k++) if (!Blocked(gx, gy, k)) { d = k; break; }
@@ -414,26 +414,26 @@ public partial class Game : MonoBehaviour {
             float t = 0f;
             for (int k = 0; k < prog.steps.Length; k++) {
                 var st = prog.steps[k];
-                dir.Seek(t + st.hold * 0.5f);
+                director.Seek(t + st.hold * 0.5f);
                 yield return new WaitForSecondsRealtime(0.5f);
                 yield return ShotTo(TourDir + id + "_sky" + k + "_" + st.sky.key + ".png");
                 if (prog.steps.Length > 1) {
-                    dir.Seek(t + st.hold + st.fade * 0.5f);
+                    director.Seek(t + st.hold + st.fade * 0.5f);
                     yield return new WaitForSecondsRealtime(0.5f);
                     yield return ShotTo(TourDir + id + "_sky" + k + "_fade.png");
                 }
                 t += st.hold + st.fade;
             }
-            dir.Seek(0f);
+            director.Seek(0f);
             yield return new WaitForSecondsRealtime(0.4f);
-            dir.Strike(1.2f);
+            director.Strike(1.2f);
             yield return new WaitForSecondsRealtime(0.05f);
             yield return ShotTo(TourDir + id + "_flash.png");
             if (id == 71) {
                 Pose(24, 8, 1);
-                dir.Seek(0f);
+                director.Seek(0f);
                 yield return new WaitForSecondsRealtime(0.4f);
-                dir.Strike(1.1f);
+                director.Strike(1.1f);
                 yield return new WaitForSecondsRealtime(0.045f);
                 yield return ShotTo(TourDir + "71_storm.png");
             }
