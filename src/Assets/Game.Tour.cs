@@ -289,12 +289,12 @@ public partial class Game : MonoBehaviour {
     }
 
     IEnumerator HealTour(string logPath) {
-        yield return HealTourOld(logPath);
+        yield return HealerTour(logPath);
     }
 
     // The first healer of the listed maps: the party is hurt, walks up,
     // and each prompt the healer shows is answered and photographed.
-    IEnumerator HealTourOld(string logPath) {
+    IEnumerator HealerTour(string logPath) {
         foreach (int mid in new[] { 71 }) {
             int i = Array.FindIndex(file.maps, m => m.id == mid);
             if (i < 0) continue;
@@ -304,9 +304,9 @@ public partial class Game : MonoBehaviour {
             placesOpen = false;
             LoadMap(i, -1, -1);
             yield return new WaitForSecondsRealtime(1.2f);
-            Place hp = null;
-            foreach (var p in places) if (p.kind == 2 && p.sub == 1) { hp = p; break; }
-            if (hp == null) {
+            Place healer = null;
+            foreach (var p in places) if (p.kind == 2 && p.sub == 1) { healer = p; break; }
+            if (healer == null) {
                 System.IO.File.AppendAllText(logPath, "map " + mid + ": no healer" + Environment.NewLine);
                 continue;
             }
@@ -316,29 +316,29 @@ public partial class Game : MonoBehaviour {
                 h.health = Mathf.Max(1, h.maxHealth / 4);
                 h.stun = Mathf.Max(1, h.maxStun / 4);
             }
-            System.IO.File.AppendAllText(logPath, "map " + mid + " healer '" + hp.label + "' ev " + hp.ev +
+            System.IO.File.AppendAllText(logPath, "map " + mid + " healer '" + healer.label + "' ev " + healer.ev +
                 " hp before " + party[0].health + "/" + party[0].maxHealth + " gold " + gold + Environment.NewLine);
-            Pose(hp.x, hp.y, 0);
+            Pose(healer.x, healer.y, 0);
             yield return new WaitForSecondsRealtime(0.4f);
-            WalkTo(hp, false);
+            WalkTo(healer, false);
             for (int step = 0; step < 9; step++) {
-                for (float t = 0; t < 4f && (state != State.Script || sh == null || sh.Pending == 0); t += 0.1f)
+                for (float t = 0; t < 4f && (state != State.Script || sh == null || sh.Pending == ScriptHost.None); t += 0.1f)
                     yield return new WaitForSecondsRealtime(0.1f);
                 System.IO.File.AppendAllText(logPath, "  step " + step + " state " + state + " pending " +
                     (sh != null ? sh.Pending : -9) + " text: " +
                     (sh != null ? sh.Snapshot().Replace("\n", " | ") : "-") + Environment.NewLine);
                 yield return ShotTo(TourDir + mid + "_heal_" + step + ".png");
-                if (sh == null || sh.Pending == 0) break;
-                if (sh.Pending == 3) {
+                if (sh == null || sh.Pending == ScriptHost.None) break;
+                if (sh.Pending == ScriptHost.MenuReq) {
                     var choice = Regex.Match(sh.Snapshot(), @"(?m)^\s*([A-Za-z0-9])\)\s");
                     string[] ls = sh.Snapshot().Split('\n');
-                    int blank = Array.FindIndex(ls, l2 => l2.Trim().Length == 0);
+                    int blank = Array.FindIndex(ls, l => l.Trim().Length == 0);
                     string afterBlank = blank >= 0
-                        ? Array.Find(ls, l2 => Array.IndexOf(ls, l2) > blank && l2.Trim().Length > 0) : null;
+                        ? Array.Find(ls, l => Array.IndexOf(ls, l) > blank && l.Trim().Length > 0) : null;
                     sh.KeyAnswer = step >= 4 ? 155
                         : choice.Success ? 128 | char.ToUpperInvariant(choice.Groups[1].Value[0])
                         : afterBlank != null ? 128 | char.ToUpperInvariant(afterBlank.Trim()[0]) : 141;
-                } else if (sh.Pending == 2) {
+                } else if (sh.Pending == ScriptHost.YesNoReq) {
                     sh.YesAnswer = true;
                 } else {
                     sh.KeyAnswer = 141;
@@ -375,7 +375,7 @@ public partial class Game : MonoBehaviour {
         yield return new WaitForSecondsRealtime(0.4f);
         WalkTo(shop, false);
         for (int step = 0; step < 11; step++) {
-            for (float t = 0; t < 4f && (state != State.Script || sh == null || sh.Pending == 0); t += 0.1f)
+            for (float t = 0; t < 4f && (state != State.Script || sh == null || sh.Pending == ScriptHost.None); t += 0.1f)
                 yield return new WaitForSecondsRealtime(0.1f);
             System.IO.File.AppendAllText(logPath, "shop step " + step + " pending " + (sh != null ? sh.Pending : -9) +
                 " title '" + (sh != null ? sh.Title : "") + "' text: " +
@@ -383,7 +383,7 @@ public partial class Game : MonoBehaviour {
             yield return ShotTo("E:/Unity/DragonWars/Tour/71_shop_" + step + ".png");
             System.IO.File.AppendAllText(logPath, "  gold " + gold + " T-Rex items: " +
                 string.Join(",", party[0].items.ConvertAll(it => it.name)) + Environment.NewLine);
-            if (sh == null || sh.Pending == 0) break;
+            if (sh == null || sh.Pending == ScriptHost.None) break;
             sh.KeyAnswer = step == 0 ? 177 : step == 1 ? 194 : step == 2 ? 193 : step == 3 ? 193 : 155;
             sh.Release();
             yield return new WaitForSecondsRealtime(0.6f);
@@ -401,12 +401,12 @@ public partial class Game : MonoBehaviour {
             LoadMap(i, -1, -1);
             tourHideHud = true;
             yield return new WaitForSecondsRealtime(1.2f);
-            var dir = SkyDirector.Active;
-            if (dir == null) {
+            var director = SkyDirector.Active;
+            if (director == null) {
                 System.IO.File.AppendAllText(logPath, "sky " + id + ": no sky director (indoors, or the baked pictures are missing)\n");
                 continue;
             }
-            var prog = dir.Program;
+            var prog = director.Program;
             // The walker faces the first open direction.
             int d = 0;
             for (int k = 0; k < 4; k++) if (!Blocked(gx, gy, k)) { d = k; break; }
@@ -414,26 +414,26 @@ public partial class Game : MonoBehaviour {
             float t = 0f;
             for (int k = 0; k < prog.steps.Length; k++) {
                 var st = prog.steps[k];
-                dir.Seek(t + st.hold * 0.5f);
+                director.Seek(t + st.hold * 0.5f);
                 yield return new WaitForSecondsRealtime(0.5f);
                 yield return ShotTo(TourDir + id + "_sky" + k + "_" + st.sky.key + ".png");
                 if (prog.steps.Length > 1) {
-                    dir.Seek(t + st.hold + st.fade * 0.5f);
+                    director.Seek(t + st.hold + st.fade * 0.5f);
                     yield return new WaitForSecondsRealtime(0.5f);
                     yield return ShotTo(TourDir + id + "_sky" + k + "_fade.png");
                 }
                 t += st.hold + st.fade;
             }
-            dir.Seek(0f);
+            director.Seek(0f);
             yield return new WaitForSecondsRealtime(0.4f);
-            dir.Strike(1.2f);
+            director.Strike(1.2f);
             yield return new WaitForSecondsRealtime(0.05f);
             yield return ShotTo(TourDir + id + "_flash.png");
             if (id == 71) {
                 Pose(24, 8, 1);
-                dir.Seek(0f);
+                director.Seek(0f);
                 yield return new WaitForSecondsRealtime(0.4f);
-                dir.Strike(1.1f);
+                director.Strike(1.1f);
                 yield return new WaitForSecondsRealtime(0.045f);
                 yield return ShotTo(TourDir + "71_storm.png");
             }
