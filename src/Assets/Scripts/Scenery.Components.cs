@@ -55,7 +55,7 @@ namespace DragonWars
             }
         }
 
-        // The edge on side d of cell (x, y), as DungeonBuilder reads it: 0 open (T.Open), 1 wall, 2 door, 3 soft stone.
+        // The edge on side d of cell (x, y), as DungeonBuilder reads it: 0 open (EdgeTypes.Open), 1 wall, 2 door, 3 soft stone.
         public static int EdgeType(MapData m, int x, int y, int d) => DungeonBuilder.EdgeType(m, x, y, d);
 
         public static void TownSoundscape(Transform parent, MapData m, List<Vector2Int> busy, bool purgatory)
@@ -66,7 +66,7 @@ namespace DragonWars
             for (int y = 0; y < m.height; y++)
                 for (int x = 0; x < m.width; x++)
                     for (int d = 0; d < 4; d++)
-                        if (EdgeType(m, x, y, d) == T.Open) { passable.Add(new Vector2Int(x, y)); break; }
+                        if (EdgeType(m, x, y, d) == EdgeTypes.Open) { passable.Add(new Vector2Int(x, y)); break; }
             if (passable.Count == 0) return;
             var pts = busy.Count > 0 ? busy : passable;
             var center = Vector2.zero;
@@ -85,9 +85,9 @@ namespace DragonWars
             PlaceHum.Add(parent, pos, purgatory ? "crowd" : "village", 0.24f, 3f * s, 10f * s);
         }
 
-        static readonly UnityEngine.Vector3[] Dir3 = {
-            new UnityEngine.Vector3(0f, 0f, 1f), new UnityEngine.Vector3(1f, 0f, 0f),
-            new UnityEngine.Vector3(0f, 0f, -1f), new UnityEngine.Vector3(-1f, 0f, 0f)};
+        static readonly Vector3[] Dir3 = {
+            new Vector3(0f, 0f, 1f), new Vector3(1f, 0f, 0f),
+            new Vector3(0f, 0f, -1f), new Vector3(-1f, 0f, 0f)};
 
         public static Vector3 PartyPos = new Vector3(100000f, 0f, 100000f);
 
@@ -164,7 +164,7 @@ namespace DragonWars
                 var opts = new List<int>();
                 for (int d = 0; d < 4; d++)
                 {
-                    if (EdgeType(map, cx, cy, d) != T.Open) continue;
+                    if (EdgeType(map, cx, cy, d) != EdgeTypes.Open) continue;
                     int nx = cx + DX[d], ny = cy + DY[d];
                     if (!CellFree(nx, ny)) continue;
                     if (nx == px && ny == py && rng.Next(4) != 0) continue; // rarely turn back
@@ -338,20 +338,19 @@ namespace DragonWars
                 // stand around and maybe turn to face the camera when it comes close; the vendor stays put
                 if (faceCamera && !walking && overCam != null)
                 {
-                    var cam = overCam;
-                    var to = cam.transform.position - transform.position; to.y = 0;
-                    bool cs = to.sqrMagnitude < 16f && to.sqrMagnitude > 0.01f && !ducked;
+                    var to = overCam.transform.position - transform.position; to.y = 0;
+                    bool close = to.sqrMagnitude < 16f && to.sqrMagnitude > 0.01f && !ducked;
                     var pr = transform.parent != null ? transform.parent.rotation : Quaternion.identity;
-                    var target = cs ? Quaternion.LookRotation(to) : pr * Quaternion.Euler(0, baseYaw, 0);
+                    var target = close ? Quaternion.LookRotation(to) : pr * Quaternion.Euler(0, baseYaw, 0);
                     transform.rotation = Quaternion.Slerp(transform.rotation, target, Time.deltaTime * 2.5f);
                 }
                 if (head != null && overCam != null)
                 {
                     var local = transform.InverseTransformPoint(overCam.transform.position);
                     float want = Mathf.Clamp(Mathf.Atan2(local.x, Mathf.Max(0.1f, local.z)) * Mathf.Rad2Deg, -45f, 45f);
-                    bool cs = (overCam.transform.position - transform.position).sqrMagnitude < 25f && !ducked;
+                    bool close = (overCam.transform.position - transform.position).sqrMagnitude < 25f && !ducked;
                     head.localRotation = Quaternion.Slerp(head.localRotation,
-                        Quaternion.Euler(0f, cs ? want : Mathf.Sin(t * 0.4f) * 10f, 0f), Time.deltaTime * 4f);
+                        Quaternion.Euler(0f, close ? want : Mathf.Sin(t * 0.4f) * 10f, 0f), Time.deltaTime * 4f);
                 }
             }
         }
@@ -459,7 +458,7 @@ namespace DragonWars
     }
 
     // Edge types as EdgeType gives them.
-    public static class T
+    public static class EdgeTypes
     {
         public const int Open = 0;
     }

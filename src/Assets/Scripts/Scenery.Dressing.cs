@@ -61,7 +61,7 @@ namespace DragonWars
         static int OpenCount(MapData m, int x, int y)
         {
             int n = 0;
-            for (int d = 0; d < 4; d++) if (EdgeType(m, x, y, d) == 0) n++;
+            for (int d = 0; d < 4; d++) if (EdgeType(m, x, y, d) == EdgeTypes.Open) n++;
             return n;
         }
 

@@ -39,7 +39,7 @@ namespace DragonWars {
             for (int cy = 1; cy < m.height - 1; cy++)
                 for (int cx = 1; cx < m.width - 1 && fountains < 3; cx++) {
                     bool ok = m.Byte2(cx, cy) == 0;
-                    for (int d = 0; d < 4 && ok; d++) if (EdgeType(m, cx, cy, d) != 0) ok = false;
+                    for (int d = 0; d < 4 && ok; d++) if (EdgeType(m, cx, cy, d) != EdgeTypes.Open) ok = false;
                     for (int dy = -1; dy <= 1 && ok; dy++)
                         for (int dx = -1; dx <= 1; dx++) if (m.Byte2(cx + dx, cy + dy) != 0) ok = false;
                     if (ok && Hash(cx, cy, 313) % 4 == 0) { Fountain(tx, DungeonBuilder.CellCenter(cx, cy)); fountains++; }

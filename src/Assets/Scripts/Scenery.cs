@@ -305,7 +305,7 @@ namespace DragonWars
                 int best = -1; float bestD = -1e9f;
                 for (int d = 0; d < 4; d++)
                 {
-                    if (EdgeType(Map, fc, fr, d) != 0) continue;
+                    if (EdgeType(Map, fc, fr, d) != EdgeTypes.Open) continue;
                     int nc = fc + dx[d], nr = fr + dz[d];
                     if (nc < 0 || nr < 0 || nc >= Map.width || nr >= Map.height) continue;
                     if (nc == px && nr == pz) continue;
