@@ -8,9 +8,9 @@ namespace DragonWars
     {
         public const float Cell = 2f, Height = 2.5f;
         static readonly int[] DX = { 0, 1, 0, -1 }, DY = { -1, 0, 1, 0 };
-        public static readonly System.Collections.Generic.List<SlumEdgeInfo> SlumEdges = new System.Collections.Generic.List<SlumEdgeInfo>();
-        static SlumBatches sl;
-        static int slW, slH;
+        public static readonly List<SlumEdgeInfo> SlumEdges = new List<SlumEdgeInfo>();
+        static SlumBatches slumBatches;
+        static int slumW, slumH;
 
         public enum Look { Dungeon, Town, Wilds, Bridge, Ruins, Forest }
         public struct SlumEdgeInfo
@@ -106,16 +106,16 @@ namespace DragonWars
             }
             SkyDef sky = Skies.Pick(look, id);
             Skies.BaseFog = fog; Skies.BaseAmbient = amb;
-            bool crossy = Skies.Available(sky);
-            Material skyMat = crossy ? Skies.BlendMaterial()
+            bool dome = Skies.Available(sky);
+            Material skyMat = dome ? Skies.BlendMaterial()
                 : sky != null ? Skies.Load(sky) : null;
-            if (crossy) Skies.Prime(sky);
+            if (dome) Skies.Prime(sky);
             if (skyMat != null && cam != null)
             {
                 RenderSettings.skybox = skyMat;
                 cam.clearFlags = CameraClearFlags.Skybox;
-                fog = Color.Lerp(fog, crossy ? sky.ShownHorizon : sky.horizon, Skies.FogMix);
-                amb = Color.Lerp(amb, crossy ? sky.ShownAmbient : sky.ambient, Skies.AmbientMix);
+                fog = Color.Lerp(fog, dome ? sky.ShownHorizon : sky.horizon, Skies.FogMix);
+                amb = Color.Lerp(amb, dome ? sky.ShownAmbient : sky.ambient, Skies.AmbientMix);
             }
             else
             {
@@ -226,7 +226,7 @@ namespace DragonWars
             roofed = Indoor(m.id);
             bool grim = Slum.Is(m.id) && look == Look.Town;
             Scenery.Grim = grim;
-            if (grim) BeginSlum(m); else sl = null;
+            if (grim) BeginSlum(m); else slumBatches = null;
             var root = new GameObject("Dungeon");
             Scenery.Map = m;
 
@@ -236,9 +236,9 @@ namespace DragonWars
             var floor = new Batch[8]; for (int i = 0; i < 8; i++) floor[i] = new Batch();
             var deck = new Batch(); var ceil = new Batch(); var roofs = new Batch();
             // Roofs over the bridge decking.
-            var under = new Batch();
+            var bridgeRoof = new Batch();
             float w2 = Cell / 2f;
-            var treat = look == Look.Bridge ? DeckMask(m) : null;
+            var deckCells = look == Look.Bridge ? DeckMask(m) : null;
 
             for (int cy = 0; cy < m.height; cy++)
             {
@@ -252,14 +252,14 @@ namespace DragonWars
 
                     if (look == Look.Bridge)
                     {
-                        if (treat[cx, cy])
+                        if (deckCells[cx, cy])
                         {
-                            if (DeckRunsNS(m, treat, cx, cy)) deck.QuadT(nw, sw, se, ne);
+                            if (DeckRunsNS(m, deckCells, cx, cy)) deck.QuadT(nw, sw, se, ne);
                             else floor[1].Quad(nw, sw, se, ne, 1, 1);   // bars run east-west
                             // A pitched roof over each deck cell, ridge along the deck.
-                            if (DeckRunsNS(m, treat, cx, cy))
-                                RoofX(under, c.x, c.z - w2, c.z + w2, 0.95f, 2.65f, 1.45f);
-                            else RoofZ(under, c.x - w2, c.x + w2, c.z, 0.95f, 2.65f, 1.45f);
+                            if (DeckRunsNS(m, deckCells, cx, cy))
+                                RoofX(bridgeRoof, c.x, c.z - w2, c.z + w2, 0.95f, 2.65f, 1.45f);
+                            else RoofZ(bridgeRoof, c.x - w2, c.x + w2, c.z, 0.95f, 2.65f, 1.45f);
                         }
                         else floor[0].QuadWorld(nw, sw, se, ne, 1f / 14f);  // drowned cell
                     }
@@ -366,8 +366,8 @@ namespace DragonWars
             if (roofed) Spawn(root, "Roof", ceil, MakeMaterial(ProceduralArt.Flagstones(
                 new Color(.4f, .38f, .42f), 99), 1));
             if (roofs.v.Count > 0) Spawn(root, "Roofs", roofs, MakeMaterial(ProceduralArt.Cobbles(new Color(.7f, .3f, .2f), 21), 1));
-            if (under.v.Count > 0)
-                Spawn(root, "BridgeRoof", under, MakeMaterial(ProceduralArt.Planks(
+            if (bridgeRoof.v.Count > 0)
+                Spawn(root, "BridgeRoof", bridgeRoof, MakeMaterial(ProceduralArt.Planks(
                     new Color(0.34f, 0.22f, 0.14f), 41), 1));
 
             if (grim) SpawnSlum(root);
@@ -386,14 +386,14 @@ namespace DragonWars
                 riverMat.mainTextureScale = new Vector2(14f, 14f);
                 river.GetComponent<MeshRenderer>().sharedMaterial = riverMat;
                 river.AddComponent<WaterScroll>().mat = riverMat;
-                AddBridgeDetails(root, m, treat);
+                AddBridgeDetails(root, m, deckCells);
             }
             if (look == Look.Town)
             {
                 if (grim) Scenery.SlumScene(root, m, SlumEdges); else Scenery.TownExtras(root, m);
                 Scenery.Crowd(root, m, Mathf.Clamp(m.width * m.height / 55, 5, 18));
             }
-            if (grim) sl = null;
+            if (grim) slumBatches = null;
             if (look == Look.Wilds) Scenery.Treeline(root, m);
             if (Indoor(m.id)) { Scenery.Torches(root, m); Scenery.DungeonDressing(root, m); }
             return root;
@@ -471,7 +471,7 @@ namespace DragonWars
         static void AddEdge(Look look, Batch[] walls, Batch[] facade, Batch trim, Batch leaves, Batch gables, bool alongX, int type,
             float a0, float a1, float fix, int hx, int hy, int side)
         {
-            if (sl != null && look == Look.Town) { SlumEdge(facade, trim, leaves, alongX, type, a0, a1, fix, hx, hy, side); return; }
+            if (slumBatches != null && look == Look.Town) { SlumEdge(facade, trim, leaves, alongX, type, a0, a1, fix, hx, hy, side); return; }
             float hh = EdgeH(look, hx, hy, side);
             bool door = type == 2;
             if (look == Look.Wilds & door) hh = 2.6f;
@@ -621,7 +621,7 @@ namespace DragonWars
 
         static void BeginSlum(MapData m)
         {
-            sl = new SlumBatches(); slW = m.width; slH = m.height; SlumEdges.Clear();
+            slumBatches = new SlumBatches(); slumW = m.width; slumH = m.height; SlumEdges.Clear();
         }
 
         static void SpawnSlum(GameObject root)
@@ -633,19 +633,19 @@ namespace DragonWars
                 metal = Resources.Load<Texture2D>("DragonWars/slum/metal");
             }
             catch (System.Exception) { }
-            var rubleMat = MakeMaterial(brick != null ? brick : ProceduralArt.Bricks(
+            var rubbleMat = MakeMaterial(brick != null ? brick : ProceduralArt.Bricks(
                 new Color(.40f, .33f, .28f), 31), 1);
-            rubleMat.color = new Color(0.58f, 0.50f, 0.45f);
-            Spawn(root, "Rubble", sl.rubble, rubleMat);
-            Spawn(root, "Beams", sl.beams,
+            rubbleMat.color = new Color(0.58f, 0.50f, 0.45f);
+            Spawn(root, "Rubble", slumBatches.rubble, rubbleMat);
+            Spawn(root, "Beams", slumBatches.beams,
                 MakeMaterial(ProceduralArt.Planks(new Color(.19f, .13f, .09f), 14), 1));
-            Spawn(root, "RoofsRotten", sl.roof, MakeMaterial(
+            Spawn(root, "RoofsRotten", slumBatches.roof, MakeMaterial(
                 ProceduralArt.Cobbles(new Color(.24f, .19f, .16f), 21), 1));
             var hatch = MakeMaterial(metal != null ? metal : ProceduralArt.Planks(
                 new Color(.5f, .3f, .2f), 5), 1);
             hatch.color = new Color(0.78f, 0.62f, 0.5f);
             if (hatch.HasProperty("_Glossiness")) hatch.SetFloat("_Glossiness", 0.25f);
-            Spawn(root, "RoofsIron", sl.metal, hatch);
+            Spawn(root, "RoofsIron", slumBatches.metal, hatch);
         }
 
         static void Chunk(Batch b, Vector3 c, Vector3 size, float yaw, float tilt)
@@ -688,7 +688,7 @@ namespace DragonWars
             bool door = type == 2;
             float y = TownH(hx, hy, side);
             float L = a1 - a0;
-            bool edge = hx <= 0 || hy <= 0 || hx >= slW || hy >= slH;
+            bool edge = hx <= 0 || hy <= 0 || hx >= slumW || hy >= slumH;
             Slum.Kind k = door ? Slum.Kind.Standing : Slum.EdgeKind(hx, hy, side, edge);
             if (edge && k == Slum.Kind.Collapsed) k = Slum.Kind.Holed;   // map rim never lands
             int v = Slum.Variant(hx, hy, side, k);
@@ -711,7 +711,7 @@ namespace DragonWars
                         hmax = Mathf.Max(hmax, top);
                         float mid = (c0 + c1) * .5f;
                         if (rng.Next(3) != 0)
-                            Chunk(sl.rubble, P(mid, top + 0.03f),
+                            Chunk(slumBatches.rubble, P(mid, top + 0.03f),
                                 new Vector3(0.12f + (float)rng.NextDouble() * 0.14f,
                                             0.06f + (float)rng.NextDouble() * 0.10f,
                                             0.20f),
@@ -725,11 +725,11 @@ namespace DragonWars
                         var sz = new Vector3(0.18f + (float)rng.NextDouble() * 0.40f,
                                              0.10f + (float)rng.NextDouble() * 0.30f,
                                              0.18f + (float)rng.NextDouble() * 0.35f);
-                        Chunk(sl.rubble, P(t2, sz.y * .5f) + into * off, sz,
+                        Chunk(slumBatches.rubble, P(t2, sz.y * .5f) + into * off, sz,
                             (float)rng.NextDouble() * 180f, (float)rng.NextDouble() * 30f - 15f);
                     }
                     if (h % 3 == 0)
-                        Bar(sl.beams, P(L * 0.15f, .12f) + into * 0.25f,
+                        Bar(slumBatches.beams, P(L * 0.15f, .12f) + into * 0.25f,
                                       P(L * 0.8f, .6f) + into * 0.7f, .13f);
                     break;
                 }
@@ -751,7 +751,7 @@ namespace DragonWars
                         float side2 = ((float)rng.NextDouble() - .5f) * .9f;
                         float len = .6f + (float)rng.NextDouble() * 1.4f;
                         Vector3 o = P(c, ch);
-                        Bar(sl.beams, o, o + (alongX ? new Vector3(side2 * .4f, len, side2) : new Vector3(side2, len, side2 * .4f)), .10f);
+                        Bar(slumBatches.beams, o, o + (alongX ? new Vector3(side2 * .4f, len, side2) : new Vector3(side2, len, side2 * .4f)), .10f);
                     }
                     int scraps = 4 + h % 3;
                     for (int i = 0; i < scraps; i++)
@@ -761,7 +761,7 @@ namespace DragonWars
                         var sz = new Vector3(0.5f + (float)rng.NextDouble() * 0.5f,
                                              0.07f + (float)rng.NextDouble() * 0.10f,
                                              0.10f + (float)rng.NextDouble() * 0.10f);
-                        Chunk(sl.beams, P(t2, sz.y * .5f + .02f) + into * off, sz,
+                        Chunk(slumBatches.beams, P(t2, sz.y * .5f + .02f) + into * off, sz,
                             (float)rng.NextDouble() * 180f, (float)rng.NextDouble() * 10f);
                     }
                     break;
@@ -795,7 +795,7 @@ namespace DragonWars
             // Some roofs are iron sheet; a holed roof leaves up to three of its six bays
             // open, showing only their rafters, picked from this edge's own seed.
             bool iron = (hs >> 4) % 10 < 3;
-            Batch roof = iron ? sl.metal : sl.roof;
+            Batch roof = iron ? slumBatches.metal : slumBatches.roof;
             int drawn = 0;
             if (holed)
             {
@@ -809,14 +809,14 @@ namespace DragonWars
                     float u0 = L * k / 3f, u1 = L * (k + 1) / 3f;
                     if ((drawn & (1 << (slope * 3 + k))) != 0)
                     {
-                        Bar(sl.beams, Eave(slope, u0), Ridge(u0), .08f);
-                        Bar(sl.beams, Eave(slope, u1), Ridge(u1), .08f);
-                        Bar(sl.beams, Vector3.Lerp(Eave(slope, u0), Ridge(u0), .45f),
+                        Bar(slumBatches.beams, Eave(slope, u0), Ridge(u0), .08f);
+                        Bar(slumBatches.beams, Eave(slope, u1), Ridge(u1), .08f);
+                        Bar(slumBatches.beams, Vector3.Lerp(Eave(slope, u0), Ridge(u0), .45f),
                                       Vector3.Lerp(Eave(slope, u1), Ridge(u1), .45f), .06f);
                     }
                     else roof.Quad(Eave(slope, u0), Eave(slope, u1), Ridge(u1), Ridge(u0), 1.4f, 1);
                 }
-            Bar(sl.beams, Ridge(0), Ridge(L), .10f);
+            Bar(slumBatches.beams, Ridge(0), Ridge(L), .10f);
             if (!holed)
             {
                 // gable end faces above the wall plane
