@@ -454,13 +454,13 @@ namespace DragonWars {
 			Color hz = Color.Lerp(a.ShownHorizon, b.ShownHorizon, f);
 			Color amb = Color.Lerp(a.ShownAmbient, b.ShownAmbient, f);
 			Color fog = Color.Lerp(Skies.BaseFog, hz, Skies.FogMix);
-			Color way = Color.Lerp(Skies.BaseAmbient, amb, Skies.AmbientMix);
+			Color ambient = Color.Lerp(Skies.BaseAmbient, amb, Skies.AmbientMix);
 			if (lit > 0.001f) {
 				fog = Color.Lerp(fog, new Color(0.62f, 0.66f, 0.82f), Mathf.Clamp01(lit * 0.45f));
-				way += new Color(0.30f, 0.32f, 0.44f) * lit;
+				ambient += new Color(0.30f, 0.32f, 0.44f) * lit;
 			}
 			RenderSettings.fogColor = fog;
-			RenderSettings.ambientLight = way;
+			RenderSettings.ambientLight = ambient;
 			if (cam != null) cam.backgroundColor = fog;
 			// The hills follow the sky's horizon, half-way to their own earth tone.
 			if (hills != null)
@@ -527,7 +527,7 @@ namespace DragonWars {
 			if (meteorTex == null) {
 				Texture2D t = new Texture2D(4, 64, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
 				for (int y = 0; y < 64; y++) for (int x = 0; x < 4; x++) {
-					float tail = (float)y / 63f;               // 0 at the tail end, 1 at the head
+					float tail = y / 63f;                      // 0 at the tail end, 1 at the head
 					// a bright core with feathered edges
 					float core = 1 - Mathf.Abs(x - 1.5f) / 1.5f;
 					t.SetPixel(x, y, new Color(1, 1, 1, Mathf.Pow(tail, 2.2f) * Mathf.Clamp01(core + 0.2f)));
