@@ -139,7 +139,7 @@ namespace DragonWars
         static Texture2D CloudTexture()
         {
             if (cloudTex != null) return cloudTex;
-            Texture2D t = cloudTex = new Texture2D(128, 48, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
+            cloudTex = new Texture2D(128, 48, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
             for (int y = 0; y < 48; y++)
                 for (int x = 0; x < 128; x++)
                 {

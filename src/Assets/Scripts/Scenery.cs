@@ -293,10 +293,10 @@ namespace DragonWars
         {
             var route = new List<Vector3>();
             if (Map == null) return route;
-            int fc = Mathf.RoundToInt(from.x / 2f);
-            int fr = Mathf.RoundToInt(-from.z / 2f);
-            int tc = Mathf.RoundToInt(party.x / 2f);
-            int tr = Mathf.RoundToInt(-party.z / 2f);
+            int fc = Mathf.RoundToInt(from.x / DungeonBuilder.Cell);
+            int fr = Mathf.RoundToInt(-from.z / DungeonBuilder.Cell);
+            int tc = Mathf.RoundToInt(party.x / DungeonBuilder.Cell);
+            int tr = Mathf.RoundToInt(-party.z / DungeonBuilder.Cell);
             int[] dx = { 0, 1, 0, -1 };
             int[] dz = { -1, 0, 1, 0 };
             int px = -999, pz = -999;
