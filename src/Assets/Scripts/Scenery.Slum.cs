@@ -111,9 +111,9 @@ namespace DragonWars
 
                     // A cell closed on two opposite sides and open on the other two is an
                     // alley, running north-south or east-west.
-                    bool deadS = EdgeType(m, x, y, 0) is 1 or 3, deadN = EdgeType(m, x, y, 2) is 1 or 3;
-                    bool deadW = EdgeType(m, x, y, 1) is 1 or 3, deadE = EdgeType(m, x, y, 3) is 1 or 3;
-                    bool nsDead = deadS && deadN && !deadW && !deadE, ewDead = deadW && deadE && !deadS && !deadN;
+                    bool deadN = EdgeType(m, x, y, 0) is 1 or 3, deadS = EdgeType(m, x, y, 2) is 1 or 3;
+                    bool deadE = EdgeType(m, x, y, 1) is 1 or 3, deadW = EdgeType(m, x, y, 3) is 1 or 3;
+                    bool nsDead = deadN && deadS && !deadE && !deadW, ewDead = deadE && deadW && !deadN && !deadS;
 
                     if (r < 70)
                         RubbleHeap(still, p, h, rag, bone, rotWoodDark);

@@ -56,11 +56,11 @@ namespace DragonWars {
                         Prim(PrimitiveType.Cube, tx, p + Vector3.up*0.58f, new Vector3(0.42f,0.08f,0.42f), cobble, null);
                     }
                     // Banners: a line strung between two walls that face each other.
-                    var at = EdgeType(m, x, y, 3); bool wn = at == 1 || at == 3;
-                    at = EdgeType(m, x, y, 1); bool ws = at == 1 || at == 3;
-                    at = EdgeType(m, x, y, 0); bool we = at == 1 || at == 3;
-                    at = EdgeType(m, x, y, 2); bool ww = at == 1 || at == 3;
-                    bool acrossX = wn && ws && !we && !ww, acrossZ = we && ww && !wn && !ws;
+                    var at = EdgeType(m, x, y, 3); bool ww = at == 1 || at == 3;
+                    at = EdgeType(m, x, y, 1); bool we = at == 1 || at == 3;
+                    at = EdgeType(m, x, y, 0); bool wn = at == 1 || at == 3;
+                    at = EdgeType(m, x, y, 2); bool ws = at == 1 || at == 3;
+                    bool acrossX = ww && we && !wn && !ws, acrossZ = wn && ws && !ww && !we;
                     if ((acrossX || acrossZ) && Hash(x, y, 91) % 5 == 0 && m.Byte2(x, y) == 0) {
                         float hy = 2.55f;
                         Vector3 along = acrossX ? Vector3.right : Vector3.forward;
