@@ -293,10 +293,10 @@ namespace DragonWars
         {
             var route = new List<Vector3>();
             if (Map == null) return route;
-            int fc = Mathf.RoundToInt(from.x / 2f);
-            int fr = Mathf.RoundToInt(-from.z / 2f);
-            int tc = Mathf.RoundToInt(party.x / 2f);
-            int tr = Mathf.RoundToInt(-party.z / 2f);
+            int fc = Mathf.RoundToInt(from.x / DungeonBuilder.Cell);
+            int fr = Mathf.RoundToInt(-from.z / DungeonBuilder.Cell);
+            int tc = Mathf.RoundToInt(party.x / DungeonBuilder.Cell);
+            int tr = Mathf.RoundToInt(-party.z / DungeonBuilder.Cell);
             int[] dx = { 0, 1, 0, -1 };
             int[] dz = { -1, 0, 1, 0 };
             int px = -999, pz = -999;
@@ -305,7 +305,7 @@ namespace DragonWars
                 int best = -1; float bestD = -1e9f;
                 for (int d = 0; d < 4; d++)
                 {
-                    if (EdgeType(Map, fc, fr, d) != 0) continue;
+                    if (EdgeType(Map, fc, fr, d) != EdgeTypes.Open) continue;
                     int nc = fc + dx[d], nr = fr + dz[d];
                     if (nc < 0 || nr < 0 || nc >= Map.width || nr >= Map.height) continue;
                     if (nc == px && nr == pz) continue;
