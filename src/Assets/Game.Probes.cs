@@ -82,14 +82,14 @@ namespace DragonWars
                                 }
                                 catch (Exception) { d = ", a second visit threw"; }
                             }
-                            File_Append(logPath, "HEAL map " + m.id + " cell " + ce.Value.x + "," + ce.Value.y + " event " + ce.Key + " mode " + taken + d + (host.Healer ? " (healer routine)" : "") + ": health " + before + "->" + afterH + ", stun " + stun0 + "->" + afterS + ", gold " + gold0 + "->" + gold1 + " | " + (msg.Length > 200 ? msg.Substring(0, 200) : msg));
+                            System.IO.File.AppendAllText(logPath, "HEAL map " + m.id + " cell " + ce.Value.x + "," + ce.Value.y + " event " + ce.Key + " mode " + taken + d + (host.Healer ? " (healer routine)" : "") + ": health " + before + "->" + afterH + ", stun " + stun0 + "->" + afterS + ", gold " + gold0 + "->" + gold1 + " | " + (msg.Length > 200 ? msg.Substring(0, 200) : msg) + Environment.NewLine);
                         }
                     }
-                    if (healer) { healerEvents++; File_Append(logPath, "healer routine on map " + m.id + " event " + ce.Key); }
+                    if (healer) { healerEvents++; System.IO.File.AppendAllText(logPath, "healer routine on map " + m.id + " event " + ce.Key + Environment.NewLine); }
                 }
                 yield return null;
             }
-            File_Append(logPath, "healprobe done: " + events + " events, " + healerEvents + " healer events, " + helped + " runs that raised Health or Stun");
+            System.IO.File.AppendAllText(logPath, "healprobe done: " + events + " events, " + healerEvents + " healer events, " + helped + " runs that raised Health or Stun" + Environment.NewLine);
         }
 
         // Tour of the character sheet on Dilmun: an item list, item details,
@@ -244,7 +244,7 @@ namespace DragonWars
                             vm.RunSlot(ce.Key + 1);
                         }
                         catch (Exception e) { host.Text.Append(" <" + e.Message + ">"); }
-                        File_Append(logPath, "map " + mapId + " event " + ce.Key + " at " + ce.Value.x + "," + ce.Value.y + " mode " + mode + ": " + host.Text.ToString().Replace("\r", " ").Replace("\n", " ") + (host.Door ? " [door/stairs]" : "") + (host.Fight ? " [fight]" : "") + host.Changes);
+                        System.IO.File.AppendAllText(logPath, "map " + mapId + " event " + ce.Key + " at " + ce.Value.x + "," + ce.Value.y + " mode " + mode + ": " + host.Text.ToString().Replace("\r", " ").Replace("\n", " ") + (host.Door ? " [door/stairs]" : "") + (host.Fight ? " [fight]" : "") + host.Changes + Environment.NewLine);
                     }
                 }
                 state = State.Explore; SetPaused(false); tourHideHud = false;
@@ -260,7 +260,7 @@ namespace DragonWars
             yield return new WaitForSecondsRealtime(0.5f);
             Step(0);
             yield return new WaitForSecondsRealtime(1f);
-            File_Append(logPath, "walk north from 0,2 on map 109: now at " + gx + "," + gy + ", last message: " + (log.Count > 0 ? log[log.Count - 1] : "-"));
+            System.IO.File.AppendAllText(logPath, "walk north from 0,2 on map 109: now at " + gx + "," + gy + ", last message: " + (log.Count > 0 ? log[log.Count - 1] : "-") + Environment.NewLine);
             yield return ShotTo("E:/Unity/DragonWars/Tour/closet_out.png");
             yield return null;
         }

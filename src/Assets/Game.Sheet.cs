@@ -400,19 +400,14 @@ namespace DragonWars
                     string verdict = "";
                     try { vm2.RunSlot(3); } catch (Exception e) { verdict = " <" + e.Message + ">"; }
                     int hAfter = 0; for (int i = 0; i < 4; i++) hAfter += U16(vm2.PartyMem, i * MemberSize + 20);
-                    File_Append(logPath, "campfire on the real save: facing " + f + " armed " + arm +
-                        ": health " + hBefore + "->" + hAfter + " | " + host.Text.ToString().Replace("\r", " ").Replace("\n", " ") + verdict);
+                    System.IO.File.AppendAllText(logPath, "campfire on the real save: facing " + f + " armed " + arm +
+                        ": health " + hBefore + "->" + hAfter + " | " + host.Text.ToString().Replace("\r", " ").Replace("\n", " ") + verdict + Environment.NewLine);
                 }
             yield return null;
         }
 
         static int U16(byte[] m, int off) { return m[off] | (m[off + 1] << 8); }
         static void SetU16(byte[] m, int off, int v) { m[off] = (byte)(v & 0xFF); m[off + 1] = (byte)(v >> 8); }
-
-        static void File_Append(string path, string line)
-        {
-            System.IO.File.AppendAllText(path, line + Environment.NewLine);
-        }
 
         void HelpInput()
         {
