@@ -105,13 +105,13 @@ namespace DragonWars
             // a test inventory for the third member
             var p = party[2];
             p.items.Clear();
-            p.items.Add(ItemFile("Sunlight", false, 0, true));
-            p.items.Add(ItemFile("Shield@&", true, 2, false));
-            p.items.Add(ItemFile("Dragon Ston", false, 0, false));
-            p.items.Add(ItemFile("Helm", true, 1, false));
-            p.items.Add(ItemFile("Healing@#", false, 0, true));
-            p.items.Add(ItemFile("Cloak Arcane", false, 0, true));
-            p.items.Add(ItemFile("Chain Arm.@#", true, 7, false));
+            p.items.Add(MakeItem("Sunlight", false, 0, true));
+            p.items.Add(MakeItem("Shield@&", true, 2, false));
+            p.items.Add(MakeItem("Dragon Ston", false, 0, false));
+            p.items.Add(MakeItem("Helm", true, 1, false));
+            p.items.Add(MakeItem("Healing@#", false, 0, true));
+            p.items.Add(MakeItem("Cloak Arcane", false, 0, true));
+            p.items.Add(MakeItem("Chain Arm.@#", true, 7, false));
             p.armor = p.items[6];
             p.items.Add(new Item { name = "Pretty Key", scroll = "" });
             p.items.Add(new Item { name = "Battle Axe", isWeapon = true, skill = Skill.Axes, dmin = 3, dmax = 12, strReq = 12, scroll = "" });

@@ -193,7 +193,7 @@ namespace DragonWars
 
         internal static int eo(Item it) { return it.isWeapon ? 0 : it.isArmor ? 1 : it.IsScroll ? 2 : it.IsDragonstone ? 3 : 4; }
 
-        internal static Item ItemFile(string n, bool armor, int ac, bool scroll)
+        internal static Item MakeItem(string n, bool armor, int ac, bool scroll)
         { return new Item { name = n, isArmor = armor, ac = ac, scroll = scroll ? n : "" }; }
 
         int mapIndex = 1;
