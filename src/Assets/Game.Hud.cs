@@ -519,11 +519,6 @@ namespace DragonWars
             return char.ToUpperInvariant(l[0]) + l.Substring(1);
         }
 
-        private bool reach0(Place p)
-        {
-            return chartDist[p.y * map.width + p.x] != int.MaxValue;
-        }
-
         private void DrawChart()
         {
             if (!chartOpen || !ChartAvailable)

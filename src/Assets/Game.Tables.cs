@@ -20,7 +20,6 @@ namespace DragonWars
         IEnumerator StoryTour(string logPath)
         {
             beatsSeen.Clear(); beatOpenFlag = false;
-            int mapNloc = Array.FindIndex(file.maps, (m) => m.id == 70);
             // Start from a clean explore state, facing south, and walk out through the prompt.
             state = State.Explore; SetPaused(false); sheetOpen = false; placesOpen = false; tourHideHud = false;
             LoadMap(1, 26, 33); dir = 2; targetYaw = yaw = 180f;
@@ -190,8 +189,6 @@ namespace DragonWars
             if (GUI.Button(new Rect(box.x + 50, box.y + 150, 190, 52), "Yes  (Enter)", button)) AcceptTransfer();
             if (GUI.Button(new Rect(box.x + 260, box.y + 150, 190, 52), "No  (Esc)", button)) pendingTransfer = null;
         }
-
-        internal static int eo(Item it) { return it.isWeapon ? 0 : it.isArmor ? 1 : it.IsScroll ? 2 : it.IsDragonstone ? 3 : 4; }
 
         internal static Item MakeItem(string n, bool armor, int ac, bool scroll)
         { return new Item { name = n, isArmor = armor, ac = ac, scroll = scroll ? n : "" }; }
