@@ -22,7 +22,7 @@ namespace DragonWars
             carried = 0;
             var firstOf = new Dictionary<string, int>();
             Hero h = i < party.Length ? party[i] : null;
-            for (int s = 0; s < 12; s++)
+            for (int s = 0; s < ItemSlots; s++)
             {
                 int off = baseOff + ItemOff + s * ItemSize;
                 if (b[off + 11] == 0) continue;
@@ -47,7 +47,7 @@ namespace DragonWars
                 host.ClearText();
                 host.Print(text);
                 int r = host.Menu(spec);
-                if (r == 155) return '\u001B';
+                if (r == 155) return ChestEsc;
                 if (r == 141) return '\r';
                 char c = char.ToUpperInvariant((char)(r & 127));
                 if (keys.IndexOf(c) >= 0) return c;
@@ -57,7 +57,7 @@ namespace DragonWars
         string ChestPut(ScriptHost host, DwVm v, string key)
         {
             byte[] b = v.PartyMem;
-            int count = Mathf.Clamp((int)v.R[31], 1, 7);
+            int count = Mathf.Clamp(v.R[31], 1, MaxParty);
             var menu = new StringBuilder("Who puts something in?\n\n");
             string keys = "";
             for (int m = 0; m < count; m++)
@@ -70,12 +70,12 @@ namespace DragonWars
             }
             if (keys.Length == 0) return "Nobody is carrying anything that can go in.";
             char who = keys.Length == 1 ? keys[0] : ChestAsk(host, menu.ToString(), keys);
-            if (who == 27 || who == '\r') return "";
+            if (who == ChestEsc || who == '\r') return "";
             int mem = who - '1';
             var stowable = StowableSlots(v, mem, out _);
             var list = new StringBuilder(MemberName(b, mem * MemberSize) + " puts in what?\n\n");
             string itemKeys = "";
-            for (int s = 0; s < 12; s++)
+            for (int s = 0; s < ItemSlots; s++)
             {
                 int off = mem * MemberSize + ItemOff + s * ItemSize;
                 if (b[off + 11] == 0) continue;
@@ -89,7 +89,7 @@ namespace DragonWars
                 else list.Append("   - ").Append(name).Append("  (equipped)\n");
             }
             char what = ChestAsk(host, list.ToString(), itemKeys);
-            if (what == 27 || what == '\r') return "";
+            if (what == ChestEsc || what == '\r') return "";
             int slot = what - 'A';
             int listOff = mem * MemberSize + ItemOff;
             var rec = new byte[ItemSize];
@@ -115,7 +115,7 @@ namespace DragonWars
         string ChestTake(ScriptHost host, DwVm v, string key)
         {
             byte[] b = v.PartyMem;
-            int count = Mathf.Clamp((int)v.R[31], 1, 7);
+            int count = Mathf.Clamp(v.R[31], 1, MaxParty);
             List<StashItem> stored;
             lock (chestStash)
                 if (!chestStash.TryGetValue(key, out stored)) return "";
@@ -132,14 +132,14 @@ namespace DragonWars
                 }
             if (keys.Length == 0) return "";
             char pick = ChestAsk(host, menu.ToString(), keys);
-            if (pick == 27 || pick == '\r') return "";
+            if (pick == ChestEsc || pick == '\r') return "";
             int index = pick - 'A';
             var who = new StringBuilder("Who takes it?\n\n");
             string whoKeys = "";
             for (int m = 0; m < count; m++)
             {
                 int free = 0;
-                for (int s = 0; s < 12; s++)
+                for (int s = 0; s < ItemSlots; s++)
                     if (b[m * MemberSize + ItemOff + s * ItemSize + 11] == 0) free++;
                 char k = (char)('1' + m);
                 if (free > 0)
@@ -151,7 +151,7 @@ namespace DragonWars
             }
             if (whoKeys.Length == 0) return "Everyone is carrying too much.";
             char taker = whoKeys.Length == 1 ? whoKeys[0] : ChestAsk(host, who.ToString(), whoKeys);
-            if (taker == 27 || taker == '\r') return "";
+            if (taker == ChestEsc || taker == '\r') return "";
             int mem = taker - '1';
             byte[] rec;
             lock (chestStash)
@@ -160,7 +160,7 @@ namespace DragonWars
                 rec = (byte[])stored[index].rec.Clone();
                 if (--stored[index].qty <= 0) stored.RemoveAt(index);
             }
-            for (int s = 0; s < 12; s++)
+            for (int s = 0; s < ItemSlots; s++)
             {
                 int off = mem * MemberSize + ItemOff + s * ItemSize;
                 if (b[off + 11] == 0)
@@ -220,7 +220,7 @@ namespace DragonWars
                     if (chestStash.TryGetValue(key, out var items))
                         foreach (var it in items) stored += it.qty;
                 bool canPut = false;
-                int count = Mathf.Clamp((int)v.R[31], 1, 7);
+                int count = Mathf.Clamp(v.R[31], 1, MaxParty);
                 for (int m = 0; m < count && !canPut; m++)
                     canPut = StowableSlots(v, m, out _).Count > 0;
                 if (!canPut && stored == 0 && last.Length == 0)
@@ -254,7 +254,7 @@ namespace DragonWars
                     v.StepOnCell();
                     return;
                 }
-                if (choice == 'D' || choice == 27)
+                if (choice == 'D' || choice == ChestEsc)
                 {
                     host.ClearText();
                     return;
@@ -458,7 +458,7 @@ namespace DragonWars
         {
             Hero best = null; float score = float.MinValue;
             foreach (var h in party)
-                if (h.Alive && h.items.Count < 12)
+                if (h.Alive && h.items.Count < PackSize)
                 {
                     float s = it.isWeapon ? WeaponScore(it, h) : -h.items.Count;
                     if (s > score) { best = h; score = s; }

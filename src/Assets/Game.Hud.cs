@@ -23,11 +23,11 @@ namespace DragonWars
             // Minimap: a 15-cell window around the party; the texture has a 9-cell border.
             Rect mini = new Rect(1064f, 14f, 200f, 200f);
             Box(new Rect(mini.x - 6f, mini.y - 6f, mini.width + 12f, mini.height + 12f));
-            int texW = map.width + 18;
-            int texH = map.height + 18;
+            int texW = map.width + 2 * MiniPad;
+            int texH = map.height + 2 * MiniPad;
             int half = 7;
             int span = 2 * half + 1;
-            GUI.DrawTextureWithTexCoords(mini, miniTex, new Rect((float)(gx + 9 - half) / texW, 1f - (float)(gy + 9 + half + 1) / texH, (float)span / texW, (float)span / texH));
+            GUI.DrawTextureWithTexCoords(mini, miniTex, new Rect((float)(gx + MiniPad - half) / texW, 1f - (float)(gy + MiniPad + half + 1) / texH, (float)span / texW, (float)span / texH));
 
             for (int i = 0; i < party.Length; i++)
                 DrawCard(party[i], CardRect(i), IsActing(i));

@@ -338,7 +338,7 @@ namespace DragonWars
                 {
                     if (j == sheetHero) continue;
                     Hero o = party[j];
-                    bool full = o.items.Count >= 12;
+                    bool full = o.items.Count >= PackSize;
                     GUI.enabled = !full && o.Alive;
                     if (GUI.Button(new Rect(px, y, 86, 26), o.name + (full ? " (full)" : ""), small))
                     {

@@ -209,9 +209,9 @@ namespace DragonWars
         readonly float[] heroFlash = new float[8];
         readonly List<Floater> floaters = new List<Floater>();
         float foeK = 1f;
-        float stageDepth = 2.9f;
+        float stageDepth = FoeDepth;
         int stageCapacity = 3;
-        float combatFov = 72f;
+        float combatFov = BaseFov;
         string allyName = "";
         string allyFx = "Prefabs/Combat/Explosions/MagicSoftExplosion/MagicSoftExplosionFire";
         readonly List<int> walkDirs = new List<int>();
