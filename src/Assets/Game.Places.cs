@@ -131,7 +131,7 @@ public partial class Game {
 			vm.LoadState(live);
 			return copy;
 		} catch (Exception e) {
-			UnityEngine.Debug.LogWarning("Could not copy the script state: " + e.Message);
+			Debug.LogWarning("Could not copy the script state: " + e.Message);
 			return null;
 		}
 	}
@@ -455,12 +455,12 @@ public partial class Game {
 				Directory.CreateDirectory(SaveDir);
 				File.WriteAllText(SavePath(-1), JsonUtility.ToJson(Capture()));
 				Say("Quick saved.");
-			} catch (Exception e) { UnityEngine.Debug.LogWarning("Quick save failed: " + e.Message); Say("Quick save failed."); }
+			} catch (Exception e) { Debug.LogWarning("Quick save failed: " + e.Message); Say("Quick save failed."); }
 		} else {
 			try {
 				if (!File.Exists(SavePath(-1))) { Say("No quick save yet (F6)."); return; }
 				if (ApplySave(JsonUtility.FromJson<SaveData>(File.ReadAllText(SavePath(-1))))) { Say("Quick loaded."); }
-			} catch (Exception e) { UnityEngine.Debug.LogWarning("Quick load failed: " + e.Message); Say("Quick load failed."); }
+			} catch (Exception e) { Debug.LogWarning("Quick load failed: " + e.Message); Say("Quick load failed."); }
 		}
 	}
 
@@ -472,7 +472,7 @@ public partial class Game {
 					slotInfo[i] = JsonUtility.FromJson<SaveData>(File.ReadAllText(SavePath(i)));
 				}
 			} catch (Exception e) {
-				UnityEngine.Debug.LogWarning("Could not read save " + i + ": " + e.Message);
+				Debug.LogWarning("Could not read save " + i + ": " + e.Message);
 			}
 		}
 	}

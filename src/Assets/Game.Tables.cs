@@ -28,42 +28,42 @@ namespace DragonWars
             yield return AnswerPrompt(logPath, "exit prompt", "story_prompt");
             float arrive = 0f;
             while (map.id != 70 && arrive < 6f) { arrive += Time.unscaledDeltaTime; yield return null; }
-            System.IO.File.AppendAllText(logPath, "arrived: map " + map.id + " state " + state + " after " + arrive.ToString("0.0") + "s\n");
+            File.AppendAllText(logPath, "arrived: map " + map.id + " state " + state + " after " + arrive.ToString("0.0") + "s\n");
             yield return new WaitForSecondsRealtime(1.2f);
-            System.IO.File.AppendAllText(logPath, "beat open after entering map 70: " + beatOpenFlag + " (" + (beat != null ? beat.id : "-") + ")\n");
+            File.AppendAllText(logPath, "beat open after entering map 70: " + beatOpenFlag + " (" + (beat != null ? beat.id : "-") + ")\n");
             yield return new WaitForSecondsRealtime(1.0f);
             yield return ShotTo("E:/Unity/DragonWars/Tour/story_typing.png");
             yield return new WaitForSecondsRealtime(6.5f);
             yield return ShotTo("E:/Unity/DragonWars/Tour/story_done.png");
             beatStart = Time.unscaledTime - 1000f; beatOpenFlag = false; // dismiss the card
             yield return new WaitForSecondsRealtime(0.5f);
-            System.IO.File.AppendAllText(logPath, "beats seen: " + string.Join(",", beatsSeen) + "; reopened: " + beatOpenFlag + "\n");
+            File.AppendAllText(logPath, "beats seen: " + string.Join(",", beatsSeen) + "; reopened: " + beatOpenFlag + "\n");
             // Capture a save and log which cards it holds.
             var saved = Capture();
-            System.IO.File.AppendAllText(logPath, "saved beats: " + (saved.beats == null ? "none" : string.Join(",", saved.beats)) + "\n");
+            File.AppendAllText(logPath, "saved beats: " + (saved.beats == null ? "none" : string.Join(",", saved.beats)) + "\n");
             beatsSeen.Remove("ban"); beatsSeen.Add("dilmun");
             // Enter map 72 and check what runs as the player arrives.
             LoadMap(Array.FindIndex(file.maps, (m) => m.id == 72), -1, -1);
             yield return new WaitForSecondsRealtime(0.5f);
-            System.IO.File.AppendAllText(logPath, "map 72 entry: state " + state + ", script running " + ScriptRunning + "\n");
+            File.AppendAllText(logPath, "map 72 entry: state " + state + ", script running " + ScriptRunning + "\n");
             AbortScript(); state = State.Explore; SetPaused(false);
             yield return new WaitForSecondsRealtime(2.5f);
-            System.IO.File.AppendAllText(logPath, "ban card open on map 72: " + beatOpenFlag + " (" + (beat != null ? beat.id : "-") + ")\n");
+            File.AppendAllText(logPath, "ban card open on map 72: " + beatOpenFlag + " (" + (beat != null ? beat.id : "-") + ")\n");
             // A fight while the card is showing.
             StartCombat();
             yield return new WaitForSecondsRealtime(0.6f);
-            System.IO.File.AppendAllText(logPath, "during the fight: card open " + beatOpenFlag + ", state " + state + ", ban seen " + beatsSeen.Contains("ban") + "\n");
+            File.AppendAllText(logPath, "during the fight: card open " + beatOpenFlag + ", state " + state + ", ban seen " + beatsSeen.Contains("ban") + "\n");
             yield return ShotTo("E:/Unity/DragonWars/Tour/story_fight.png");
             foes.Clear(); ClearActors(); state = State.Explore;
             yield return new WaitForSecondsRealtime(1.0f);
-            System.IO.File.AppendAllText(logPath, "after the fight: card open " + beatOpenFlag + " (" + (beat != null ? beat.id : "-") + "), ban seen " + beatsSeen.Contains("ban") + "\n");
+            File.AppendAllText(logPath, "after the fight: card open " + beatOpenFlag + " (" + (beat != null ? beat.id : "-") + "), ban seen " + beatsSeen.Contains("ban") + "\n");
             // A second fight under an open card.
             StartCombat();
             yield return new WaitForSecondsRealtime(0.6f);
-            System.IO.File.AppendAllText(logPath, "fight under an open card: card open " + beatOpenFlag + ", ban seen " + beatsSeen.Contains("ban") + Environment.NewLine);
+            File.AppendAllText(logPath, "fight under an open card: card open " + beatOpenFlag + ", ban seen " + beatsSeen.Contains("ban") + Environment.NewLine);
             foes.Clear(); ClearActors(); state = State.Explore;
             yield return new WaitForSecondsRealtime(1.0f);
-            System.IO.File.AppendAllText(logPath, "and after it: card open " + beatOpenFlag + ", ban seen " + beatsSeen.Contains("ban") + Environment.NewLine);
+            File.AppendAllText(logPath, "and after it: card open " + beatOpenFlag + ", ban seen " + beatsSeen.Contains("ban") + Environment.NewLine);
         }
 
         // Has the party sensed a trap in this cell?
@@ -357,7 +357,7 @@ namespace DragonWars
         sealed class ProbeHost : DwNullHost
         {
             public bool Shop, Healer, Tavern, Loot, Fight, Door, Asked, Ship;
-            public readonly System.Text.StringBuilder First = new System.Text.StringBuilder();
+            public readonly StringBuilder First = new StringBuilder();
             public string LootInfo = "";
             public override void Print(string text) { if (First.Length < 240 && text != null) First.Append(text); }
             public override bool YesNo() { Asked = true; return false; }
@@ -377,7 +377,7 @@ namespace DragonWars
                         if (Live) return false;
                         Loot = true;
                         var tb = v.Mem(c.CallerResource);
-                        var ls = new System.Text.StringBuilder(c.Kind + " " + c.Resource + ":" + c.Offset + " inline");
+                        var ls = new StringBuilder(c.Kind + " " + c.Resource + ":" + c.Offset + " inline");
                         for (int k = 0; tb != null && k < 28 && c.ParamStart + k < tb.Length; k++) ls.Append(' ').Append(tb[c.ParamStart + k].ToString("x2"));
                         LootInfo = ls.ToString(); return true;
                 }
@@ -396,13 +396,13 @@ namespace DragonWars
         sealed class HealHost : DwNullHost
         {
             public int Mode; // 0 first, 1 second, 2 decline
-            public readonly System.Text.StringBuilder Text = new System.Text.StringBuilder();
-            public readonly System.Text.StringBuilder Changes = new System.Text.StringBuilder();
+            public readonly StringBuilder Text = new StringBuilder();
+            public readonly StringBuilder Changes = new StringBuilder();
             public override void MapCellChanged(int mapNo, int x, int y, byte b0, byte b1, byte b2) { Changes.Append(" [cell " + x + "," + y + " -> " + b0.ToString("x2") + b1.ToString("x2") + b2.ToString("x2") + "]"); }
             public bool Healer, Shop, Tavern, Fight, Door;
             public override void Print(string t) { if (Text.Length < 500 && t != null) Text.Append(t); }
             public override bool YesNo() { return Mode != 2; }
-            public override int Menu(DwMenuSpec spec) { if (Mode == 2) return 155; var items = new System.Collections.Generic.List<int>(); foreach (var e in spec.Entries) if (e.Kind == DwMenuKind.Action || e.Kind == DwMenuKind.Range) items.Add(128 | e.Lo); else if (e.Kind == DwMenuKind.Party) items.Add(177); return items.Count == 0 ? 155 : items[Mode == 0 ? 0 : (Mode == 1 ? Math.Min(1, items.Count - 1) : items.Count - 1)]; }
+            public override int Menu(DwMenuSpec spec) { if (Mode == 2) return 155; var items = new List<int>(); foreach (var e in spec.Entries) if (e.Kind == DwMenuKind.Action || e.Kind == DwMenuKind.Range) items.Add(128 | e.Lo); else if (e.Kind == DwMenuKind.Party) items.Add(177); return items.Count == 0 ? 155 : items[Mode == 0 ? 0 : (Mode == 1 ? Math.Min(1, items.Count - 1) : items.Count - 1)]; }
             public override bool OnFarCall(DwVm v, DwFarCall c)
             {
                 switch (c.Kind)

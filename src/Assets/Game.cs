@@ -45,7 +45,7 @@ namespace DragonWars {
         const string AutoDir = "E:/Unity/DragonWars/AutoPlay/";
         bool secretDoors;
         const int MiniScale = 9, MiniPad = 9, MiniWall = 2;
-        Game.State lastFolkState;
+        State lastFolkState;
         float fade;
         int lastStepDir;
 
@@ -101,7 +101,7 @@ namespace DragonWars {
         string[] defaultNames;
         GUIStyle togStyle;
 
-        DragonWars.Vm.DwVm probeVm;
+        DwVm probeVm;
         ProbeHost probe;
         bool placesOpen;
 
