@@ -78,7 +78,7 @@ namespace DragonWars
 
         bool BuyAttribute(Hero h, int i)
         {
-            int[] cost = { 1, 2, 1, 2, 2 };
+            int[] cost = { Rules.StrCost, Rules.DexCost, Rules.IntCost, Rules.SprCost, Rules.HealthCost };
             if (i < 0 || i > 4 || h.charPoints < cost[i]) return false;
             if (i == 0) h.str++;
             else if (i == 1) h.dex++;
@@ -181,7 +181,7 @@ namespace DragonWars
             GUI.Label(new Rect(x, y, 330, 26), "Level " + h.level + "    XP " + h.xp + "/" + h.XpToNext + "    Points " + h.charPoints, bold);
             y += 32;
             string[] an = { "Strength", "Dexterity", "Intelligence", "Spirit", "Health" };
-            int[] cost = { 1, 2, 1, 2, 2 };
+            int[] cost = { Rules.StrCost, Rules.DexCost, Rules.IntCost, Rules.SprCost, Rules.HealthCost };
             for (int i = 0; i < 5; i++)
             {
                 int v = i == 0 ? h.str : i == 1 ? h.dex : i == 2 ? h.intel : i == 3 ? h.spr : h.maxHealth;

@@ -401,8 +401,8 @@ namespace DragonWars
             public override void MapCellChanged(int mapNo, int x, int y, byte b0, byte b1, byte b2) { Changes.Append(" [cell " + x + "," + y + " -> " + b0.ToString("x2") + b1.ToString("x2") + b2.ToString("x2") + "]"); }
             public bool Healer, Shop, Tavern, Fight, Door;
             public override void Print(string t) { if (Text.Length < 500 && t != null) Text.Append(t); }
-            public override bool YesNo() { return Mode != 2; }
-            public override int Menu(DwMenuSpec spec) { if (Mode == 2) return 155; var items = new List<int>(); foreach (var e in spec.Entries) if (e.Kind == DwMenuKind.Action || e.Kind == DwMenuKind.Range) items.Add(128 | e.Lo); else if (e.Kind == DwMenuKind.Party) items.Add(177); return items.Count == 0 ? 155 : items[Mode == 0 ? 0 : (Mode == 1 ? Math.Min(1, items.Count - 1) : items.Count - 1)]; }
+            public override bool YesNo() { return Mode != Probe.None; }
+            public override int Menu(DwMenuSpec spec) { if (Mode == Probe.None) return 155; var items = new List<int>(); foreach (var e in spec.Entries) if (e.Kind == DwMenuKind.Action || e.Kind == DwMenuKind.Range) items.Add(128 | e.Lo); else if (e.Kind == DwMenuKind.Party) items.Add(177); return items.Count == 0 ? 155 : items[Mode == 0 ? 0 : (Mode == 1 ? Math.Min(1, items.Count - 1) : items.Count - 1)]; }
             public override bool OnFarCall(DwVm v, DwFarCall c)
             {
                 switch (c.Kind)
