@@ -118,7 +118,7 @@ public partial class Game {
 		return "Market Stall";
 	}
 
-	// ==================== walk to location =================
+	// ==================== the probe's places =================
 
 	// A copy of the live script state, synced to where the party stands; the live VM
 	// is put back exactly as it was.

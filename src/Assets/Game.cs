@@ -49,7 +49,7 @@ namespace DragonWars {
         float fade;
         int lastStepDir;
 
-        // ------------------------------------------------------- stone arranging ----
+        // -------------------------------------------------------- gear arranging ----
         List<ArrangeSnapshot> arrangeUndo;
 
         string sheetNote; float sheetNoteAt;
