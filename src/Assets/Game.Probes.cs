@@ -84,14 +84,14 @@ namespace DragonWars
                                 }
                                 catch (Exception) { d = ", a second visit threw"; }
                             }
-                            File_Append(logPath, "HEAL map " + m.id + " cell " + ce.Value.x + "," + ce.Value.y + " event " + ce.Key + " mode " + taken + d + (host.Healer ? " (healer routine)" : "") + ": health " + before + "->" + afterH + ", stun " + stun0 + "->" + afterS + ", gold " + gold0 + "->" + gold1 + " | " + (msg.Length > 200 ? msg.Substring(0, 200) : msg));
+                            System.IO.File.AppendAllText(logPath, "HEAL map " + m.id + " cell " + ce.Value.x + "," + ce.Value.y + " event " + ce.Key + " mode " + taken + d + (host.Healer ? " (healer routine)" : "") + ": health " + before + "->" + afterH + ", stun " + stun0 + "->" + afterS + ", gold " + gold0 + "->" + gold1 + " | " + (msg.Length > 200 ? msg.Substring(0, 200) : msg) + Environment.NewLine);
                         }
                     }
-                    if (healer) { healerEvents++; File_Append(logPath, "healer routine on map " + m.id + " event " + ce.Key); }
+                    if (healer) { healerEvents++; System.IO.File.AppendAllText(logPath, "healer routine on map " + m.id + " event " + ce.Key + Environment.NewLine); }
                 }
                 yield return null;
             }
-            File_Append(logPath, "healprobe done: " + events + " events, " + healerEvents + " healer events, " + helped + " runs that raised Health or Stun");
+            System.IO.File.AppendAllText(logPath, "healprobe done: " + events + " events, " + healerEvents + " healer events, " + helped + " runs that raised Health or Stun" + Environment.NewLine);
         }
 
         // Tour of the character sheet on Dilmun: an item list, item details,
@@ -107,13 +107,13 @@ namespace DragonWars
             // a test inventory for the third member
             var p = party[2];
             p.items.Clear();
-            p.items.Add(ItemFile("Sunlight", false, 0, true));
-            p.items.Add(ItemFile("Shield@&", true, 2, false));
-            p.items.Add(ItemFile("Dragon Ston", false, 0, false));
-            p.items.Add(ItemFile("Helm", true, 1, false));
-            p.items.Add(ItemFile("Healing@#", false, 0, true));
-            p.items.Add(ItemFile("Cloak Arcane", false, 0, true));
-            p.items.Add(ItemFile("Chain Arm.@#", true, 7, false));
+            p.items.Add(MakeItem("Sunlight", false, 0, true));
+            p.items.Add(MakeItem("Shield@&", true, 2, false));
+            p.items.Add(MakeItem("Dragon Ston", false, 0, false));
+            p.items.Add(MakeItem("Helm", true, 1, false));
+            p.items.Add(MakeItem("Healing@#", false, 0, true));
+            p.items.Add(MakeItem("Cloak Arcane", false, 0, true));
+            p.items.Add(MakeItem("Chain Arm.@#", true, 7, false));
             p.armor = p.items[6];
             p.items.Add(new Item { name = "Pretty Key", scroll = "" });
             p.items.Add(new Item { name = "Battle Axe", isWeapon = true, skill = Skill.Axes, dmin = 3, dmax = 12, strReq = 12, scroll = "" });
@@ -246,7 +246,7 @@ namespace DragonWars
                             vm.RunSlot(ce.Key + 1);
                         }
                         catch (Exception e) { host.Text.Append(" <" + e.Message + ">"); }
-                        File_Append(logPath, "map " + mapId + " event " + ce.Key + " at " + ce.Value.x + "," + ce.Value.y + " mode " + mode + ": " + host.Text.ToString().Replace("\r", " ").Replace("\n", " ") + (host.Door ? " [door/stairs]" : "") + (host.Fight ? " [fight]" : "") + host.Changes);
+                        System.IO.File.AppendAllText(logPath, "map " + mapId + " event " + ce.Key + " at " + ce.Value.x + "," + ce.Value.y + " mode " + mode + ": " + host.Text.ToString().Replace("\r", " ").Replace("\n", " ") + (host.Door ? " [door/stairs]" : "") + (host.Fight ? " [fight]" : "") + host.Changes + Environment.NewLine);
                     }
                 }
                 state = State.Explore; SetPaused(false); tourHideHud = false;
@@ -262,7 +262,7 @@ namespace DragonWars
             yield return new WaitForSecondsRealtime(0.5f);
             Step(0);
             yield return new WaitForSecondsRealtime(1f);
-            File_Append(logPath, "walk north from 0,2 on map 109: now at " + gx + "," + gy + ", last message: " + (log.Count > 0 ? log[log.Count - 1] : "-"));
+            System.IO.File.AppendAllText(logPath, "walk north from 0,2 on map 109: now at " + gx + "," + gy + ", last message: " + (log.Count > 0 ? log[log.Count - 1] : "-") + Environment.NewLine);
             yield return ShotTo("E:/Unity/DragonWars/Tour/closet_out.png");
             yield return null;
         }

@@ -78,7 +78,7 @@ namespace DragonWars
 
         bool BuyAttribute(Hero h, int i)
         {
-            int[] cost = { 1, 2, 1, 2, 2 };
+            int[] cost = { Rules.StrCost, Rules.DexCost, Rules.IntCost, Rules.SprCost, Rules.HealthCost };
             if (i < 0 || i > 4 || h.charPoints < cost[i]) return false;
             if (i == 0) h.str++;
             else if (i == 1) h.dex++;
@@ -181,7 +181,7 @@ namespace DragonWars
             GUI.Label(new Rect(x, y, 330, 26), "Level " + h.level + "    XP " + h.xp + "/" + h.XpToNext + "    Points " + h.charPoints, bold);
             y += 32;
             string[] an = { "Strength", "Dexterity", "Intelligence", "Spirit", "Health" };
-            int[] cost = { 1, 2, 1, 2, 2 };
+            int[] cost = { Rules.StrCost, Rules.DexCost, Rules.IntCost, Rules.SprCost, Rules.HealthCost };
             for (int i = 0; i < 5; i++)
             {
                 int v = i == 0 ? h.str : i == 1 ? h.dex : i == 2 ? h.intel : i == 3 ? h.spr : h.maxHealth;
@@ -338,7 +338,7 @@ namespace DragonWars
                 {
                     if (j == sheetHero) continue;
                     Hero o = party[j];
-                    bool full = o.items.Count >= 12;
+                    bool full = o.items.Count >= PackSize;
                     GUI.enabled = !full && o.Alive;
                     if (GUI.Button(new Rect(px, y, 86, 26), o.name + (full ? " (full)" : ""), small))
                     {
@@ -400,19 +400,14 @@ namespace DragonWars
                     string verdict = "";
                     try { vm2.RunSlot(3); } catch (Exception e) { verdict = " <" + e.Message + ">"; }
                     int hAfter = 0; for (int i = 0; i < 4; i++) hAfter += U16(vm2.PartyMem, i * MemberSize + 20);
-                    File_Append(logPath, "campfire on the real save: facing " + f + " armed " + arm +
-                        ": health " + hBefore + "->" + hAfter + " | " + host.Text.ToString().Replace("\r", " ").Replace("\n", " ") + verdict);
+                    System.IO.File.AppendAllText(logPath, "campfire on the real save: facing " + f + " armed " + arm +
+                        ": health " + hBefore + "->" + hAfter + " | " + host.Text.ToString().Replace("\r", " ").Replace("\n", " ") + verdict + Environment.NewLine);
                 }
             yield return null;
         }
 
         static int U16(byte[] m, int off) { return m[off] | (m[off + 1] << 8); }
         static void SetU16(byte[] m, int off, int v) { m[off] = (byte)(v & 0xFF); m[off + 1] = (byte)(v >> 8); }
-
-        static void File_Append(string path, string line)
-        {
-            System.IO.File.AppendAllText(path, line + Environment.NewLine);
-        }
 
         void HelpInput()
         {
