@@ -34,7 +34,7 @@ def asm(items, base=0):
     for p, name in fix: struct.pack_into("<H", out, p, labels[name])
     return bytes(out)
 
-# ---- the opcodes used here (src/dwarfs_win/Vm/DwVm.cs); R is the register file, A:B the accumulator, X the index
+# ---- the opcodes used here (src/Assets/Scripts/Vm/DwVm.cs); R is the register file, A:B the accumulator, X the index
 WIDE, NARROW, POPDS, LDX, LDA, LDAR, LDAW, LDAIX, LDAFAR = 0x00, 0x01, 0x03, 0x06, 0x09, 0x0a, 0x0c, 0x0e, 0x0f
 CLR, STA, FARST, MOV, SETR, TAX, INC, INX, DECA, SHL = 0x11, 0x12, 0x17, 0x19, 0x1a, 0x21, 0x23, 0x25, 0x27, 0x2a
 ADD, ADDI, SUB, SUBI, ANDI, CMPR, CMPI = 0x2f, 0x30, 0x31, 0x32, 0x38, 0x3d, 0x3e
