@@ -7,12 +7,12 @@ namespace DragonWars.Vm
     public sealed class DwMapInfo
     {
         public int MapNo, Width, Height, GridOffset, EventTableOffset, SlotCount;
-        public int Resource => 70 + MapNo;
+        public int Resource => DwData.MapResourceBase + MapNo;
     }
 
     /// <summary>
     /// Parsed view of a scripts.bytes blob: bytecode resources keyed by resource id, map grids, and the common text decoder
-    /// (5-bit codes, 31 prefixes a 6-bit escape, flag 30 = next letter uppercase). Format described in docs/dw-vm.md.
+    /// (5-bit codes, 31 prefixes a 6-bit escape, flag 30 = next letter uppercase).
     /// </summary>
     public sealed class DwData
     {
@@ -79,8 +79,8 @@ namespace DragonWars.Vm
             {
                 int c = next(5);
                 if (c <= 0) break;
-                if (c == MapDataResourceBase) { upper = true; continue; }
-                if (c == 31) { int e = next(6); if (e < 0) break; c = e + MapDataResourceBase; }
+                if (c == 30) { upper = true; continue; }
+                if (c == 31) { int e = next(6); if (e < 0) break; c = e + 30; }
                 if (c >= 0x80) c = 0x7f;
                 int k = CharTable[c] & 0x7f;
                 char ch = (char)(k == 13 ? 10 : k);
