@@ -87,12 +87,12 @@ namespace DragonWars.Vm
             Quit = false;
             Depth = 0;
             for (int m = 0; m < 6; m++) R[RPage0 + m] = (byte)(m * 2);
-            R[0x02] = 0xff;
+            R[RMap] = 0xff;
             R[RLoadedMap] = 0xff;
             R[RMapRes] = 0xff;
             R[RDataRes] = 0xff;
             R[RLoadedData] = 0xff;
-            R[0x08] = 0xff;             // first_text
+            R[RFirstChar] = 0xff;       // first_text
         }
 
         // ---- memory --------------------------------------------------------------------
@@ -212,11 +212,11 @@ namespace DragonWars.Vm
             var map = Data.GetMap(mapNo);
             if (map == null) throw new DwVmException("no such map " + mapNo, -1, 0);
             R[RMap] = (byte)mapNo;
-            R[0x04] = (byte)mapNo;
+            R[RMapData] = (byte)mapNo;
             R[RLoadedMap] = (byte)mapNo;
             R[RMapRes] = (byte)map.Resource;
             R[RLoadedData] = (byte)mapNo;
-            R[RDataRes] = (byte)(30 + mapNo);
+            R[RDataRes] = (byte)(DwData.MapDataResourceBase + mapNo);
             R[RMapW] = (byte)map.Width;
             R[RMapH] = (byte)map.Height;
         }
@@ -339,7 +339,7 @@ namespace DragonWars.Vm
         /// <summary>Where slot <paramref name="slot"/> of a loaded map resource starts.</summary>
         public int SlotOffset(int mapRes, int slot)
         {
-            var map = Data.GetMap(mapRes - 70);
+            var map = Data.GetMap(mapRes - DwData.MapResourceBase);
             if (map == null || slot < 0 || slot >= map.SlotCount) return -1;
             var m = Mem(mapRes);
             return m[map.EventTableOffset + 2 * slot] | (m[map.EventTableOffset + 2 * slot + 1] << 8);
@@ -753,7 +753,7 @@ namespace DragonWars.Vm
                     // ---- branches ----------------------------------------------------------
                     case 0x41: { int t = U16(); if ((Flags & CarryBit) == 0) si = t; break; }
                     case 0x42: { int t = U16(); if ((Flags & CarryBit) != 0) si = t; break; }
-                    case 0x43: { int t = U16(); if ((Flags & (CarryBit | ZeroBit)) == 1) si = t; break; }
+                    case 0x43: { int t = U16(); if ((Flags & (CarryBit | ZeroBit)) == CarryBit) si = t; break; }
                     case 0x44: { int t = U16(); if ((Flags & ZeroBit) != 0) si = t; break; }
                     case 0x45: { int t = U16(); if ((Flags & ZeroBit) == 0) si = t; break; }
                     case 0x46: { int t = U16(); if ((Flags & SignBit) != 0) si = t; break; }
@@ -1251,7 +1251,7 @@ namespace DragonWars.Vm
                 v = (uint)x;
             }
             if (over) v = 0xffffffffu;
-            SetRW(0x37, (int)(v & 0xffff));
+            SetRW(RMul, (int)(v & 0xffff));
             SetRW(0x39, (int)(v >> 16));
         }
 
