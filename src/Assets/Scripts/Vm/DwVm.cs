@@ -419,8 +419,6 @@ namespace DragonWars.Vm
                 bool fire = true;
                 if (m == 0xfe)
                 {
-                    off--;
-                    off++;
                     fire = true;
                 }
                 else if (m == 0xfd) { /* unconditional */ }
@@ -601,8 +599,8 @@ namespace DragonWars.Vm
                     case DwLib.Healer:
                     case DwLib.Tavern:
                     {
-                        int mem_ = m[p] | (m[p + 1] << 8);
-                        return mem_ - p;
+                        int end = m[p] | (m[p + 1] << 8);
+                        return end - p;
                     }
                     case DwLib.LootOther:
                         return c.Offset == 0x0000c ? ((m[p] | (m[p + 1] << 8)) - p) : -1;
@@ -663,7 +661,7 @@ namespace DragonWars.Vm
                     case 0x04: PushB(scriptRes); break;
 
                     // ---- register and immediate loads / stores -----------------------
-                    case 0x05: X = (byte)R[U8()]; break;
+                    case 0x05: X = R[U8()]; break;
                     case 0x06: X = (byte)U8(); break;
                     case 0x07: X = 0; break;
                     case 0x08: R[U8()] = X; break;
@@ -732,9 +730,9 @@ namespace DragonWars.Vm
                     case 0x31: SubA(RW(U8())); break;
                     case 0x32: SubA(Imm()); break;
                     case 0x33: { int reg = U8(); DoMul((uint)RW(reg), (uint)RW(reg + 2)); break; }
-                    case 0x34: { int imm = Imm(); MulImm(imm); break; }
-                    case 0x35: { int reg = U8(); DivR(reg); break; }
-                    case 0x36: { int imm = Imm(); DivImm(imm); break; }
+                    case 0x34: MulImm(Imm()); break;
+                    case 0x35: DivR(U8()); break;
+                    case 0x36: DivImm(Imm()); break;
 
                     // ---- logic -----------------------------------------------------------
                     case 0x37: A = (ushort)(A & RW(U8())); break;
@@ -746,7 +744,7 @@ namespace DragonWars.Vm
 
                     // ---- compare -----------------------------------------------------------
                     case 0x3d: { int reg = U8(); int other = Wide ? RW(reg) : R[reg]; SetCmp(A, other, Wide); break; }
-                    case 0x3e: { int imm = Imm(); SetCmp(A, imm, Wide); break; }
+                    case 0x3e: SetCmp(A, Imm(), Wide); break;
                     case 0x3f: { int reg = U8(); SetCmp(X, R[reg], false); break; }
                     case 0x40: SetCmp(X, U8(), false); break;
 
@@ -778,10 +776,10 @@ namespace DragonWars.Vm
                     case 0x4f: { int mask = BitSpec(A & 0xff, U8(), out int a); R[a] &= (byte)~mask; break; }
                     case 0x50: { int mask = BitSpec(A & 0xff, U8(), out int a); SetTestBit(R[a] & mask); break; }
 
-                    case 0x51: { int arr = U16(); MaxScan(arr); break; }
+                    case 0x51: MaxScan(U16()); break;
 
                     // ---- call and return -----------------------------------------------------
-                    case 0x52: { int t = U16(); si = t; break; }
+                    case 0x52: si = U16(); break;
                     case 0x53:
                     {
                         int target = U16();
@@ -826,7 +824,7 @@ namespace DragonWars.Vm
                     }
 
                     // ---- party block -----------------------------------------------------------
-                    case 0x5c: { int target = U16(); ForEachParty(target); break; }
+                    case 0x5c: ForEachParty(U16()); break;
                     case 0x5d: { int off = U8(); SetA(PW(PcAddr(off))); break; }
                     case 0x5e: { int off = U8(); PartyMem[PcAddr(off) & 0x1fff] = (byte)A; if (Wide) PartyMem[(PcAddr(off) + 1) & 0x1fff] = (byte)(A >> 8); break; }
                     case 0x5f:
@@ -850,7 +848,7 @@ namespace DragonWars.Vm
                     case 0x62: { int w = U8(), v = U8(); FindPc(w, v); break; }
 
                     // ---- party items -----------------------------------------------------------
-                    case 0x63: { int target = U16(); ForEachItem(target); break; }
+                    case 0x63: ForEachItem(U16()); break;
                     case 0x64: GiveItem(); break;
                     case 0x65: { Zero = false; if (ItemMatches(A & 0xff)) Zero = true; break; }
                     case 0x66: { int reg = U8(); SetTest(Wide ? RW(reg) : R[reg], Wide); break; }
