@@ -497,7 +497,7 @@ namespace DragonWars
             int wallsAfter = 0;
             for (int i = 0; i < map.cells.Length; i++) wallsAfter += map.cells[i];
             File.AppendAllText(logPath, "  done: wall-byte sum " + wallBytes + " -> " + wallsAfter
-                + ", vm party size " + vm.R[31] + " (game " + party.Length + "), state " + state + "\n");
+                + ", vm party size " + vm.R[DwVm.RPartySize] + " (game " + party.Length + "), state " + state + "\n");
         }
     }
 }

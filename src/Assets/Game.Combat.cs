@@ -57,7 +57,7 @@ namespace DragonWars
         string ChestPut(ScriptHost host, DwVm v, string key)
         {
             byte[] b = v.PartyMem;
-            int count = Mathf.Clamp(v.R[31], 1, MaxParty);
+            int count = Mathf.Clamp(v.R[DwVm.RPartySize], 1, MaxParty);
             var menu = new StringBuilder("Who puts something in?\n\n");
             string keys = "";
             for (int m = 0; m < count; m++)
@@ -115,7 +115,7 @@ namespace DragonWars
         string ChestTake(ScriptHost host, DwVm v, string key)
         {
             byte[] b = v.PartyMem;
-            int count = Mathf.Clamp(v.R[31], 1, MaxParty);
+            int count = Mathf.Clamp(v.R[DwVm.RPartySize], 1, MaxParty);
             List<StashItem> stored;
             lock (chestStash)
                 if (!chestStash.TryGetValue(key, out stored)) return "";
@@ -220,7 +220,7 @@ namespace DragonWars
                     if (chestStash.TryGetValue(key, out var items))
                         foreach (var it in items) stored += it.qty;
                 bool canPut = false;
-                int count = Mathf.Clamp(v.R[31], 1, MaxParty);
+                int count = Mathf.Clamp(v.R[DwVm.RPartySize], 1, MaxParty);
                 for (int m = 0; m < count && !canPut; m++)
                     canPut = StowableSlots(v, m, out _).Count > 0;
                 if (!canPut && stored == 0 && last.Length == 0)

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using DragonWars.Vm;
 using UnityEngine;
 
 namespace DragonWars
@@ -581,7 +582,7 @@ namespace DragonWars
                 h.weapon = h.armor = null; h.spells.Clear(); h.healthBonus = 0; h.name = "X"; }
             gold = 0;
             LoadMap(System.Array.FindIndex(file.maps, m => m.id == 90), -1, -1); steps = 999;
-            if (vm != null) { vm.R[2] = 99; vm.R[31] = 1; }   // scramble the original scripts' state too
+            if (vm != null) { vm.R[DwVm.RMap] = 99; vm.R[DwVm.RPartySize] = 1; }   // scramble the original scripts' state too
             yield return new WaitForSecondsRealtime(0.3f);
             bool loaded = LoadSlot(2);
             yield return new WaitForSecondsRealtime(0.3f);

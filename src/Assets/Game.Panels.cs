@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using DragonWars.Vm;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -130,7 +131,7 @@ namespace DragonWars
                 // Already standing on it: resolve right now, same as a step
                 // with nothing to step over.
                 lastStepDir = dir;
-                if (ScriptsOn && !ScriptRunning) vm.R[62] = 0;
+                if (ScriptsOn && !ScriptRunning) vm.R[DwVm.RArmedEvent] = 0;
                 OnArrive();
                 return;
             }

@@ -152,11 +152,11 @@ public partial class Game {
 					probe.Shop = probe.Healer = probe.Tavern = probe.Loot = probe.Fight = probe.Door = probe.Asked = probe.Ship = false;
 					probe.LootInfo = "";
 					probeVm.MaxSteps = 30000;
-					probeVm.R[0] = (byte)(map.height - 1 - y);
-					probeVm.R[1] = (byte)x;
-					probeVm.R[3] = (byte)facing;
-					probeVm.R[62] = 0;
-					probeVm.R[63] = (byte)ev;
+					probeVm.R[DwVm.RY] = (byte)(map.height - 1 - y);
+					probeVm.R[DwVm.RX] = (byte)x;
+					probeVm.R[DwVm.RFacing] = (byte)facing;
+					probeVm.R[DwVm.RArmedEvent] = 0;
+					probeVm.R[DwVm.RCurEvent] = (byte)ev;
 					probeVm.RunSlot(ev + 1);
 				} catch (Exception) {
 					return true;
@@ -181,10 +181,10 @@ public partial class Game {
 			probe.Shop = probe.Healer = probe.Tavern = probe.Loot = probe.Fight = probe.Door = probe.Asked = probe.Ship = false;
 			probeVm.MaxSteps = 30000;
 			probeVm.LoadMap(mapNo);
-			probeVm.R[2] = (byte)mapNo;
-			probeVm.R[31] = 4;
-			probeVm.R[0] = (byte)(map.height - 1 - y);
-			probeVm.R[1] = (byte)x;
+			probeVm.R[DwVm.RMap] = (byte)mapNo;
+			probeVm.R[DwVm.RPartySize] = 4;
+			probeVm.R[DwVm.RY] = (byte)(map.height - 1 - y);
+			probeVm.R[DwVm.RX] = (byte)x;
 			for (int m = 0; m < 4; m++) {
 				for (int i = 0; i < 6; i++) { probeVm.PartyMem[m * MemberSize + i] = (byte)("Hero 1"[i] | 128); }
 			}

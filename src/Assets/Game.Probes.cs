@@ -41,12 +41,12 @@ namespace DragonWars
                             vm.Reset();
                             vm.MaxSteps = 30000;
                             vm.LoadMap(mapId);
-                            vm.R[2] = (byte)mapId;
-                            vm.R[31] = 4;
-                            vm.R[0] = (byte)(m.height - 1 - ce.Value.y);
-                            vm.R[1] = (byte)ce.Value.x;
-                            vm.R[62] = 0;
-                            vm.R[63] = (byte)ce.Key;
+                            vm.R[DwVm.RMap] = (byte)mapId;
+                            vm.R[DwVm.RPartySize] = 4;
+                            vm.R[DwVm.RY] = (byte)(m.height - 1 - ce.Value.y);
+                            vm.R[DwVm.RX] = (byte)ce.Value.x;
+                            vm.R[DwVm.RArmedEvent] = 0;
+                            vm.R[DwVm.RCurEvent] = (byte)ce.Key;
                             for (int i = 0; i < 4; i++)
                             {
                                 int o = i * MemberSize;
@@ -236,11 +236,11 @@ namespace DragonWars
                             vm.Reset();
                             vm.MaxSteps = 30000;
                             vm.LoadMap(mapId - 70);
-                            vm.R[2] = (byte)(mapId - 70);
-                            vm.R[31] = 4;
-                            vm.R[0] = (byte)(map.height - 1 - ce.Value.y);
-                            vm.R[1] = (byte)ce.Value.x;
-                            vm.R[3] = 1;
+                            vm.R[DwVm.RMap] = (byte)(mapId - 70);
+                            vm.R[DwVm.RPartySize] = 4;
+                            vm.R[DwVm.RY] = (byte)(map.height - 1 - ce.Value.y);
+                            vm.R[DwVm.RX] = (byte)ce.Value.x;
+                            vm.R[DwVm.RFacing] = 1;
                             for (int i = 0; i < 4; i++)
                                 for (int j = 0; j < 6; j++) vm.PartyMem[i * MemberSize + j] = (byte)("Hero 1"[j] | 0x80);
                             vm.RunSlot(ce.Key + 1);

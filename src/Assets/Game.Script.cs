@@ -410,13 +410,13 @@ public partial class Game {
 		}
 
 		void SyncToVm(int x, int y, int facing) {
-			vm.R[0] = (byte)(map.height - 1 - y);
-			vm.R[1] = (byte)x;
-			vm.R[3] = (byte)(facing & 3);
-			vm.R[31] = (byte)party.Length;
+			vm.R[DwVm.RY] = (byte)(map.height - 1 - y);
+			vm.R[DwVm.RX] = (byte)x;
+			vm.R[DwVm.RFacing] = (byte)(facing & 3);
+			vm.R[DwVm.RPartySize] = (byte)party.Length;
 			int mapNo = map.id - 70;
-			if (vm.R[87] != mapNo) vm.LoadMap(mapNo);
-			vm.R[2] = (byte)mapNo;
+			if (vm.R[DwVm.RLoadedMap] != mapNo) vm.LoadMap(mapNo);
+			vm.R[DwVm.RMap] = (byte)mapNo;
 			carriedBefore.Clear();
 			for (int i = 0; i < party.Length; i++) {
 				WriteMember(i, party[i]);
@@ -427,7 +427,7 @@ public partial class Game {
 		void SyncFromVm() {
 			// The script's member count, at least the first four heroes and at
 			// most seven; a blank name becomes "Companion".
-			int n = Mathf.Clamp(vm.R[31], Mathf.Min(4, party.Length), MaxParty);
+			int n = Mathf.Clamp(vm.R[DwVm.RPartySize], Mathf.Min(4, party.Length), MaxParty);
 			var next = new List<Hero>();
 			var named = new List<Hero>(party);
 			var leveled = new List<Hero>();
@@ -462,12 +462,12 @@ public partial class Game {
 			if (!ScriptsOn || ScriptRunning) return;
 			scriptStepDir = d;
 			SyncToVm(0, 0, d);	// only the map number matters; we push our own
-			vm.R[0] = (byte)(map.height - 1 - y);
-			vm.R[1] = (byte)x;
+			vm.R[DwVm.RY] = (byte)(map.height - 1 - y);
+			vm.R[DwVm.RX] = (byte)x;
 			scriptPlace = null;
 			if (x >= 0 && y >= 0 && x < map.width && y < map.height)
 				placeAt.TryGetValue(y * map.width + x, out scriptPlace);
-			scriptArmedBefore = vm.R[62];
+			scriptArmedBefore = vm.R[DwVm.RArmedEvent];
 			// Treasure tiles run their own chest session.
 			if (scriptPlace != null && scriptPlace.kind == 5 &&
 				(scriptPlace.label == "Treasure" || scriptPlace.label == "Chest")) {
@@ -582,7 +582,7 @@ public partial class Game {
 			if (said.Length > 0) Say(said.Length > 220 ? said.Substring(0, 220) + "..." : said);
 			SyncFromVm();
 			int mapNo = map.id - 70;
-			int newMapNo = vm.R[2], wy = vm.R[0], wx = vm.R[1], wf = vm.R[3] & 3;
+			int newMapNo = vm.R[DwVm.RMap], wy = vm.R[DwVm.RY], wx = vm.R[DwVm.RX], wf = vm.R[DwVm.RFacing] & 3;
 			if (newMapNo != mapNo && newMapNo < 40) {
 				// The scripts moved us to another map: load it and place the
 				// party where they stand.

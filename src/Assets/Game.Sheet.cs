@@ -395,8 +395,8 @@ namespace DragonWars
                     host.Mode = Probe.None; host.Text.Length = 0; host.Changes.Length = 0;
                     vm2.Reset(); vm2.LoadState(snap); vm2.MaxSteps = 30000;
                     int hBefore = 0; for (int i = 0; i < 4; i++) hBefore += U16(vm2.PartyMem, i * MemberSize + 20);
-                    vm2.R[0] = (byte)((m72.height - 1) - 5); vm2.R[1] = 10; vm2.R[3] = (byte)f;
-                    vm2.R[62] = (byte)(arm == 1 ? 2 : 0); vm2.R[63] = 2;
+                    vm2.R[DwVm.RY] = (byte)((m72.height - 1) - 5); vm2.R[DwVm.RX] = 10; vm2.R[DwVm.RFacing] = (byte)f;
+                    vm2.R[DwVm.RArmedEvent] = (byte)(arm == 1 ? 2 : 0); vm2.R[DwVm.RCurEvent] = 2;
                     string verdict = "";
                     try { vm2.RunSlot(3); } catch (Exception e) { verdict = " <" + e.Message + ">"; }
                     int hAfter = 0; for (int i = 0; i < 4; i++) hAfter += U16(vm2.PartyMem, i * MemberSize + 20);

@@ -488,8 +488,8 @@ namespace DragonWars
             if (!CanUseHere) { Say("There is nothing here to use it on."); return; }
             sheetOpen = false;
             SyncToVm(gx, gy, dir);
-            vm.R[6] = (byte)heroIndex; vm.R[7] = (byte)slot; vm.R[133] = 0; vm.R[136] = 0xFF;
-            scriptStepDir = dir; scriptPlace = null; scriptArmedBefore = vm.R[62];
+            vm.R[DwVm.RMember] = (byte)heroIndex; vm.R[DwVm.RItem] = (byte)slot; vm.R[DwVm.RAction] = 0; vm.R[DwVm.RActionFlag] = 0xFF;
+            scriptStepDir = dir; scriptPlace = null; scriptArmedBefore = vm.R[DwVm.RArmedEvent];
             StartScript(() => vm.RunTriggers());
             if (state == State.Explore && !ScriptRunning) Say("Nothing happens.");
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using DragonWars.Vm;
 using UnityEngine;
 
 namespace DragonWars {
@@ -116,7 +117,7 @@ public partial class Game : MonoBehaviour {
             string again;
             if (q2 == null) { again = "not offered any more" + (offeredNow ? " (only after the load)" : ""); gone++; }
             else {
-                vm.R[62] = 0;
+                vm.R[DwVm.RArmedEvent] = 0;
                 yield return VisitPlace(q2, id, fx, fy, d);
                 again = "offered again: " + talkOutcome;
                 if (talkOutcome.StartsWith("SILENT")) { bugs++; again += "   <-- BUG: offered, then silent"; }
